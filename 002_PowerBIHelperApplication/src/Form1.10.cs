@@ -17,8 +17,8 @@ using System.Timers;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Power_BI_Helper_Application.Models;
 using Power_BI_Helper_Updater;
+using Power_BI_Helper_Application.Properties;
 using AdomdConnection = Microsoft.AnalysisServices.AdomdClient.AdomdConnection;
 using ConnectionState = Microsoft.AnalysisServices.AdomdClient.ConnectionState;
 using System.Threading.Tasks;
@@ -237,8 +237,8 @@ namespace Power_BI_Helper_Application
                     }
                 }
 
-                SmtpClient smtpClient = new SmtpClient("smtp.office365.com");
-                smtpClient.Port = 587;
+                SmtpClient smtpClient = new SmtpClient(Settings.Default.SmtpHost);
+                smtpClient.Port = Settings.Default.SmtpPort;
                 smtpClient.EnableSsl = true;
                 smtpClient.Credentials = new NetworkCredential(fromEmail, "SMTP_PASSWORD_PLACEHOLDER");
 

@@ -2,8 +2,6 @@ using Data_Layer;
 using Microsoft.AnalysisServices;
 using Microsoft.AnalysisServices.Tabular;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
-using Microsoft.PowerBI.Api;
-using Microsoft.PowerBI.Api.Models;
 using Microsoft.Rest;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -39,7 +37,7 @@ namespace Power_BI_Helper_Application
         private string RedirectUri = "https://login.live.com/oauth20_desktop.srf";
         private string AuthorityUri = "https://login.microsoftonline.com/common/";
         private string ResourceUri = "https://analysis.windows.net/powerbi/api";
-        private string ApiUri = "https://api.powerbi.com/";
+        private string ApiUri = Settings.Default.ApiUri;
         public Form1()
         {
             // The start-up form runs its own message loop and blocks until it is closed, before
@@ -99,11 +97,11 @@ namespace Power_BI_Helper_Application
                 {
                     if (tabMenu.SelectedTab == tabPageModel)
                     {
-                        UsageRecorder.RecordAction(ActionType.TabModel);
+                        UsageRecorder.RecordAction(ActionType.TabModelAnalysis);
                     }
                     else if (tabMenu.SelectedTab == tabPageConfigure)
                     {
-                        UsageRecorder.RecordAction(ActionType.TabConfigure);
+                        UsageRecorder.RecordAction(ActionType.TabVisualization);
                     }
                     else if (tabMenu.SelectedTab == tabPageSearch)
                     {
@@ -111,15 +109,15 @@ namespace Power_BI_Helper_Application
                     }
                     else if (tabMenu.SelectedTab == tabPageM)
                     {
-                        UsageRecorder.RecordAction(ActionType.TabM);
+                        UsageRecorder.RecordAction(ActionType.TabMScript);
                     }
                     else if (tabMenu.SelectedTab == tabPageTree)
                     {
-                        UsageRecorder.RecordAction(ActionType.TabTree);
+                        UsageRecorder.RecordAction(ActionType.TabVisTree);
                     }
                     else if (tabMenu.SelectedTab == tabPageFurtherAnalysis)
                     {
-                        UsageRecorder.RecordAction(ActionType.TabFurtherAnalysis);
+                        UsageRecorder.RecordAction(ActionType.TabModellingAdvise);
                     }
                     else if (tabMenu.SelectedTab == tabPageDMV)
                     {
@@ -143,26 +141,26 @@ namespace Power_BI_Helper_Application
                     }
                 };
 
-                btnModel.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.TranslateModel); };
-                btnExportToDocument.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDictionary); };
-                btnExport.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDictionary); };
-                btnServiceExport.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDictionary); };
-                btnMAExportMeta.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportM); };
-                btnExportMetadata.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportMetaData); };
-                btnServiceExportMeta.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportServiceMetaData); };
-                miDeleteColumn.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.OpenedDeleteContextMenu); };
-                miHideColumn.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.OpenedHideContextMenu); };
-                btnChangeUser.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ChangedServiceUser); };
-                btnConnectService.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ConnectedToService); };
-                btnPublish.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.PublishedPBI); };
-                btnCopyWS.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.CopiedWorkspaceID); };
-                btnOpenPBIX.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.OpenPBIXForLocalAnalysis); };
-                btnPBIXToCompare.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.OpenPBIXForComparison); };
-                btnUpdate.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.CheckForUpdate); };
-                btnExportDMV.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDMV); };
-                btnExportTable.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportTable); };
-                btnSaveMScript.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.SaveTestMScript); };
-                btnCopyMScript.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.CopyTestMScript); };
+                btnModel.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ConnectModel); };
+                btnExportToDocument.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDocs); };
+                btnExport.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDocs); };
+                btnServiceExport.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDocs); };
+                btnMAExportMeta.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportMDModelAnalysis); };
+                btnExportMetadata.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportMDVis); };
+                btnServiceExportMeta.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportMDService); };
+                miDeleteColumn.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.DeleteFields); };
+                miHideColumn.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.HideFields); };
+                btnChangeUser.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.Login); };
+                btnConnectService.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ScanService); };
+                btnPublish.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.Publish); };
+                btnCopyWS.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.CopyWS); };
+                btnOpenPBIX.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.SelectPBIXVis); };
+                btnPBIXToCompare.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ComparePBIX); };
+                btnUpdate.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.Update); };
+                btnExportDMV.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportDMVResult); };
+                btnExportTable.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportTables); };
+                btnSaveMScript.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.ExportMScript); };
+                btnCopyMScript.Click += (o, e) => { UsageRecorder.RecordAction(ActionType.CopyMScript); };
                 // The "Name" cell value is assumed to be present; a null value there makes
                 // ToString throw inside the event.
                 dgvDMVs.SelectionChanged += (o, e) => { if (dgvDMVs.SelectedRows.Count > 0) UsageRecorder.RecordDMVSelected(dgvDMVs.SelectedRows[0].Cells["Name"].Value.ToString()); };

@@ -2,8 +2,6 @@ using Microsoft.AnalysisServices;
 using Microsoft.AnalysisServices.AdomdClient;
 using Microsoft.AnalysisServices.Tabular;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
-using Microsoft.PowerBI.Api;
-using Microsoft.PowerBI.Api.Models;
 using Microsoft.Rest;
 
 using Newtonsoft.Json;
@@ -30,9 +28,8 @@ using Microsoft.AnalysisServices.Core;
 using System.Data.SqlClient;
 
 using System.IO.Compression;
-using static SearchCriteria;
-using Microsoft.PowerBI.Models;
-using PBIH_Updater;
+using Power_BI_Helper_Updater;
+using Power_BI_Helper_Application.Properties;
 
 
 namespace Power_BI_Helper_Application

@@ -313,6 +313,21 @@ namespace Power_BI_Helper_Application
 
         private string ExportMBeautified(string M)
         {
+            M = ColourMScript(M);
+
+            M = M.Replace("\r\n", "<br></br>");
+            string MLabel = "<hr></hr><br></br><h2><div>M (Power Query) Script:</div></h2><br></br>";
+            string MScript = "<br></br><font face=\"verdana\" size=\"2\"<div>" + M + "</font></div><br></br>";
+            
+            return MLabel + MScript;
+        }
+
+        /// <summary>
+        /// Colours an M script for HTML: strings red, comments green, library functions purple
+        /// and keywords blue. Line breaks are left as they are.
+        /// </summary>
+        private string ColourMScript(string M)
+        {
             string[] functions = GetMFunctionsDefinitions();
             string regexMask, regExReplacement;
             string regExFunction = @"(?=(?:[^""]*""[^""]*""[^""]*|[^ ""])*$)";
@@ -345,11 +360,7 @@ namespace Power_BI_Helper_Application
                 M = Regex.Replace(M, regexMask, regExReplacement);
             }
 
-            M = M.Replace("\r\n", "<br></br>");
-            string MLabel = "<hr></hr><br></br><h2><div>M (Power Query) Script:</div></h2><br></br>";
-            string MScript = "<br></br><font face=\"verdana\" size=\"2\"<div>" + M + "</font></div><br></br>";
-            
-            return MLabel + MScript;
+            return M;
         }
     }
 

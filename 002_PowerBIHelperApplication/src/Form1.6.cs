@@ -11,8 +11,6 @@ using Microsoft.AnalysisServices.Tabular;
 using Microsoft.Rest;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Newtonsoft.Json.Linq;
-using Microsoft.PowerBI.Api.Models;
-using Microsoft.PowerBI.Api;
 using System.Text;
 using Microsoft.AnalysisServices;
 using System.Drawing;
@@ -533,15 +531,13 @@ namespace Power_BI_Helper_Application
                             htmlOutput = htmlOutput + ExportDatatableToHtml(Shared_Objects.dtUsedTables);
                         }
                         bw.ReportProgress(1);
-                        // These two not-used sections share the htmlOutUsedTable checkbox with the
-                        // used-tables section.
-                        if (htmlOutUsedTable.Checked && Shared_Objects.dtNotUsedColumns.Rows.Count > 0)
+                        if (htmlOutUnusedAll.Checked && Shared_Objects.dtNotUsedColumns.Rows.Count > 0)
                         {
                             htmlOutput = htmlOutput + "<hr></hr>" + "<br></br>" + "<h3>" + "<div>List of Columns Not Used in Visuals:</div>" + "</h3>" + "<br></br>";
                             htmlOutput = htmlOutput + ExportDatatableToHtml(Shared_Objects.dtNotUsedColumns);
                         }
                         bw.ReportProgress(1);
-                        if (htmlOutUsedTable.Checked && Shared_Objects.dtNotUsedTables.Rows.Count > 0)
+                        if (htmlOutUnusedTable.Checked && Shared_Objects.dtNotUsedTables.Rows.Count > 0)
                         {
                             htmlOutput = htmlOutput + "<hr></hr>" + "<br></br>" + "<h3>" + "<div>List of Tables Not Used in Visuals:</div>" + "</h3>" + "<br></br>";
                             htmlOutput = htmlOutput + ExportDatatableToHtml(Shared_Objects.dtNotUsedTables);

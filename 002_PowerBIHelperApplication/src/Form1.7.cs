@@ -10,8 +10,6 @@ using System.Data.OleDb;
 using System.Drawing.Imaging;
 using System.Drawing;
 using D = Microsoft.AnalysisServices.Tabular;
-using ADOTabular;
-using pbiHelper;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Microsoft.AnalysisServices.AdomdClient;
 using Newtonsoft.Json;
@@ -22,19 +20,6 @@ namespace Power_BI_Helper_Application
 {
     public partial class Form1 : Form
     {
-        private PowerBIClient client;
-        private DataTable dt;
-        private DataTable dtReports;
-        private DataTable dtDataflows;
-        private DataTable dtDashboards;
-        private DataTable dtDatasets;
-        private DataTable dtApps;
-        private DataTable dtAFs;
-        private DataTable dtGateways;
-        private DataTable dtDataSources;
-        private string DBName;
-        private D.Server server;
-        public static string username;
         #region"Tab Roles and Security"
 
         #region"Export Into Document"
@@ -111,7 +96,7 @@ namespace Power_BI_Helper_Application
         private void btnBeautifyM_Click(object sender, EventArgs e)
         {
             BeautifyM();
-            tabMenu.SelectTab("tabPageMBeautify");
+            tabMenu.SelectTab("tabPageM");
         }
 
         private void BeautifyM()
@@ -126,9 +111,9 @@ namespace Power_BI_Helper_Application
 
         private void btnUpdate_Click(object sender, EventArgs e)
         {
-            // The update manifest location is the resource address followed by the file name, so
-            // UpdateAddress needs its own trailing separator.
-            PBIH_Update.UpdateStart(Properties.Resources.UpdateAddress + "PBIH_Update.xml");
+            // The update manifest location is the update address setting followed by the file
+            // name, so UpdateAddress needs its own trailing separator.
+            PBIH_Update.UpdateStart(Properties.Settings.Default.UpdateAddress + "PBIH_Update.xml");
         }
 
         //request for powerbi client

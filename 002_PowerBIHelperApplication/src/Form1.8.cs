@@ -820,29 +820,37 @@ namespace Power_BI_Helper_Application
                     // quotes are doubled.
                     string query = "evaluate('" + tableName.Replace("'", "''") + "')";
                     DataTable dt = GetTableFromDB(query);
-                    StringBuilder sb = new StringBuilder();
-
-                    IEnumerable<string> columnNames = dt.Columns.Cast<DataColumn>().
-                        Select(column => column.ColumnName);
-                    // Header names are written unquoted, while every data field is wrapped in
-                    // quotes with inner quotes doubled. For example, a"b becomes "a""b". A header
-                    // containing a comma would shift the columns.
-                    sb.AppendLine(string.Join(",", columnNames));
-
-                    foreach (DataRow row in dt.Rows)
-                    {
-                        IEnumerable<string> fields = row.ItemArray.Select(field =>
-                          "\"" + field.ToString().Replace("\"", "\"\"") + "\"");
-                        sb.AppendLine(string.Join(",", fields));
-                    }
-
-                    // WriteAllText uses UTF-8 without a byte order mark and replaces any existing
-                    // file at the chosen path.
-                    File.WriteAllText(saveExportTable.FileName, sb.ToString());
+                    WriteDataTableToCsv(dt, saveExportTable.FileName);
                     MessageBox.Show("Export to CSV is Done!");
                 }
             }
 
+        }
+
+        /// <summary>
+        /// Writes the table as CSV, header first; used by the table export and the DMV export.
+        /// </summary>
+        private static void WriteDataTableToCsv(DataTable dt, string fileName)
+        {
+            StringBuilder sb = new StringBuilder();
+
+            IEnumerable<string> columnNames = dt.Columns.Cast<DataColumn>().
+                Select(column => column.ColumnName);
+            // Header names are written unquoted, while every data field is wrapped in
+            // quotes with inner quotes doubled. For example, a"b becomes "a""b". A header
+            // containing a comma would shift the columns.
+            sb.AppendLine(string.Join(",", columnNames));
+
+            foreach (DataRow row in dt.Rows)
+            {
+                IEnumerable<string> fields = row.ItemArray.Select(field =>
+                  "\"" + field.ToString().Replace("\"", "\"\"") + "\"");
+                sb.AppendLine(string.Join(",", fields));
+            }
+
+            // WriteAllText uses UTF-8 without a byte order mark and replaces any existing
+            // file at the chosen path.
+            File.WriteAllText(fileName, sb.ToString());
         }
         internal void ResetRLMeasuresdgv()
         {
@@ -893,6 +901,39 @@ namespace Power_BI_Helper_Application
                 dgvVisuals.Columns["PageIndex"].Visible = false;
             }
             dgvVisuals.ClearSelection();
+        }
+        internal void ResetUsedTableGridView()
+        {
+            dgvUsedTables.ReadOnly = true;
+            dgvUsedTables.DataSource = Shared_Objects.dtUsedTables;
+            dgvUsedTables.ClearSelection();
+        }
+        internal void ResetNotUsedTableGridView()
+        {
+            dgvNotUsedTables.ReadOnly = true;
+            dgvNotUsedTables.DataSource = Shared_Objects.dtNotUsedTables;
+            dgvNotUsedTables.ClearSelection();
+        }
+        internal void ResetBookmarksGridView()
+        {
+            dgvBookmarksS.ReadOnly = true;
+            dgvBookmarksS.DataSource = Shared_Objects.dtBookmarks;
+            dgvBookmarksS.ClearSelection();
+        }
+        internal void Reset2ndBookmarksGridView()
+        {
+            dgvBookmarks2ndFile.ReadOnly = true;
+            dgvBookmarks2ndFile.DataSource = Shared_Objects.dtBookmarks2ndFile;
+            dgvBookmarks2ndFile.ClearSelection();
+        }
+        /// <summary>
+        /// Hiding unused columns is allowed only for a model of its own; deleting them is never
+        /// offered.
+        /// </summary>
+        internal void EnableMiHideDelete(bool enable)
+        {
+            miHideColumn.Enabled = enable;
+            miDeleteColumn.Enabled = false;
         }
         internal void Reset2ndPagesGridView()
         {

@@ -104,7 +104,7 @@ namespace Power_BI_Helper_Application
                 // of delimiters gives no terms, so every row is shown.
                 var searchTerms = tbSearchDMV.Text.ToLower().Split(delims, StringSplitOptions.RemoveEmptyEntries);
 
-                var results = Shared_Objects.dtDMVs.Copy().AsEnumerable();
+                IEnumerable<DataRow> results = Shared_Objects.dtDMVs.Copy().AsEnumerable();
 
                 foreach (var term in searchTerms)
                 {
@@ -405,7 +405,7 @@ namespace Power_BI_Helper_Application
                 try
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                    string url = "https://daxformatter.azurewebsites.net/api/daxformatter/DaxTextFormat";
+                    string url = Settings.Default.DaxFormatterUrl;
 
                     // The service is sent the expression with a leading "=". Line 384 strips it,
                     // together with surrounding newlines, from the reply.

@@ -128,6 +128,11 @@ namespace Power_BI_Helper_Application
         /// and ADOMD queries depend on it, so it must be set before either of them is used.
         /// </summary>
         string ConnectionString;
+        /// <summary>
+        /// Port of the local model of the chosen Power BI Desktop file, as text. It is null until
+        /// a local model is chosen, and stays unused for an XMLA endpoint.
+        /// </summary>
+        string port;
   
 
         /// <summary>
