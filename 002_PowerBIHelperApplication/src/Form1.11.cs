@@ -59,8 +59,10 @@ namespace Power_BI_Helper_Application
         {
             if (string.IsNullOrEmpty(M))
                 return string.Empty;
-            M = M.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r\n", "\n");
-            M = ColourMScript(M).Replace("\n", "<br/>");
+            // Coloured before the line breaks go, so that a comment over several lines is
+            // coloured whole, as in the export.
+            M = ColourMScript(M.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
+            M = M.Replace("\r\n", "\n").Replace("\n", "<br/>");
             return "<div style=\"font-family: consolas, monospace; white-space: pre-wrap\">" + M + "</div>";
         }
 

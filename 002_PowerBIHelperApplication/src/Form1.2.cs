@@ -327,6 +327,17 @@ ul, #myUL {
             // collides with this copy.
             File.Copy(finf.FullName, newPBIXFile);
             System.IO.Compression.ZipFile.ExtractToDirectory(newPBIXFile, PBIXFileName);
+
+            // DataMashup holds the queries' package: a zip after 4 bytes of version and 4 bytes
+            // of its length; it is unpacked into DataMashup~ for the M script.
+            if (File.Exists(PBIXFileName + "DataMashup"))
+            {
+                byte[] mashup = File.ReadAllBytes(PBIXFileName + "DataMashup");
+                using (ZipArchive package = new ZipArchive(new MemoryStream(mashup, 8, BitConverter.ToInt32(mashup, 4))))
+                {
+                    package.ExtractToDirectory(PBIXFileName + "DataMashup~");
+                }
+            }
         }
 
 
@@ -467,8 +478,10 @@ ul, #myUL {
             Reset2ndBookmarksGridView();
 
             ProcessJsonToCompare(fileText);
-            // Colouring depends on both trees having been built first: tvw1stFile by ProcessJson
-            // and tvw2ndFile by ProcessJsonToCompare just above.
+            // Colouring depends on both trees having been built first: tvw1stFile copied afresh
+            // from tvwContent, so no colour of an earlier comparison stays, and tvw2ndFile by
+            // ProcessJsonToCompare just above.
+            Tree.CloneTree(tvwContent, tvw1stFile);
             CompareTreeNodes(tvw1stFile, tvw2ndFile);
         }
 
@@ -601,10 +614,8 @@ ul, #myUL {
                     // again.
                     string config = jsonObj["config"].ToString().Trim('"');
                     JObject jsonConfig = (JObject)JsonConvert.DeserializeObject(config);
-                    // Only the first model extension is read; a report with none makes this
-                    // indexer throw, which the empty catch turns into an empty or partly filled
-                    // grid.
-                    foreach (JToken rlmes in jsonConfig["modelExtensions"][0]["entities"])
+                    // Only the first model extension is read; a report with none lists no measures.
+                    foreach (JToken rlmes in jsonConfig.SelectToken("modelExtensions[0].entities") ?? new JArray())
                     {
                         foreach (JToken mesr in rlmes["measures"])
                         {
@@ -688,7 +699,7 @@ ul, #myUL {
                     JObject jsonConfig = (JObject)JsonConvert.DeserializeObject(config);
                     // Rows are appended to dtReportLevelMeasures, which ExtractPBIX defines again
                     // before each load, so measures from a previous report do not stay behind.
-                    foreach (JToken rlmes in jsonConfig["modelExtensions"][0]["entities"])
+                    foreach (JToken rlmes in jsonConfig.SelectToken("modelExtensions[0].entities") ?? new JArray())
                     {
                         foreach (JToken mesr in rlmes["measures"])
                         {
