@@ -224,8 +224,10 @@ namespace Power_BI_Helper_Application
                     dtDataflows.DefaultView.RowFilter = string.Format("Group = '{0}'", groupName);
                 }
             }
-            // This reads SelectedRows[0] without the count check above, so it needs a row to be
-            // selected while a pick mode is armed.
+            // A pick mode waits for an event with a row selected: Mono also raises this event
+            // while a click clears the previous selection.
+            if (dgvService.SelectedRows.Count == 0)
+                return;
             if (fromWSSelectionReady)
             {
                 txtFromWS.Text = dgvService.SelectedRows[0].Cells["Group"].Value.ToString();
@@ -391,11 +393,12 @@ namespace Power_BI_Helper_Application
             // Publish reports in the target workspace
             DirectoryInfo di = new DirectoryInfo(tmpFolderPbix);
             int nbrReportPublished = 0;
-            // Publishes every file now in the temp folder, not only the ones exported above, so
-            // files left by an earlier interrupted run are published too. A failed publish here is
+            // Publishes every .pbix file now in the temp folder, not only the ones exported above,
+            // so files left by an earlier interrupted run are published too; the dataflow worker's
+            // files, written beside them at the same time, are left to it. A failed publish here is
             // not caught, so it stops the loop and the worker reports an error instead of a
             // summary.
-            foreach (FileInfo fi in di.GetFiles())
+            foreach (FileInfo fi in di.GetFiles("*.pbix"))
             {
                 worker.ReportProgress(1);
                 string filePath = fi.FullName;

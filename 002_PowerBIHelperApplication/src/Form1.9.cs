@@ -133,9 +133,9 @@ namespace Power_BI_Helper_Application
             DateTime start = startDatePicker.Value;
             DateTime end = endDatePicker.Value;
 
-            // TimeSpan.Days truncates, so a start later in the day than the end on the same date
-            // still gives 0 and is accepted. Only an end on an earlier date is rejected.
-            int days = (end - start).Days;
+            // Whole dates are compared, so any time of day in the pickers is ignored: the same
+            // date gives 0 and an end on an earlier date is rejected.
+            int days = (end.Date - start.Date).Days;
 
             if (days < 0)
             {
