@@ -267,12 +267,15 @@ namespace Power_BI_Helper_Application
 
         private void cbAllowRecordUsage_CheckedChanged(object sender, EventArgs e)
         {
-            Settings.Default.AllowRecordLog = this.cbAllowRecordUsage.Checked;
+            // The page's refresh after a reload sets the box to the saved value: no change then.
+            if (Settings.Default.AllowRecordLog != this.cbAllowRecordUsage.Checked)
+                Settings.Default.AllowRecordLog = this.cbAllowRecordUsage.Checked;
         }
 
         private void checkBox1_CheckedChanged(object sender, EventArgs e)
         {
-            Settings.Default.ShowStartup = this.cbShowStartup.Checked;
+            if (Settings.Default.ShowStartup != this.cbShowStartup.Checked)
+                Settings.Default.ShowStartup = this.cbShowStartup.Checked;
         }
 
         private void miMeasureFormat_Click(object sender, EventArgs e)
