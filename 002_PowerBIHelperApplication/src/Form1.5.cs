@@ -378,7 +378,7 @@ namespace Power_BI_Helper_Application
                 searchCol = "Description";
             // The grid is bound to a filtered view of dtTables, not to dtTables itself. The next
             // RefreshTables call rebinds it to the full table.
-            this.dgvTables.DataSource = Shared_Objects.dtTables.AsEnumerable().Where(x => x[searchCol].ToString().ToUpper().Contains(search)).AsDataView();            
+            this.dgvTables.DataSource = Shared_Objects.dtTables.AsEnumerable().Where(x => x[searchCol].ToString().ToUpper().Contains(search)).ToView(Shared_Objects.dtTables);            
         }
         private Dictionary<string, int> GetTableExpressionIdPairs()
         {

@@ -118,13 +118,13 @@ namespace Power_BI_Helper_Application
             {
                 if (string.IsNullOrEmpty(search))
                 {
-                    dgvColumns.DataSource = Shared_Objects.dtColumns.AsEnumerable().AsDataView();
+                    dgvColumns.DataSource = Shared_Objects.dtColumns.AsEnumerable().ToView(Shared_Objects.dtColumns);
                 }
                 else
                 {
                     dgvColumns.DataSource = (from x in Shared_Objects.dtColumns.AsEnumerable()
                                              where x[searchCol].ToString().ToUpper().Contains(search)
-                                             select x).AsDataView();
+                                             select x).ToView(Shared_Objects.dtColumns);
                 }
             }
             
@@ -134,14 +134,14 @@ namespace Power_BI_Helper_Application
                 {
                     dgvColumns.DataSource = (from x in Shared_Objects.dtColumns.AsEnumerable()
                                              where x["Table Name"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString()
-                                             select x).AsDataView();
+                                             select x).ToView(Shared_Objects.dtColumns);
                 }
                 else
                 {
                     dgvColumns.DataSource = (from x in Shared_Objects.dtColumns.AsEnumerable()
                                              where x["Table Name"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString() &&
                                              x[searchCol].ToString().ToUpper().Contains(search)
-                                             select x).AsDataView();
+                                             select x).ToView(Shared_Objects.dtColumns);
                 }
             }
         }
@@ -160,13 +160,13 @@ namespace Power_BI_Helper_Application
             {
                 if (string.IsNullOrEmpty(search))
                 {
-                    dgvMeasures.DataSource = dtMeasures.AsEnumerable().AsDataView().ToTable();
+                    dgvMeasures.DataSource = dtMeasures.AsEnumerable().ToView(dtMeasures).ToTable();
                 }
                 else
                 {
                     dgvMeasures.DataSource = (from x in dtMeasures.AsEnumerable()
                                               where x[searchCol].ToString().ToUpper().Contains(search)
-                                              select x).AsDataView().ToTable();
+                                              select x).ToView(dtMeasures).ToTable();
                 }
             }
             else
@@ -175,14 +175,14 @@ namespace Power_BI_Helper_Application
                 {
                     dgvMeasures.DataSource = (from x in dtMeasures.AsEnumerable()
                                               where x["Table"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString()
-                                              select x).AsDataView().ToTable();
+                                              select x).ToView(dtMeasures).ToTable();
                 }
                 else
                 {
                     dgvMeasures.DataSource = (from x in dtMeasures.AsEnumerable()
                                               where x["Table"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString() &&
                                               x[searchCol].ToString().ToUpper().Contains(search)
-                                              select x).AsDataView().ToTable();
+                                              select x).ToView(dtMeasures).ToTable();
                 }
             }
         }

@@ -506,12 +506,12 @@ namespace Power_BI_Helper_Application
                 if (Type == "Table")
                 {
                     dgvTableDependency.DataSource = dt;
-                    dgvTableDependency.Columns["Database_name"].Visible = false;
+                    dgvTableDependency.Columns["DATABASE_NAME"].Visible = false;
                 }
                 else
                 {
                     dgvColumnDependency.DataSource = dt;
-                    dgvColumnDependency.Columns["Database_name"].Visible = false;
+                    dgvColumnDependency.Columns["DATABASE_NAME"].Visible = false;
                 }
             }
             catch (Exception ex)

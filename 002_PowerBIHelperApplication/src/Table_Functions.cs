@@ -25,6 +25,18 @@ namespace Power_BI_Helper_Application
         }
 
         /// <summary>
+        /// The rows as a view of a copy of their table, which gives the columns even when no row
+        /// is left; used for filtered grids in place of AsDataView, which Mono does not support.
+        /// </summary>
+        public static DataView ToView(this IEnumerable<DataRow> rows, DataTable table)
+        {
+            DataTable copy = table.Clone();
+            foreach (DataRow row in rows)
+                copy.ImportRow(row);
+            return copy.DefaultView;
+        }
+
+        /// <summary>
         /// PageIndex is the page's position in the Layout; visuals and used fields refer to it.
         /// </summary>
         public static void DefinePagesTable(ref DataTable pages)
