@@ -95,6 +95,9 @@ namespace PowerBIHelper.Tests
                     Assert.Equal("unit cost", columns.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Name"].Value == "Cost").Cells["Description"].Value);
                     Assert.Equal(new[] { "Total", "Total Margin" }, Cells(Ui.Get<DataGridView>(form, "dgvMeasures"), "Name"));
                     Assert.Equal(new object[] { "Reader" }, Ui.Get<ListBox>(form, "lbxRoles").Items.Cast<object>());
+                    // The rows keep their colours when the page is first shown, which binds them anew.
+                    TabPage page = (TabPage)form.Controls.Find("tabPageModelRelationships", true)[0];
+                    ((TabControl)page.Parent).SelectedTab = page;
                     DataGridView relationships = Ui.Get<DataGridView>(form, "dgvRelationships");
                     Assert.Equal(new[] { Color.Red, Color.Orange }, relationships.Rows.Cast<DataGridViewRow>().Select(r => r.DefaultCellStyle.BackColor));
                     Assert.Contains("Margin", Cells(Ui.Get<DataGridView>(form, "dgvColumnSizes"), "Attribute_name"));

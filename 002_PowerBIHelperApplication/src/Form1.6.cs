@@ -80,21 +80,34 @@ namespace Power_BI_Helper_Application
                     Shared_Objects.dtRelationships.Rows.Add(dr);
                 }
                 // This runs after the rows are added, so the bound grid already shows them.
-                // Both-direction filtering is marked red, and this takes priority over orange for
-                // inactive relationships.
-                foreach (DataGridViewRow dgv in dgvRelationships.Rows)
-                {
-                    if (dgv.Cells["CrossFilteringBehavior"].Value.ToString() == "BothDirections")
-                        dgv.DefaultCellStyle.BackColor = Color.Red;
-                    else if(!(bool)dgv.Cells["IsActive"].Value)
-                        dgv.DefaultCellStyle.BackColor = Color.Orange;
-                }
+                ColourRelationships();
                 #endregion
             }
             catch (Exception ex)
             {
                 Log.LogError(ex.Message, "Check Relationships");
             }
+        }
+
+        /// <summary>
+        /// Both-direction filtering is marked red, and this takes priority over orange for
+        /// inactive relationships. The grid makes its rows anew, without their colours, when it
+        /// binds again (as when it is first shown), so this runs then too.
+        /// </summary>
+        private void ColourRelationships()
+        {
+            foreach (DataGridViewRow dgv in dgvRelationships.Rows)
+            {
+                if (dgv.Cells["CrossFilteringBehavior"].Value.ToString() == "BothDirections")
+                    dgv.DefaultCellStyle.BackColor = Color.Red;
+                else if(!(bool)dgv.Cells["IsActive"].Value)
+                    dgv.DefaultCellStyle.BackColor = Color.Orange;
+            }
+        }
+
+        private void dgvRelationships_DataBindingComplete(object sender, DataGridViewBindingCompleteEventArgs e)
+        {
+            ColourRelationships();
         }
 
         private void btnSearchColumn_Click(object sender, EventArgs e)

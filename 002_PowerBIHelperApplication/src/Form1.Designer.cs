@@ -245,6 +245,7 @@ namespace Power_BI_Helper_Application
             this.lbxRoleTables.SelectedIndexChanged += this.lbxRoleTables_SelectedIndexChanged;
             this.txtRoleExpression = DMemo(new TextBox(), "txtRoleExpression", true);
             DGrid(this.dgvRelationships, "dgvRelationships", false);
+            this.dgvRelationships.DataBindingComplete += this.dgvRelationships_DataBindingComplete;
             DGrid(this.dgvColumnSizes, "dgvColumnSizes", false);
 
             DSplit(this.splitContainer1, "splitContainer1", Orientation.Vertical, 2,
