@@ -80,21 +80,34 @@ namespace Power_BI_Helper_Application
                     Shared_Objects.dtRelationships.Rows.Add(dr);
                 }
                 // This runs after the rows are added, so the bound grid already shows them.
-                // Both-direction filtering is marked red, and this takes priority over orange for
-                // inactive relationships.
-                foreach (DataGridViewRow dgv in dgvRelationships.Rows)
-                {
-                    if (dgv.Cells["CrossFilteringBehavior"].Value.ToString() == "BothDirections")
-                        dgv.DefaultCellStyle.BackColor = Color.Red;
-                    else if(!(bool)dgv.Cells["IsActive"].Value)
-                        dgv.DefaultCellStyle.BackColor = Color.Orange;
-                }
+                ColourRelationships();
                 #endregion
             }
             catch (Exception ex)
             {
                 Log.LogError(ex.Message, "Check Relationships");
             }
+        }
+
+        /// <summary>
+        /// Both-direction filtering is marked red, and this takes priority over orange for
+        /// inactive relationships. The grid makes its rows anew, without their colours, when it
+        /// binds again (as when it is first shown), so this runs then too.
+        /// </summary>
+        private void ColourRelationships()
+        {
+            foreach (DataGridViewRow dgv in dgvRelationships.Rows)
+            {
+                if (dgv.Cells["CrossFilteringBehavior"].Value.ToString() == "BothDirections")
+                    dgv.DefaultCellStyle.BackColor = Color.Red;
+                else if(!(bool)dgv.Cells["IsActive"].Value)
+                    dgv.DefaultCellStyle.BackColor = Color.Orange;
+            }
+        }
+
+        private void dgvRelationships_DataBindingComplete(object sender, DataGridViewBindingCompleteEventArgs e)
+        {
+            ColourRelationships();
         }
 
         private void btnSearchColumn_Click(object sender, EventArgs e)
@@ -118,13 +131,13 @@ namespace Power_BI_Helper_Application
             {
                 if (string.IsNullOrEmpty(search))
                 {
-                    dgvColumns.DataSource = Shared_Objects.dtColumns.AsEnumerable().AsDataView();
+                    dgvColumns.DataSource = Shared_Objects.dtColumns.AsEnumerable().ToView(Shared_Objects.dtColumns);
                 }
                 else
                 {
                     dgvColumns.DataSource = (from x in Shared_Objects.dtColumns.AsEnumerable()
                                              where x[searchCol].ToString().ToUpper().Contains(search)
-                                             select x).AsDataView();
+                                             select x).ToView(Shared_Objects.dtColumns);
                 }
             }
             
@@ -134,14 +147,14 @@ namespace Power_BI_Helper_Application
                 {
                     dgvColumns.DataSource = (from x in Shared_Objects.dtColumns.AsEnumerable()
                                              where x["Table Name"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString()
-                                             select x).AsDataView();
+                                             select x).ToView(Shared_Objects.dtColumns);
                 }
                 else
                 {
                     dgvColumns.DataSource = (from x in Shared_Objects.dtColumns.AsEnumerable()
                                              where x["Table Name"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString() &&
                                              x[searchCol].ToString().ToUpper().Contains(search)
-                                             select x).AsDataView();
+                                             select x).ToView(Shared_Objects.dtColumns);
                 }
             }
         }
@@ -160,13 +173,13 @@ namespace Power_BI_Helper_Application
             {
                 if (string.IsNullOrEmpty(search))
                 {
-                    dgvMeasures.DataSource = dtMeasures.AsEnumerable().AsDataView().ToTable();
+                    dgvMeasures.DataSource = dtMeasures.AsEnumerable().ToView(dtMeasures).ToTable();
                 }
                 else
                 {
                     dgvMeasures.DataSource = (from x in dtMeasures.AsEnumerable()
                                               where x[searchCol].ToString().ToUpper().Contains(search)
-                                              select x).AsDataView().ToTable();
+                                              select x).ToView(dtMeasures).ToTable();
                 }
             }
             else
@@ -175,14 +188,14 @@ namespace Power_BI_Helper_Application
                 {
                     dgvMeasures.DataSource = (from x in dtMeasures.AsEnumerable()
                                               where x["Table"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString()
-                                              select x).AsDataView().ToTable();
+                                              select x).ToView(dtMeasures).ToTable();
                 }
                 else
                 {
                     dgvMeasures.DataSource = (from x in dtMeasures.AsEnumerable()
                                               where x["Table"].ToString() == dgvTables.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString() &&
                                               x[searchCol].ToString().ToUpper().Contains(search)
-                                              select x).AsDataView().ToTable();
+                                              select x).ToView(dtMeasures).ToTable();
                 }
             }
         }
