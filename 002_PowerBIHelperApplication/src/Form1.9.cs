@@ -410,16 +410,17 @@ namespace Power_BI_Helper_Application
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     string url = Settings.Default.DaxFormatterUrl;
 
-                    // The service is sent the expression with a leading "=". Line 384 strips it,
+                    // The service is sent the expression with a leading "=". It is stripped,
                     // together with surrounding newlines, from the reply.
+                    string dax = expression;
                     if (!expression.TrimStart().StartsWith("="))
                     {
-                        expression = "=" + expression;
+                        dax = "=" + expression;
                     }
 
                     // MaxLineLength = 1 and the "." / "," separators are the layout options sent
                     // to the service. The results depend on the remote service.
-                    string data = Newtonsoft.Json.JsonConvert.SerializeObject(new { Dax = expression, MaxLineLength = 1, DecimalSeparator = ".", ListSeparator = ",", SkipSpaceAfterFunctionName = false });
+                    string data = Newtonsoft.Json.JsonConvert.SerializeObject(new { Dax = dax, MaxLineLength = 1, DecimalSeparator = ".", ListSeparator = ",", SkipSpaceAfterFunctionName = false });
 
                     System.Net.Http.HttpContent content = new System.Net.Http.StringContent(data);
                     content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
@@ -434,8 +435,8 @@ namespace Power_BI_Helper_Application
                     JObject j = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(result);
 
                     // When the service reports errors, or any exception occurs (network, parse,
-                    // missing field), the expression is returned as sent, including the "=" added
-                    // above. Formatting never throws to the caller.
+                    // missing field), the expression is returned as it was given, without the "="
+                    // added above. Formatting never throws to the caller.
                     if (j["errors"].Count() != 0)
                     {
                         return expression;
