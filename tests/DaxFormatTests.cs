@@ -68,6 +68,12 @@ namespace PowerBIHelper.Tests
                 return server.Databases[0].Model;
             }
 
+            /// <summary>Whether the model in the Desktop stand-in holds the calculated table formatted.</summary>
+            public bool TableSaved()
+            {
+                return ((CalculatedPartitionSource)Saved().Tables["Big Sales"].Partitions.First().Source).Expression == BigSales;
+            }
+
             public string Grid(string grid, string name)
             {
                 return Ui.Run(() => ((DataTable)Ui.Get<DataGridView>(Form, grid).DataSource).AsEnumerable()
@@ -77,7 +83,11 @@ namespace PowerBIHelper.Tests
             public void Dispose()
             {
                 Ui.Answer = DialogResult.OK;
-                Ui.Run(() => Form.Close());
+                Ui.Run(() =>
+                {
+                    Form.Close();
+                    Settings.Default.Reload();
+                });
                 Desktop.Dispose();
                 Dax.Dispose();
             }
@@ -90,10 +100,11 @@ namespace PowerBIHelper.Tests
             if (Directory.Exists(backup)) Directory.Delete(backup, true);
             using (var s = new Session())
             {
+                // Backup switched on and its folder set on the settings page.
                 Ui.Run(() =>
                 {
-                    Ui.Get<CheckBox>(s.Form, "visBackupCheck").Checked = true;
-                    Ui.Get<TextBox>(s.Form, "txtboxVisDir").Text = backup;
+                    Ui.Get<CheckBox>(s.Form, "visBackupCheck1").Checked = true;
+                    Ui.Get<TextBox>(s.Form, "txtboxVisDir1").Text = backup;
                 });
                 s.Select("dgvMeasures", "Total Margin");
                 s.Menu("miMeasureFormat");
@@ -102,6 +113,12 @@ namespace PowerBIHelper.Tests
                 Assert.Equal(TotalMargin, Ui.Run(() => Ui.Get<TextBox>(s.Form, "txtMeasureExpression").Text));
                 Assert.Equal(TotalMargin, s.Saved().Tables["Sales"].Measures["Total Margin"].Expression);
                 Assert.Single(Directory.GetFiles(backup, "Dax *.pbix"));
+
+                // A table is backed up before its change too.
+                int backups = Ui.Messages.Count(m => m.StartsWith("The file has been backed up to: " + backup));
+                s.Select("dgvTables", "Big Sales");
+                s.Menu("miTableFormat");
+                Assert.Equal(backups + 1, Ui.Messages.Count(m => m.StartsWith("The file has been backed up to: " + backup)));
             }
         }
 
@@ -129,7 +146,7 @@ namespace PowerBIHelper.Tests
                 Ui.Answer = DialogResult.Yes;
                 s.Menu("miTableFormat");
                 Assert.Equal(BigSales, Ui.Run(() => Ui.Get<TextBox>(s.Form, "txtTableExpression").Text));
-                Assert.Equal(BigSales, ((CalculatedPartitionSource)s.Saved().Tables["Big Sales"].Partitions.First().Source).Expression);
+                Assert.True(s.TableSaved());
             }
         }
 
@@ -141,7 +158,7 @@ namespace PowerBIHelper.Tests
                 int asked = Ui.Messages.Count;
                 Ui.Answer = DialogResult.Yes;
                 Ui.Click(s.Form, "btnFormatAllDax");
-                Assert.True(Ui.WaitUntil(() => Ui.Messages.Count > asked));
+                Assert.True(Ui.WaitUntil(() => Ui.Messages.Count > asked && s.TableSaved()));
 
                 Assert.Equal("Formatted all expressions", Ui.Run(() => Application.OpenForms.OfType<Progress>().Last().Controls["lblText"].Text));
                 Assert.Equal(TotalMargin, s.Grid("dgvMeasures", "Total Margin"));
@@ -151,7 +168,6 @@ namespace PowerBIHelper.Tests
                 Assert.Equal(TotalMargin, saved.Tables["Sales"].Measures["Total Margin"].Expression);
                 Assert.Equal("sum(Sales[Amount]", saved.Tables["Sales"].Measures["Broken"].Expression);
                 Assert.Equal(Margin, ((CalculatedColumn)saved.Tables["Sales"].Columns["Margin"]).Expression);
-                Assert.Equal(BigSales, ((CalculatedPartitionSource)saved.Tables["Big Sales"].Partitions.First().Source).Expression);
             }
         }
 
@@ -176,8 +192,7 @@ namespace PowerBIHelper.Tests
                 asked = Ui.Messages.Count;
                 Ui.Answer = DialogResult.Yes;
                 s.Menu("miFormatAllT");
-                Assert.True(Ui.WaitUntil(() => idle() && Ui.Messages.Count > asked));
-                Assert.Equal(BigSales, ((CalculatedPartitionSource)s.Saved().Tables["Big Sales"].Partitions.First().Source).Expression);
+                Assert.True(Ui.WaitUntil(() => idle() && Ui.Messages.Count > asked && s.TableSaved()));
             }
         }
 

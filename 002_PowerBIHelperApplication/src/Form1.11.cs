@@ -147,6 +147,20 @@ namespace Power_BI_Helper_Application
         }
 
         /// <summary>
+        /// The backup switch and folder on the further-analysis page and their twins on the
+        /// settings page, and the backup message switch, keep the settings and each other.
+        /// </summary>
+        private void BackupSetting_Changed(object sender, EventArgs e)
+        {
+            if (sender == cbDisplayBackup)
+                Settings.Default.DisplayBackupMessage = cbDisplayBackup.Checked;
+            else if (sender is CheckBox)
+                Settings.Default.BackupChecked = visBackupCheck.Checked = visBackupCheck1.Checked = ((CheckBox)sender).Checked;
+            else
+                Settings.Default.ExportBackupPath = txtboxVisDir.Text = txtboxVisDir1.Text = ((TextBox)sender).Text;
+        }
+
+        /// <summary>
         /// Hides the selected fields of the not-used list in the model and saves it.
         /// </summary>
         private void miHideColumn_Click(object sender, EventArgs e)

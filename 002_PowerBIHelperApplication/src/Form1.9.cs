@@ -348,6 +348,7 @@ namespace Power_BI_Helper_Application
         private void miTableFormat_Click(object sender, EventArgs e)
         {
             if (dgvTables.SelectedRows.Count == 0) return;
+            BackupFile();
             string name = dgvTables.SelectedRows[0].Cells["Name"].Value.ToString();
 
             if (FormatTableExpression(name))

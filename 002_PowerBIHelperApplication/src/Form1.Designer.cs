@@ -298,7 +298,9 @@ namespace Power_BI_Helper_Application
             this.groupBox1.Controls.Add(DFlow(this.rbCanbeHidden, this.rbCanBeDeleted));
             this.groupBox1.Controls[0].Dock = DockStyle.Fill;
             this.visBackupCheck = DChk(new CheckBox(), "visBackupCheck", "Back up the file before changes, to:", true);
+            this.visBackupCheck.CheckedChanged += this.BackupSetting_Changed;
             this.txtboxVisDir = DTxt(new TextBox(), "txtboxVisDir", 300);
+            this.txtboxVisDir.TextChanged += this.BackupSetting_Changed;
             this.btnVisDirectory = DBtn(new Button(), "btnVisDirectory", "...", null);
             this.btnFeedback2 = DFeedback(new Button(), "btnFeedback2");
             DGrid(this.dgvUsedColumns, "dgvUsedColumns", false);
@@ -571,9 +573,12 @@ namespace Power_BI_Helper_Application
             this.tbServiceReportDir = DTxt(new TextBox(), "tbServiceReportDir", 400);
             this.button14 = DBtn(new Button(), "button14", "...", null);
             this.txtboxVisDir1 = DTxt(new TextBox(), "txtboxVisDir1", 400);
+            this.txtboxVisDir1.TextChanged += this.BackupSetting_Changed;
             this.button13 = DBtn(new Button(), "button13", "...", null);
             this.visBackupCheck1 = DChk(new CheckBox(), "visBackupCheck1", "Back up the file before changing the model", false);
+            this.visBackupCheck1.CheckedChanged += this.BackupSetting_Changed;
             this.cbDisplayBackup = DChk(new CheckBox(), "cbDisplayBackup", "Show a message after a backup", false);
+            this.cbDisplayBackup.CheckedChanged += this.BackupSetting_Changed;
             this.tbAuditPath1 = DTxt(new TextBox(), "tbAuditPath1", 400);
             this.button16 = DBtn(new Button(), "button16", "...", null);
             this.cbAuditZip1 = DChk(new CheckBox(), "cbAuditZip1", "Zip the audit log", false);
