@@ -177,6 +177,9 @@ namespace PowerBIHelper.Tests
                     Pick(tables, "Name", "Sales");
                     Assert.Equal("", Ui.Get<TextBox>(form, "txtTableExpression").Text);
                     Assert.Equal(new[] { "Total", "Total Margin", "Margin", "Big Sales" }, Cells(dependants, "OBJECT").Distinct());
+                    // The grid, first shown now, makes its columns anew: the database column stays hidden.
+                    TabPage page = (TabPage)form.Controls.Find("tabPageModelDependencies", true)[0];
+                    ((TabControl)page.Parent).SelectedTab = page;
                     Assert.False(dependants.Columns["DATABASE_NAME"].Visible);
 
                     Pick(Ui.Get<DataGridView>(form, "dgvColumns"), "Name", "Margin");

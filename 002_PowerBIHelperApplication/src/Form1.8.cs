@@ -519,6 +519,16 @@ namespace Power_BI_Helper_Application
                 Log.LogError(ex.Message, "GetDependentCalcs");
             }
         }
+        /// <summary>
+        /// A grid makes its columns anew when it is first shown, visible again, so the engine's
+        /// database column is hidden then too.
+        /// </summary>
+        private void dgvDependency_DataBindingComplete(object sender, DataGridViewBindingCompleteEventArgs e)
+        {
+            DataGridView grid = (DataGridView)sender;
+            if (grid.Columns.Contains("DATABASE_NAME"))
+                grid.Columns["DATABASE_NAME"].Visible = false;
+        }
         private void GetHigherCalcs(string CalcName, string Type)
         {
             try

@@ -237,6 +237,8 @@ namespace Power_BI_Helper_Application
             this.tvwHigherCalcs.ImageList = this.tvwLowerCalcs.ImageList = this.ilstModel;
             DGrid(this.dgvTableDependency, "dgvTableDependency", false);
             DGrid(this.dgvColumnDependency, "dgvColumnDependency", false);
+            this.dgvTableDependency.DataBindingComplete += this.dgvDependency_DataBindingComplete;
+            this.dgvColumnDependency.DataBindingComplete += this.dgvDependency_DataBindingComplete;
             this.lbxRoles = new ListBox();
             this.lbxRoles.Name = "lbxRoles";
             this.lbxRoles.SelectedIndexChanged += this.lbxRoles_SelectedIndexChanged;
