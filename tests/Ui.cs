@@ -97,6 +97,7 @@ namespace PowerBIHelper.Tests
             {
                 Settings.Default.ShowStartup = false;
                 Settings.Default.AllowRecordLog = false;
+                Settings.Default.BackupChecked = false;
                 var form = new Form1();
                 form.Show();
                 return form;
