@@ -105,7 +105,7 @@ namespace PowerBIHelper.Tests
                     Ui.Get<TextBox>(form, "tbSearchDMV").Text = "tmschema tables";
                     Pick(dmvs, "Name", "TMSCHEMA_TABLES");
                     Assert.Equal(new[] { "Sales", "Product", "Big Sales" }, Cells(result, "Name"));
-                    AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveExportTable"), csv);
+                    Ui.AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveExportTable"), csv);
                     Ui.Messages.Clear();
                     Ui.Get<Button>(form, "btnExportDMV").PerformClick();
                     Assert.Contains("Export to CSV is Done!", Ui.Messages);
@@ -137,7 +137,7 @@ namespace PowerBIHelper.Tests
                     }
                     Pick(dmvs, "Name", "TMSCHEMA_KPIS");
                     Assert.Equal(0, result.Rows.Count);
-                    AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveExportTable"), csv);
+                    Ui.AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveExportTable"), csv);
                     Ui.Get<Button>(form, "btnExportDMV").PerformClick();
                     form.Close();
                 });
@@ -158,7 +158,7 @@ namespace PowerBIHelper.Tests
                     Assert.Equal(new[] { "Big Sales.Amount", "Product.Colour", "Product.Name", "Product.ProductKey", "Sales.Cost", "Sales.Margin", "Sales.ProductKey", "Sales.Total Margin" }, NotUsed(form));
                     Ui.Get<RadioButton>(form, "rbCanBeDeleted").Checked = true;
                     Page(form, "tabPageConfigure");
-                    AnswerFileDialog(Ui.Get<OpenFileDialog>(form, "openFileDialog1"), pbix);
+                    Ui.AnswerFileDialog(Ui.Get<OpenFileDialog>(form, "openFileDialog1"), pbix);
                     Ui.Get<Button>(form, "btnOpenPBIX").PerformClick();
                     // Can be deleted: a measure, calculated column or relationship needs Cost, Margin and the keys.
                     string[] deletable = NotUsed(form);

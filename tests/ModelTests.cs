@@ -37,25 +37,6 @@ namespace PowerBIHelper.Tests
             return new[] { n.Text }.Concat(n.Nodes.Cast<TreeNode>().SelectMany(Nodes)).ToArray();
         }
 
-        /// <summary>
-        /// Answers the next showing of the program's file dialog as a user would: types the path
-        /// into its file name box and presses its Save (or Open) button. Call on the UI thread.
-        /// </summary>
-        internal static void AnswerFileDialog(FileDialog dialog, string path)
-        {
-            Func<string, object> field = name => typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (o, e) =>
-            {
-                if (!((Form)field("form")).Visible)
-                    return;
-                timer.Stop();
-                ((ComboBox)field("fileNameComboBox")).Text = path;
-                ((Button)field("openSaveButton")).PerformClick();
-            };
-            timer.Start();
-        }
-
         /// <summary>The model with its tables in the mode given, the first table's partition in the other mode when mixed.</summary>
         static string ModelIn(string mode, bool mixed = false)
         {
@@ -219,7 +200,7 @@ namespace PowerBIHelper.Tests
                 Ui.Run(() =>
                 {
                     Pick(Ui.Get<DataGridView>(form, "dgvTables"), "Name", "Product");
-                    AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveExportTable"), csv);
+                    Ui.AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveExportTable"), csv);
                     Ui.Messages.Clear();
                     Ui.Get<Button>(form, "btnExportTable").PerformClick();
                     Assert.Contains("Export to CSV is Done!", Ui.Messages);
@@ -235,7 +216,7 @@ namespace PowerBIHelper.Tests
             File.Delete(htm);
             Ui.Run(() =>
             {
-                AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveFileModel"), htm);
+                Ui.AnswerFileDialog(Ui.Get<SaveFileDialog>(form, "saveFileModel"), htm);
                 Ui.Get<Button>(form, "btnExportToDocument").PerformClick();
             });
             Assert.True(Ui.WaitUntil(() => Application.OpenForms.OfType<Progress>().Any(p => p.Controls["btnClose"].Enabled)));

@@ -14,29 +14,14 @@ namespace PowerBIHelper.Tests
     /// <summary>Report analysis of a .pbix, job by job, then the rules the jobs rest on.</summary>
     public class ReportTests
     {
-        static object Field(Type type, object o, string name)
-        {
-            return type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-        }
-
         /// <summary>
         /// Shows a page and clicks a button on it, as a user does; the file dialog that the click
         /// opens, if any is named, is answered with the path typed into its file name box.
         /// </summary>
         static void Click(Form1 form, string page, string button, string dialog = null, string path = null)
         {
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (o, e) =>
-            {
-                FileDialog d = Ui.Get<FileDialog>(form, dialog);
-                if (!((Form)Field(typeof(CommonDialog), d, "form"))?.Visible ?? true)
-                    return;
-                timer.Stop();
-                ((ComboBox)Field(typeof(FileDialog), d, "fileNameComboBox")).Text = path;
-                ((Button)Field(typeof(FileDialog), d, "openSaveButton")).PerformClick();
-            };
             if (dialog != null)
-                timer.Start();
+                Ui.AnswerFileDialog(Ui.Get<FileDialog>(form, dialog), path);
             TabControl tabs = Ui.Get<TabControl>(form, "tabMenu");
             tabs.SelectedTab = tabs.TabPages[page];
             Ui.Get<Button>(form, button).PerformClick();

@@ -100,17 +100,6 @@ namespace PowerBIHelper.Tests
             });
         }
 
-        /// <summary>Mono's file dialog: types the full path into the file name box and presses Open/Save.</summary>
-        static void AnswerFileDialog(FileDialog dialog, string path)
-        {
-            Func<string, object> field = name => typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-            WhenShown(() => (Form)field("form"), f =>
-            {
-                ((ComboBox)field("fileNameComboBox")).Text = path;
-                ((Button)field("openSaveButton")).PerformClick();
-            });
-        }
-
         static string[] Messages()
         {
             lock (Ui.Messages) return Ui.Messages.ToArray();
@@ -248,7 +237,7 @@ namespace PowerBIHelper.Tests
                 Scan(form, false);
                 string file = Path.Combine(Folder("doc"), "Service Export.htm");
                 Ui.Run(() => Ui.Get<CheckBox>(form, "htmlOutGW").Checked = Ui.Get<CheckBox>(form, "htmlOutApp").Checked = false);
-                AnswerFileDialog(Ui.Get<FileDialog>(form, "sfdExportService"), file);
+                Ui.AnswerFileDialog(Ui.Get<FileDialog>(form, "sfdExportService"), file);
                 Ui.Click(form, "btnServiceExport");
                 string html = File.ReadAllText(file);
                 Assert.Contains("Power BI Service Documentation for : " + Anna, html);
@@ -272,7 +261,7 @@ namespace PowerBIHelper.Tests
                 string file = Path.Combine(Folder("publish"), "Quarterly.pbix");
                 File.Copy(TestFiles.Pbix("Quarterly.pbix"), file);
                 Ui.Click(form, "button4");
-                AnswerFileDialog(Ui.Get<FileDialog>(form, "ofdPublishPBIX"), file);
+                Ui.AnswerFileDialog(Ui.Get<FileDialog>(form, "ofdPublishPBIX"), file);
                 Ui.Click(form, "btnSelectFileToPublish");
                 Ui.Run(() =>
                 {

@@ -123,6 +123,28 @@ namespace PowerBIHelper.Tests
             }
         }
 
+        /// <summary>
+        /// Answers the next showing of the program's file dialog as a user would: types the path
+        /// into Mono's file name box and presses its Open or Save button.
+        /// </summary>
+        public static void AnswerFileDialog(FileDialog dialog, string path)
+        {
+            Func<string, object> field = name => typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+            Run(() =>
+            {
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (o, e) =>
+                {
+                    if (!((Form)field("form")).Visible)
+                        return;
+                    timer.Stop();
+                    ((ComboBox)field("fileNameComboBox")).Text = path;
+                    ((Button)field("openSaveButton")).PerformClick();
+                };
+                timer.Start();
+            });
+        }
+
         public static void Click(object form, string button)
         {
             Run(() => Get<Control>(form, button).GetType().GetMethod("PerformClick").Invoke(Get<Control>(form, button), null));
