@@ -98,6 +98,8 @@ namespace PowerBIHelper.Tests
                 Settings.Default.ShowStartup = false;
                 Settings.Default.AllowRecordLog = false;
                 Settings.Default.BackupChecked = false;
+                // Progress windows left by an earlier test would answer for this test's work.
+                Application.OpenForms.OfType<Progress>().ToList().ForEach(p => p.Close());
                 var form = new Form1();
                 form.Show();
                 return form;
