@@ -235,6 +235,8 @@ namespace PowerBIHelper.Tests
                     "List of Roles:", "Product[Colour] = &quot;Red&quot;", "Relationships:", "BothDirections", "Partitions:", "M (Power Query) Script:", "List of Pages:" })
                     Assert.Contains(part, text);
                 Assert.DoesNotContain("List of Report Level Measures:", text);
+                // A partition's query reads as its M text.
+                Assert.Contains("<td >Product</td><td ><pre>let Source = #table({&quot;ProductKey&quot;},{{1}}) in Source</pre></td>", text);
                 Ui.Run(() => form.Close());
             }
         }

@@ -337,7 +337,8 @@ namespace PowerBIHelper.Tests
         /// <summary>Exports the audit log of the days from..to (days before today).</summary>
         static string ExportAudit(Form1 form, DateTime from, DateTime to, bool zip)
         {
-            string folder = Folder("audit") + Path.DirectorySeparatorChar;
+            // The export makes a folder not made yet.
+            string folder = Path.Combine(Folder("audit"), "new") + Path.DirectorySeparatorChar;
             Ui.Run(() =>
             {
                 Ui.Get<CheckBox>(form, "chkAsAdmin").Checked = true;
@@ -387,7 +388,7 @@ namespace PowerBIHelper.Tests
                 // The end lies a day before the start, later in its day.
                 string folder = ExportAudit(form, DateTime.Today, DateTime.Today.AddHours(-1), true);
                 Assert.Equal(new[] { "Please select a valid date." }, Messages());
-                Assert.Empty(Directory.GetFiles(folder));
+                Assert.False(Directory.Exists(folder));
                 Ui.Run(() => form.Close());
             }
         }

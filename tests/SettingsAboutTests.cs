@@ -55,24 +55,34 @@ namespace PowerBIHelper.Tests
         public void SettingsSavedOnLeavingThePageSurviveARestart()
         {
             Form1 form = OnPage("tabPageSetting");
+            string csv = Path.Combine(Dir, "csv"), audit = Path.Combine(Dir, "audit") + Path.DirectorySeparatorChar;
             Ui.Run(() =>
             {
                 Ui.Get<TextBox>(form, "txtApplicationId1").Text = "app-8";
                 Ui.Get<CheckBox>(form, "cbShowStartup").Checked = true;
+                Ui.Get<TextBox>(form, "tbCsvDir").Text = csv;
+                Ui.Get<TextBox>(form, "tbAuditPath1").Text = audit;
+                Ui.Get<CheckBox>(form, "cbAuditZip1").Checked = true;
             });
             Leave(form, DialogResult.Yes);
             Assert.Equal(new[] { "Do you want to save your current settings?", "Saved successfully!" }, Ui.Messages);
             Ui.Run(() =>
             {
+                // The folders stay on the page, and the CSV dialog and the audit page use them.
+                Assert.Equal(csv, Ui.Get<TextBox>(form, "tbCsvDir").Text);
+                Assert.Equal(csv, Ui.Get<SaveFileDialog>(form, "saveExportTable").InitialDirectory);
+                Assert.Equal(audit, Ui.Get<TextBox>(form, "tbAuditPath").Text);
+                Assert.True(Ui.Get<CheckBox>(form, "cbAuditZip").Checked);
                 form.Close();
                 // A restart reads the saved values back.
                 Settings.Default.ShowStartup = false;
                 Settings.Default.Reload();
                 Assert.Equal("app-8", Settings.Default.ApplicationID);
                 Assert.True(Settings.Default.ShowStartup);
-                Settings.Default.ApplicationID = "";
-                Settings.Default.ShowStartup = false;
-                Settings.Default.Save();
+                Assert.Equal(csv, Settings.Default.ExportcsvPath);
+                Assert.Equal(audit, Settings.Default.ExportAuditPath);
+                Assert.True(Settings.Default.ZipAuditCheck);
+                Settings.Default.Reset();
             });
         }
 

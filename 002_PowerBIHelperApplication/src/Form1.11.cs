@@ -161,6 +161,36 @@ namespace Power_BI_Helper_Application
         }
 
         /// <summary>
+        /// The export folders on the settings page, and the audit folder and zip switch with their
+        /// twins on the audit page, keep their settings and each other. A setting is set only when
+        /// it changes: the page's refresh after a reload puts the saved values in the boxes.
+        /// </summary>
+        private void ExportSetting_Changed(object sender, EventArgs e)
+        {
+            string name = sender == tbCsvDir ? "ExportcsvPath" : sender == tbHtmlDir ? "ExporthtmlPath" : sender == tbMDir ? "ExportMScriptPath"
+                : sender == tbServiceReportDir ? "ExportServiceReportPath" : sender is CheckBox ? "ZipAuditCheck" : "ExportAuditPath";
+            object value = sender is CheckBox ? (object)((CheckBox)sender).Checked : ((TextBox)sender).Text;
+            if (!Settings.Default[name].Equals(value))
+                Settings.Default[name] = value;
+            if (sender is CheckBox)
+                cbAuditZip.Checked = cbAuditZip1.Checked = (bool)value;
+            else if (name == "ExportAuditPath")
+                tbAuditPath.Text = tbAuditPath1.Text = (string)value;
+        }
+
+        /// <summary>
+        /// The "..." buttons of the settings page's folders pick a folder into the box beside them.
+        /// </summary>
+        private void SettingFolder_Click(object sender, EventArgs e)
+        {
+            TextBox box = sender == button7 ? tbCsvDir : sender == button8 ? tbHtmlDir : sender == button12 ? tbMDir
+                : sender == button14 ? tbServiceReportDir : txtboxVisDir1;
+            FolderBrowserDialog fd = new FolderBrowserDialog();
+            if (fd.ShowDialog() == DialogResult.OK)
+                box.Text = fd.SelectedPath;
+        }
+
+        /// <summary>
         /// Hides the selected fields of the not-used list in the model and saves it.
         /// </summary>
         private void miHideColumn_Click(object sender, EventArgs e)

@@ -605,13 +605,9 @@ namespace Power_BI_Helper_Application
                             DataTable dt = GetPartitionTable();
                             if (dt != null)
                             {
-                                foreach (DataRow dr in dt.Rows)
-                                {
-                                    // Each partition query is reformatted in the copied table
-                                    // before export. The grid's data is not changed.
-                                    dr["QueryDefinition"] = BeautifiedMScript(dr["QueryDefinition"].ToString());
-                                }
-                                htmlOutput = htmlOutput + ExportDatatableToHtml(dt);
+                                // Each partition query keeps its layout as text, as the columns'
+                                // expressions and the tables' sources do.
+                                htmlOutput = htmlOutput + ExportDatatableToHtml(dt, new string[] { "" }, new string[] { "QueryDefinition" });
                             }
                             // This step is only reported when partitions are exported. When they
                             // are not, the bar stops one step short of 13.

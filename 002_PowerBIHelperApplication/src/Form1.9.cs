@@ -154,6 +154,9 @@ namespace Power_BI_Helper_Application
             };
 
             string path = tbAuditPath.Text;
+            // A folder not made yet is made first, as the backup does for its folder.
+            if (path.Length > 0)
+                Directory.CreateDirectory(path);
 
             // These controls stay disabled while the awaits run, so a second export cannot start
             // and the zip option cannot change mid-loop. The loop and the final close both re-read

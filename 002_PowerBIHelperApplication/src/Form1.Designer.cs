@@ -513,8 +513,10 @@ namespace Power_BI_Helper_Application
             this.startDatePicker.Format = this.endDatePicker.Format = DateTimePickerFormat.Short;
             this.startDatePicker.Width = this.endDatePicker.Width = 110;
             this.tbAuditPath = DTxt(new TextBox(), "tbAuditPath", 250);
+            this.tbAuditPath.TextChanged += this.ExportSetting_Changed;
             this.button15 = DBtn(new Button(), "button15", "...", this.button15_Click);
             this.cbAuditZip = DChk(new CheckBox(), "cbAuditZip", "Zip", false);
+            this.cbAuditZip.CheckedChanged += this.ExportSetting_Changed;
             this.btnExportAudit = DBtn(new Button(), "btnExportAudit", "Export audit log", this.button11_Click);
             this.tlpExportAudit = DRows("tlpExportAudit",
                 DFlow(DLbl("Audit log from"), this.startDatePicker, DLbl("to"), this.endDatePicker, DLbl("into"),
@@ -567,23 +569,29 @@ namespace Power_BI_Helper_Application
             this.cbShowStartup = DChk(new CheckBox(), "cbShowStartup", "Show the start-up form", false);
             this.cbShowStartup.CheckedChanged += this.checkBox1_CheckedChanged;
             this.tbCsvDir = DTxt(new TextBox(), "tbCsvDir", 400);
-            this.button7 = DBtn(new Button(), "button7", "...", null);
+            this.tbCsvDir.TextChanged += this.ExportSetting_Changed;
+            this.button7 = DBtn(new Button(), "button7", "...", this.SettingFolder_Click);
             this.tbHtmlDir = DTxt(new TextBox(), "tbHtmlDir", 400);
-            this.button8 = DBtn(new Button(), "button8", "...", null);
+            this.tbHtmlDir.TextChanged += this.ExportSetting_Changed;
+            this.button8 = DBtn(new Button(), "button8", "...", this.SettingFolder_Click);
             this.tbMDir = DTxt(new TextBox(), "tbMDir", 400);
-            this.button12 = DBtn(new Button(), "button12", "...", null);
+            this.tbMDir.TextChanged += this.ExportSetting_Changed;
+            this.button12 = DBtn(new Button(), "button12", "...", this.SettingFolder_Click);
             this.tbServiceReportDir = DTxt(new TextBox(), "tbServiceReportDir", 400);
-            this.button14 = DBtn(new Button(), "button14", "...", null);
+            this.tbServiceReportDir.TextChanged += this.ExportSetting_Changed;
+            this.button14 = DBtn(new Button(), "button14", "...", this.SettingFolder_Click);
             this.txtboxVisDir1 = DTxt(new TextBox(), "txtboxVisDir1", 400);
             this.txtboxVisDir1.TextChanged += this.BackupSetting_Changed;
-            this.button13 = DBtn(new Button(), "button13", "...", null);
+            this.button13 = DBtn(new Button(), "button13", "...", this.SettingFolder_Click);
             this.visBackupCheck1 = DChk(new CheckBox(), "visBackupCheck1", "Back up the file before changing the model", false);
             this.visBackupCheck1.CheckedChanged += this.BackupSetting_Changed;
             this.cbDisplayBackup = DChk(new CheckBox(), "cbDisplayBackup", "Show a message after a backup", false);
             this.cbDisplayBackup.CheckedChanged += this.BackupSetting_Changed;
             this.tbAuditPath1 = DTxt(new TextBox(), "tbAuditPath1", 400);
-            this.button16 = DBtn(new Button(), "button16", "...", null);
+            this.tbAuditPath1.TextChanged += this.ExportSetting_Changed;
+            this.button16 = DBtn(new Button(), "button16", "...", this.button15_Click);
             this.cbAuditZip1 = DChk(new CheckBox(), "cbAuditZip1", "Zip the audit log", false);
+            this.cbAuditZip1.CheckedChanged += this.ExportSetting_Changed;
             this.btnFeedback10 = DFeedback(new Button(), "btnFeedback10");
             TableLayoutPanel settings = DRows(null);
             DRow(settings, DLbl("Application ID:"), this.txtApplicationId1, this.linkLabel12);
