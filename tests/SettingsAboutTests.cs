@@ -114,6 +114,14 @@ namespace PowerBIHelper.Tests
         }
 
         [Fact]
+        public void TheWebsiteLinkOpensWithoutEndingTheProgram()
+        {
+            Form1 form = OnPage("tabPageAbout");
+            Ui.Run(() => Ui.Call(form, "linkLabel1_LinkClicked", null, null));
+            Ui.Run(() => form.Close());
+        }
+
+        [Fact]
         public void CheckForUpdatesOffersANewerVersionAndKnowsTheSameOne()
         {
             string manifest = Write("PBIH_Update.xml", Manifest("1.0.0.1"));

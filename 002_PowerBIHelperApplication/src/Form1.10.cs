@@ -259,7 +259,7 @@ namespace Power_BI_Helper_Application
                 DialogResult result = MessageBox.Show("Failed to send the message. Please try again later or check your internet connection.\r\nWould you like to contact us through our website?", "Go to our website?", MessageBoxButtons.YesNo);
                 if (result == DialogResult.Yes)
                 {
-                    Process.Start("https://feedback.example/contact-us");
+                    Program.OpenAddress("https://feedback.example/contact-us");
                 }
                 // The button is re-enabled only after an SMTP failure. After a missing file or any
                 // other exception it stays disabled.

@@ -306,7 +306,7 @@ namespace Power_BI_Helper_Application
 
         private void OpenPelnelioWeb()
         {
-            System.Diagnostics.Process.Start("https://www.vendor-site.example");
+            Program.OpenAddress("https://www.vendor-site.example");
         }
 
         private void button2_Click(object sender, EventArgs e)

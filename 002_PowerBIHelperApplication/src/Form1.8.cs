@@ -458,7 +458,7 @@ namespace Power_BI_Helper_Application
 
         private void linkLabel10_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            Process.Start("http://vendor.example/register-power-bi-helper-in-your-tenant");
+            Program.OpenAddress("http://vendor.example/register-power-bi-helper-in-your-tenant");
         }
         private void FilterColumns(String tableName)
         {
