@@ -13,6 +13,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs, unquote
 
 LOCK = threading.Lock()
+PAGE = 2  # audit events a page
 ORG = '6f1f9a3e-0d52-4c8e-9a3b-2d7c1e0b5a11'
 
 
@@ -280,18 +281,28 @@ class Handler(BaseHTTPRequestHandler):
         self.send(202, {'id': str(uuid.uuid4()), 'name': name, 'importState': 'Succeeded'})
 
     def activity(self, query):
-        """The events of one UTC day between startDateTime and endDateTime ('quoted' ISO times)."""
+        """The events of one UTC day between startDateTime and endDateTime ('quoted' ISO times),
+        PAGE events a page; each further page is asked for with the 'quoted' continuationToken of
+        the page before, until lastResultSet."""
+        skip = 0
         try:
+            if 'continuationToken' in query:
+                token = json.loads(base64.urlsafe_b64decode(query['continuationToken'].strip("'")))
+                query, skip = token['query'], token['skip']
             start, end = (datetime.datetime.strptime(query[k].strip("'")[:19], '%Y-%m-%dT%H:%M:%S')
                           for k in ('startDateTime', 'endDateTime'))
         except (KeyError, ValueError):
             return self.error(400, 'InvalidRequest')
         if start.date() != end.date() or end < start:
             return self.error(400, 'InvalidRequest')
-        found = [e for e in STATE['events']
-                 if start <= datetime.datetime.strptime(e['CreationTime'][:19], '%Y-%m-%dT%H:%M:%S') <= end]
-        self.send(200, {'activityEventEntities': sorted(found, key=lambda e: e['CreationTime']),
-                        'continuationUri': None, 'continuationToken': None, 'lastResultSet': True})
+        found = sorted((e for e in STATE['events']
+                        if start <= datetime.datetime.strptime(e['CreationTime'][:19], '%Y-%m-%dT%H:%M:%S') <= end),
+                       key=lambda e: e['CreationTime'])
+        last = len(found) <= skip + PAGE
+        token = None if last else base64.urlsafe_b64encode(json.dumps(
+            {'query': {k: query[k] for k in ('startDateTime', 'endDateTime')}, 'skip': skip + PAGE}).encode()).decode()
+        self.send(200, {'activityEventEntities': found[skip:skip + PAGE],
+                        'continuationUri': None, 'continuationToken': token, 'lastResultSet': last})
 
     def listing(self, g, kind):
         items = [strip(x) for x in g[kind]]

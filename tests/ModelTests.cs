@@ -237,6 +237,17 @@ namespace PowerBIHelper.Tests
                 Assert.DoesNotContain("List of Report Level Measures:", text);
                 // A partition's query reads as its M text.
                 Assert.Contains("<td >Product</td><td ><pre>let Source = #table({&quot;ProductKey&quot;},{{1}}) in Source</pre></td>", text);
+                // The M script section shows the script's markup characters as text.
+                Assert.DoesNotContain("Sales[Amount] > 8", text);
+                // The measure search of the export also reads descriptions; Total has none.
+                Ui.Run(() =>
+                {
+                    Ui.Get<CheckBox>(form, "chkMeasureSearch").Checked = true;
+                    Ui.Get<TextBox>(form, "txtMeasureSearch").Text = "share";
+                });
+                text = ExportDocument(form, Path.Combine(TestFiles.Folder, "Sales.htm"));
+                Assert.Contains("<td>Total Margin</td>", text);
+                Assert.DoesNotContain("<td>Total</td>", text);
                 Ui.Run(() => form.Close());
             }
         }
@@ -283,13 +294,19 @@ namespace PowerBIHelper.Tests
         public void XmlaEndpointListsItsDatabasesAndLoadsOne()
         {
             using (StandIn desktop = new StandIn("desktop.py", TestFiles.Pbix("Sales.pbix", model: TestFiles.Model())))
+            using (StandIn live = new StandIn("desktop.py", TestFiles.Pbix("Live.pbix", connections: "{'Version':1,'Connections':[]}")))
             {
                 Form1 form = Ui.NewForm();
-                Ui.Run(() =>
-                {
-                    Ui.Get<CheckBox>(form, "chkXMLA").Checked = true;
-                    Ui.Get<TextBox>(form, "txtXmlaEndpoint").Text = "localhost:" + desktop.Port;
-                });
+                Ui.Run(() => Ui.Get<CheckBox>(form, "chkXMLA").Checked = true);
+                // An endpoint with no databases lists none; one that cannot be reached says so.
+                Ui.Run(() => Ui.Get<TextBox>(form, "txtXmlaEndpoint").Text = "localhost:" + live.Port);
+                Ui.Click(form, "btnModel");
+                Ui.Run(() => Assert.Empty(Ui.Get<ComboBox>(form, "cmbModelsList").Items));
+                Ui.Messages.Clear();
+                Ui.Run(() => Ui.Get<TextBox>(form, "txtXmlaEndpoint").Text = "localhost:1");
+                Ui.Click(form, "btnModel");
+                Assert.Single(Ui.Messages);
+                Ui.Run(() => Ui.Get<TextBox>(form, "txtXmlaEndpoint").Text = "localhost:" + desktop.Port);
                 Ui.Click(form, "btnModel");
                 Ui.Run(() =>
                 {

@@ -55,7 +55,8 @@ namespace PowerBIHelper.Tests
             {
                 Ui.Get<CheckBox>(form, "chkAsAdmin").Checked = admin;
                 Ui.Get<CheckBox>(form, "chkDownloadReports").Checked = downloadTo != null;
-                Ui.Get<TextBox>(form, "txtDownloadFolder").Text = downloadTo ?? Folder("scan");
+                // Without downloads the folder box may stay empty.
+                Ui.Get<TextBox>(form, "txtDownloadFolder").Text = downloadTo ?? "";
             });
             Ui.Click(form, "btnConnectService");
             Assert.True(Ui.WaitUntil(() => Ui.Get<Button>(form, "btnConnectService").Enabled));
@@ -306,6 +307,12 @@ namespace PowerBIHelper.Tests
                 string operations = Ui.Run(() => Row(Ui.Get<DataTable>(form, "dt"), "Group", "Operations")["Id"].ToString());
                 Assert.Equal(new[] { "Sales Overview", "Sales Targets", "Stock Levels" }, Client(service).Reports.GetReportsInGroup(operations).Value.Select(r => r.Name).OrderBy(n => n));
                 Assert.Equal("Customers", Client(service).Dataflows.GetDataflows(operations).Value.Single().Name);
+                // A report file that the service refuses ends the report copy with its error.
+                File.WriteAllText(Path.Combine(temp, "Broken.pbix"), "not a report");
+                lock (Ui.Messages) Ui.Messages.Clear();
+                Ui.Click(form, "btnCopyWS");
+                Assert.True(Ui.WaitUntil(() => Messages().Length == 2));
+                Assert.Contains(Messages(), m => m.Contains("BadRequest"));
                 Ui.Run(() => form.Close());
             }
         }
@@ -375,6 +382,10 @@ namespace PowerBIHelper.Tests
                 Assert.Equal(new[] { zipName }, Directory.GetFiles(folder).Select(Path.GetFileName));
                 using (var zip = ZipFile.OpenRead(folder + zipName))
                     Assert.Equal(days, zip.Entries.Select(x => x.FullName).OrderBy(n => n));
+                // Without the service the export ends, its controls back and nothing written.
+                service.Dispose();
+                folder = ExportAudit(form, DateTime.Today, DateTime.Today, false);
+                Assert.Empty(Directory.GetFiles(folder));
                 Ui.Run(() => form.Close());
             }
         }

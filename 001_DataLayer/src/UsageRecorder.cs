@@ -66,7 +66,7 @@ namespace Data_Layer
                 {
                     try
                     {
-                        var con = new SqlConnection(CONNSTRING);
+                        using var con = new SqlConnection(CONNSTRING);
 
                         con.Open();
                         var q = "INSERT INTO [UsageLog] ([IP], [PublicIP], [Date], [UserID], [ActionID], [Version]) VALUES(@ip, @publicIP, @date, @userID, @actionID, @version);";
@@ -104,7 +104,7 @@ namespace Data_Layer
                 {
                     try
                     {
-                        var con = new SqlConnection(CONNSTRING);
+                        using var con = new SqlConnection(CONNSTRING);
 
                         // Every lookup helper opens its own connection, so all values are gathered
                         // before this connection is opened.
@@ -150,7 +150,7 @@ namespace Data_Layer
         {
             try
             {
-                var con = new SqlConnection(CONNSTRING);
+                using var con = new SqlConnection(CONNSTRING);
                 var mac = GetMacID();
 
                 con.Open();
@@ -196,7 +196,7 @@ namespace Data_Layer
         {
             try
             {
-                var con = new SqlConnection(CONNSTRING);
+                using var con = new SqlConnection(CONNSTRING);
 
                 con.Open();
 
@@ -281,7 +281,7 @@ namespace Data_Layer
         {
             try
             {
-                var con = new SqlConnection(CONNSTRING);
+                using var con = new SqlConnection(CONNSTRING);
 
                 con.Open();
 

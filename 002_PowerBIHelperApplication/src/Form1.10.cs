@@ -71,6 +71,13 @@ namespace Power_BI_Helper_Application
             bgw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
             delegate (object senderComplete, RunWorkerCompletedEventArgs eventComplete)
             {
+                // A failed format shows its error and asks to save nothing.
+                if (eventComplete.Error != null)
+                {
+                    progress.Done(eventComplete.Error.Message);
+                    EnableMenuItemMA(true);
+                    return;
+                }
                 // The completed handler runs on the UI thread. It reloads the selected measure's
                 // expression from the model so the text box shows the formatted version.
                 if (dgvMeasures.SelectedRows.Count > 0)
@@ -121,6 +128,13 @@ namespace Power_BI_Helper_Application
             bgw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
             delegate (object senderComplete, RunWorkerCompletedEventArgs eventComplete)
             {
+                // A failed format shows its error and asks to save nothing.
+                if (eventComplete.Error != null)
+                {
+                    progress.Done(eventComplete.Error.Message);
+                    EnableMenuItemMA(true);
+                    return;
+                }
                 if (dgvTables.SelectedRows.Count > 0)
                 {
                     string name = dgvTables.SelectedRows[0].Cells["Name"].Value.ToString();
@@ -211,7 +225,8 @@ namespace Power_BI_Helper_Application
                 string fromEmail = "noreply@feedback.example";
                 string toEmail = "ideas@feedback.example";
 
-                MailMessage mail = new MailMessage();
+                // The message with its attachment and the client are disposed when the send ends.
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(fromEmail);
                 mail.To.Add(toEmail);
                 mail.Subject = cbEnquiry.Checked ? "Enquiry" : "Feedback";
@@ -222,11 +237,10 @@ namespace Power_BI_Helper_Application
                     if (!(tbEnquiryAttach.Text.Equals("")))
                     {
                         FileInfo fi = new FileInfo(tbEnquiryAttach.Text);
-                        // Integer division truncates at each step, so a file is rejected only once
-                        // it reaches 11 MB: 10,485,760 bytes gives 10 and passes, while 11,534,336
-                        // bytes gives 11 and fails. The gigabyte test is already covered by the
-                        // megabyte test, since any file of 1 GB or more is over 10 MB.
-                        if (((((fi.Length / 1024) / 1024) / 1024) > 0 || ((fi.Length / 1024) / 1024) > 10))
+                        // A file over 10 MB (10,485,760 bytes) is rejected. The gigabyte test is
+                        // already covered by the megabyte test, since any file of 1 GB or more is
+                        // over 10 MB.
+                        if (((((fi.Length / 1024) / 1024) / 1024) > 0 || fi.Length > 10 * 1024 * 1024))
                         {
                             MessageBox.Show("Size larger than 10MB. Choose another file.");
                             return;
@@ -237,7 +251,7 @@ namespace Power_BI_Helper_Application
                     }
                 }
 
-                SmtpClient smtpClient = new SmtpClient(Settings.Default.SmtpHost);
+                using SmtpClient smtpClient = new SmtpClient(Settings.Default.SmtpHost);
                 smtpClient.Port = Settings.Default.SmtpPort;
                 smtpClient.EnableSsl = true;
                 smtpClient.Credentials = new NetworkCredential(fromEmail, "SMTP_PASSWORD_PLACEHOLDER");
@@ -327,7 +341,7 @@ namespace Power_BI_Helper_Application
             {
                 // Display the selected expression
                 tbRLMeasure.Text = dgvRLMeasures.SelectedRows[0].Cells["Measure Expression"].Value.ToString()
-                                .Replace("\r\n", Environment.NewLine).Replace("\n", Environment.NewLine);
+                                .Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
             }
         }
 
@@ -364,6 +378,8 @@ namespace Power_BI_Helper_Application
                 var json = (JObject)JsonConvert.DeserializeObject(jsonString);
                 connectionString = json["Connections"][0]["ConnectionString"].ToString();
             }
+            // Only the database count is read through this connection.
+            aServer.Disconnect();
             dgvCompareM2.DataSource = GetTableFromDB(query, connectionString);
 
         }

@@ -15,8 +15,7 @@ namespace Power_BI_Helper_Application
         #region M script
 
         /// <summary>
-        /// Power Query M library functions that the M views colour, longest first, so that a name
-        /// such as Text.StartsWith is coloured whole before Text.Start.
+        /// Power Query M library functions that the M views colour.
         /// </summary>
         private static readonly string[] MFunctions = new string[]
         {
@@ -44,7 +43,7 @@ namespace Power_BI_Helper_Application
             "DateTimeZone.UtcNow", "Duration.Days", "Duration.From", "Time.From", "Logical.From",
             "Splitter.SplitTextByDelimiter", "Comparer.OrdinalIgnoreCase", "Replacer.ReplaceText", "Replacer.ReplaceValue",
             "Expression.Evaluate", "Value.Type"
-        }.OrderByDescending(f => f.Length).ToArray();
+        };
 
         private string[] GetMFunctionsDefinitions()
         {
@@ -61,7 +60,7 @@ namespace Power_BI_Helper_Application
                 return string.Empty;
             // Coloured before the line breaks go, so that a comment over several lines is
             // coloured whole, as in the export.
-            M = ColourMScript(M.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
+            M = ColourMScript(M);
             M = M.Replace("\r\n", "\n").Replace("\n", "<br/>");
             return "<div style=\"font-family: consolas, monospace; white-space: pre-wrap\">" + M + "</div>";
         }

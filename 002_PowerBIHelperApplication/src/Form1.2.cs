@@ -219,15 +219,15 @@ ul, #myUL {
 .caret::before {
 	content: ""\25B6"";
 	color: black;
-	display: inline - block;
-	margin - right: 6px;
+	display: inline-block;
+	margin-right: 6px;
 }
 
 .dropDownCaret::before {
 	content: ""\25BC"";
 	color: black;
-	display: inline - block;
-	margin - right: 6px;
+	display: inline-block;
+	margin-right: 6px;
 	float: right;
 }
 
@@ -359,7 +359,7 @@ ul, #myUL {
                     // dropped as well.
                     fileText = fileText.Replace("\0", "");
                     // loadprocess stays true only while the tables and grids are rebuilt; an
-                    // exception before the reset below leaves it true, because the catch is empty.
+                    // exception before the reset below is shown and sets it back in the catch.
                     loadprocess = true;
                     // The Define calls must run before ProcessJson, which fills these tables; each
                     // Reset call rebinds its grid to the freshly defined table.
@@ -401,8 +401,11 @@ ul, #myUL {
                         miHideColumn.Enabled = miDeleteColumn.Enabled = false;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    loadprocess = false;
+                    Log.LogError(ex.Message, "ExtractPBIX");
+                    MessageBox.Show("The report could not be read: " + ex.Message);
                 }
 
             }
@@ -415,9 +418,7 @@ ul, #myUL {
                 if (openFileDialog1.ShowDialog() == DialogResult.OK)
                 {
                     FileInfo finf = new FileInfo(openFileDialog1.FileName);
-                    // The extension check is case-sensitive, so a file ending in ".PBIX" is
-                    // refused.
-                    if (finf.Extension == ".pbix")
+                    if (finf.Extension.ToLower() == ".pbix")
                     {
                         ExtractPBIXZip(finf, false);
                         ExtractPBIX(finf);
@@ -442,7 +443,7 @@ ul, #myUL {
                 if (ofdCompare.ShowDialog() == DialogResult.OK)
                 {
                     FileInfo finf = new FileInfo(ofdCompare.FileName);
-                    if (finf.Extension == ".pbix")
+                    if (finf.Extension.ToLower() == ".pbix")
                     {
                         ProcessComparePBIX(finf);
                     }

@@ -124,16 +124,15 @@ namespace Power_BI_Helper_Application
         }
 
         /// <summary>
-        /// Queries through the form's ConnectionString. Any failure in open, command or fill
-        /// returns an empty DataTable, so a caller cannot tell a failed query from one that
-        /// returned no rows.
+        /// Queries through the form's ConnectionString. Any failure in open, command or fill is
+        /// logged and returns an empty DataTable; the connection is closed either way.
         /// </summary>
         private DataTable GetTableFromDB(string cmdText)
         {
 
             try
             {
-                AdomdConnection conn = new AdomdConnection(ConnectionString);
+                using AdomdConnection conn = new AdomdConnection(ConnectionString);
                 conn.Open();
 
                 AdomdCommand cmd = new AdomdCommand(cmdText, conn);
@@ -146,7 +145,7 @@ namespace Power_BI_Helper_Application
             }
             catch (Exception ex)
             {
-
+                Log.LogError(ex.Message, "GetTableFromDB");
             }
             return new DataTable();
         }
@@ -160,7 +159,7 @@ namespace Power_BI_Helper_Application
 
             try
             {
-                AdomdConnection conn = new AdomdConnection(connstring);
+                using AdomdConnection conn = new AdomdConnection(connstring);
                 conn.Open();
 
                 AdomdCommand cmd = new AdomdCommand(cmdText, conn);
@@ -173,7 +172,7 @@ namespace Power_BI_Helper_Application
             }
             catch (Exception ex)
             {
-
+                Log.LogError(ex.Message, "GetTableFromDB");
             }
             return new DataTable();
         }
@@ -401,16 +400,26 @@ namespace Power_BI_Helper_Application
             else
             {
                 // Builds the connection string from the endpoint text alone, with no other
-                // properties. Errors here are not caught in this method.
-                ConnectionString = "DataSource=" + txtXmlaEndpoint.Text;
-                server = new Tabular.Server();
-                server.Connect(ConnectionString);
+                // properties. An endpoint that cannot be reached is shown as a message.
+                try
+                {
+                    ConnectionString = "DataSource=" + txtXmlaEndpoint.Text;
+                    // A connection made before is closed first.
+                    if (server != null) server.Disconnect();
+                    server = new Tabular.Server();
+                    server.Connect(ConnectionString);
 
-                Microsoft.AnalysisServices.Tabular.DatabaseCollection dcol = server.Databases;
-                cmbModelsList.Items.Clear();
-                // Only cmbModelsList is refilled. cmbModelsList2 is filled only on the Desktop
-                // path.
-                FillComboModelsXMLA(dcol);
+                    Microsoft.AnalysisServices.Tabular.DatabaseCollection dcol = server.Databases;
+                    cmbModelsList.Items.Clear();
+                    // Only cmbModelsList is refilled. cmbModelsList2 is filled only on the Desktop
+                    // path.
+                    FillComboModelsXMLA(dcol);
+                }
+                catch (Exception ex)
+                {
+                    Log.LogError(ex.Message, "ConnectToModel");
+                    MessageBox.Show(ex.Message);
+                }
             }
         }
 
@@ -474,8 +483,9 @@ namespace Power_BI_Helper_Application
                 item.Value = db.ID;
                 cmbModelsList.Items.Add(item);
             }
-            // Index 0 throws ArgumentOutOfRangeException when the server returned no databases.
-            cmbModelsList.SelectedIndex = 0;
+            // A server with no databases leaves the list empty.
+            if (cmbModelsList.Items.Count > 0)
+                cmbModelsList.SelectedIndex = 0;
         }
 
         /// <summary>
@@ -743,7 +753,7 @@ namespace Power_BI_Helper_Application
                     foreach (var measure in table.Measures)
                     {
                         // only Measures
-                        if (measure.Name.ToLower().Contains(txtMeasureSearch.Text.ToLower()) || (chkMeasureSearch.Checked && measure.Description.ToLower().Contains(txtMeasureSearch.Text.ToLower())))
+                        if (measure.Name.ToLower().Contains(txtMeasureSearch.Text.ToLower()) || (chkMeasureSearch.Checked && (measure.Description ?? "").ToLower().Contains(txtMeasureSearch.Text.ToLower())))
                         {
                             string strName = measure.Name;
                             string strTable = table.Name;
@@ -761,8 +771,8 @@ namespace Power_BI_Helper_Application
                             }
 
                             // The pre tag keeps the expression's line breaks and indentation in
-                            // the HTML.
-                            strExpression = @"<pre>" + strExpression + "</pre>";
+                            // the HTML; its markup characters are shown as text.
+                            strExpression = @"<pre>" + System.Net.WebUtility.HtmlEncode(strExpression) + "</pre>";
                             // Forward and reverse dependency trees are rendered as nested list
                             // markup for each exported measure.
                             string strDependency = TreeNodeToUL(GetMeasureDependency(measure.Name));

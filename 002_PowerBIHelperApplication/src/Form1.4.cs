@@ -118,7 +118,7 @@ namespace Power_BI_Helper_Application
                 {
                     string NewType = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(dr["object_type"].ToString().ToLower());
                     string NewLabel = NewType + ": " + dr["object"].ToString();
-                    if (!Parent.FullPath.Contains(NewLabel))
+                    if (!Parent.FullPath.Split('\\').Contains(NewLabel))
                     {
                         GetMeasureReverseDependency(dr["object"].ToString(), NewType, Parent);
                     }
@@ -185,7 +185,7 @@ namespace Power_BI_Helper_Application
                     if (NewType != "Table")
                         NewLabel += " (Table: " + NewTable + ")";
 
-                    if (!Parent.FullPath.Contains(NewLabel))
+                    if (!Parent.FullPath.Split('\\').Contains(NewLabel))
                     {
                         GetMeasureDependency(NewCalcName, NewType, NewTable, Parent);
                     }
@@ -317,17 +317,19 @@ namespace Power_BI_Helper_Application
 
             M = M.Replace("\r\n", "<br></br>");
             string MLabel = "<hr></hr><br></br><h2><div>M (Power Query) Script:</div></h2><br></br>";
-            string MScript = "<br></br><font face=\"verdana\" size=\"2\"<div>" + M + "</font></div><br></br>";
+            string MScript = "<br></br><font face=\"verdana\" size=\"2\"><div>" + M + "</div></font><br></br>";
             
             return MLabel + MScript;
         }
 
         /// <summary>
         /// Colours an M script for HTML: strings red, comments green, library functions purple
-        /// and keywords blue. Line breaks are left as they are.
+        /// and keywords blue. Markup characters in the script are shown as text; line breaks are
+        /// left as they are.
         /// </summary>
         private string ColourMScript(string M)
         {
+            M = M.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
             string[] functions = GetMFunctionsDefinitions();
             string regexMask, regExReplacement;
             string regExFunction = @"(?=(?:[^""]*""[^""]*""[^""]*|[^ ""])*$)";
@@ -347,9 +349,10 @@ namespace Power_BI_Helper_Application
 
 
             //for each of Power BI functions found (ex TODAY), check name and colorize if matched
+            //as a whole name, not as a part of a longer one (Text.Start in Text.StartsWith)
             foreach (string f in functions)
             {
-                M = M.Replace(f, "<font color=\"purple\">" + f + "</font>");
+                M = Regex.Replace(M, @"(?<![\w.])" + Regex.Escape(f) + @"(?![\w.])", "<font color=\"purple\">$&</font>");
             }
 
             string[] keywords = { "let", "in", "shared", "section", "true", "null", "type", "text", "date", "time", "any" };

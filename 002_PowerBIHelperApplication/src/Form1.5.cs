@@ -17,10 +17,10 @@ namespace Power_BI_Helper_Application
         /// </summary>
         private void GetExpressionTree(Measure m, TreeNode tn)
         {
-            // The table group matches a quoted name, a bare word or a single dot, and the field
-            // group runs up to the first closing bracket. For 'Sales'[Amount] the table is 'Sales'
-            // and the field is Amount; for [Total] the table is empty.
-            string pattern = @"(?<table>'.*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
+            // The table group matches a quoted name up to its closing quote, a bare word or a single
+            // dot, and the field group runs up to the first closing bracket. For 'Sales'[Amount] the
+            // table is 'Sales' and the field is Amount; for [Total] the table is empty.
+            string pattern = @"(?<table>'[^']*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
 
             Regex rgx = new Regex(pattern);
 
@@ -141,11 +141,12 @@ namespace Power_BI_Helper_Application
         /// <summary>
         /// Text-based counterpart of GetExpressionTree. It resolves references against the rows of
         /// dtMeasures and Shared_Objects.dtColumns instead of the model objects, matching measures
-        /// and columns by their names as strings.
+        /// and columns by their names as strings. A calculated column is passed with its
+        /// expression, which then stands for the measure's.
         /// </summary>
-        private void GetExpressionTreeText(string m, TreeNode tn)
+        private void GetExpressionTreeText(string m, TreeNode tn, string mExpression = null)
         {
-            string pattern = @"(?<table>'.*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
+            string pattern = @"(?<table>'[^']*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
 
             Regex rgx = new Regex(pattern);
 
@@ -155,9 +156,9 @@ namespace Power_BI_Helper_Application
                 tn = this.tvwMeasureDependency.Nodes.Add("Measure: " + m);
             }
 
-            // First() requires a row in dtMeasures whose Name equals m. With no such row it throws
-            // rather than returning an empty tree.
-            string mExpression = dtMeasures.AsEnumerable().Where(x => x["Name"].ToString() == m).Select(x => x["Expression"].ToString()).First();
+            // Without a given expression, First() requires a row in dtMeasures whose Name equals m.
+            // With no such row it throws rather than returning an empty tree.
+            mExpression = mExpression ?? dtMeasures.AsEnumerable().Where(x => x["Name"].ToString() == m).Select(x => x["Expression"].ToString()).First();
             MatchCollection matches = rgx.Matches(mExpression);
             List<string> usedCols = new List<string>();
 
@@ -206,10 +207,7 @@ namespace Power_BI_Helper_Application
                             {
                                 string colExpression = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Name"].ToString() == colSearch).Select(x => x["Expression"].ToString()).First();
                                 TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + colSearch);
-                                // The recursion passes the column name and is resolved through
-                                // dtMeasures on the next call. The colExpression value above is
-                                // not used here.
-                                GetExpressionTreeText(colSearch, tnReport);
+                                GetExpressionTreeText(colSearch, tnReport, colExpression);
                             }
                             else
                             {
@@ -235,7 +233,7 @@ namespace Power_BI_Helper_Application
                                 {
                                     string colExpression = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Table Name"].ToString() == strTable).Where(x => x["Name"].ToString() == colSearch).Select(x => x["Expression"].ToString()).First();
                                     TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + colSearch);
-                                    GetExpressionTreeText(colSearch, tnReport);
+                                    GetExpressionTreeText(colSearch, tnReport, colExpression);
                                 }
                                 else
                                 {
@@ -256,7 +254,7 @@ namespace Power_BI_Helper_Application
         /// </summary>
         private void GetColumnExpressionTree(CalculatedColumn m, TreeNode tn)
         {
-            string pattern = @"(?<table>'.*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
+            string pattern = @"(?<table>'[^']*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
 
             Regex rgx = new Regex(pattern);
 

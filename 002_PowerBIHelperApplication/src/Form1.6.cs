@@ -442,9 +442,10 @@ namespace Power_BI_Helper_Application
         private void ExportToDocument()
         {
             htmlOutput = string.Empty;
-            // These label and combo values are read on the UI thread before the worker starts. The
-            // worker only uses these local copies of them.
+            // These label, text box and combo values are read on the UI thread before the worker
+            // starts. The worker only uses these local copies of them.
             string PBIXfile = lblPBIXFileName.Text;
+            string MScript = txtMScript.Text;
             string PBIXPath = lblPBIXFilePath.Text;
             string modelName = string.Empty;
             if (cmbModelsList.Items.Count != 0)
@@ -595,7 +596,7 @@ namespace Power_BI_Helper_Application
                         bw.ReportProgress(1);
                         if (htmlOutMScript.Checked)
                         {
-                            htmlOutput = htmlOutput + ExportMBeautified(txtMScript.Text);
+                            htmlOutput = htmlOutput + ExportMBeautified(MScript);
                         }
                         bw.ReportProgress(1);
                         if (htmlOutPartition.Checked)
@@ -630,6 +631,12 @@ namespace Power_BI_Helper_Application
             bw1.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
                 delegate (object send2, RunWorkerCompletedEventArgs ev2)
                 {
+                    // A failed export writes no document and shows its error.
+                    if (ev2.Error != null)
+                    {
+                        pro.Done(ev2.Error.Message);
+                        return;
+                    }
                     #region EndOfFile
                     htmlOutput += GenerateTreeViewScript();
 

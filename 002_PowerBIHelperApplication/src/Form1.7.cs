@@ -63,9 +63,9 @@ namespace Power_BI_Helper_Application
         }
         private void lbxRoleTables_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // Reads both selections without null checks, so it expects a role to be selected
-            // whenever a table item can be selected.
-            RefreshRoleTableExpression(lbxRoleTables.SelectedItem.ToString(), lbxRoles.SelectedItem.ToString());
+            // Clearing the table list for another role raises this with no table selected.
+            if (lbxRoleTables.SelectedItem != null)
+                RefreshRoleTableExpression(lbxRoleTables.SelectedItem.ToString(), lbxRoles.SelectedItem.ToString());
         }
 
         /// <summary>
@@ -107,6 +107,7 @@ namespace Power_BI_Helper_Application
             script = script  + ExportMBeautified(txtMScript.Text);
 
             script = script + "</body></html>";
+            webBrowser1.DocumentText = script;
         }
 
         private void btnUpdate_Click(object sender, EventArgs e)
@@ -133,9 +134,9 @@ namespace Power_BI_Helper_Application
             // characters that are invalid in a folder name.
             string now = DateTime.Now.ToString("yyyyMMdd HHmmss");
 
-            // The base folder is created even when downloading is off, so an empty or invalid path
-            // in the text box throws before any service call is made.
-            if (!Directory.Exists(exportDirectory)) Directory.CreateDirectory(exportDirectory);
+            // The base folder is needed only when reports are downloaded; an empty or invalid path
+            // in the text box then throws before any service call is made.
+            if (downloadReports && !Directory.Exists(exportDirectory)) Directory.CreateDirectory(exportDirectory);
 
             ODataResponseListGroup groups;
             try
@@ -344,6 +345,8 @@ namespace Power_BI_Helper_Application
             // Reassigned for every group before it is read, so no value carries over from one
             // group to the next.
             bool IsGroupAdmin = false;
+            // Set for a group where the account was added as Admin below, and only then.
+            bool addedAsAdmin = false;
             progressBarService.Value = 0;
             // The maximum equals the number of groups, and the loop calls Increment once per
             // group, including skipped ones.
@@ -411,12 +414,14 @@ namespace Power_BI_Helper_Application
                 catch (Exception exe)
                 {
                     IsGroupAdmin = false;
+                    addedAsAdmin = false;
                     try
                     {
                         // When the listing fails, the signed-in user is added as Admin so that the
                         // report, dataset and dashboard calls below can read the group. If even
                         // this add fails, the first error is the one logged, not this one.
                         var member = await client.Groups.AddUserAsAdminAsync(group.Id, new GroupUserAccessRight { EmailAddress = username, AccessRight = "Admin" });
+                        addedAsAdmin = true;
                     }
                     catch (Exception)
                     {
@@ -528,8 +533,8 @@ namespace Power_BI_Helper_Application
                                 // to the next one.
                                 if (!IsInsideFolder(currentExport, currentGroupExport) || !IsInsideFolder(currentGroupExport, filePath))
                                     throw new IOException("Report path is outside the export folder.");
-                                var reportStream = client.Reports.ExportReportInGroup(group.Id, report.Id);
-                                FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite);
+                                using var reportStream = client.Reports.ExportReportInGroup(group.Id, report.Id);
+                                using FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite);
                                 // Wait blocks the UI thread until the whole report has been
                                 // written. The size and close steps below rely on the copy being
                                 // complete.
@@ -570,14 +575,20 @@ namespace Power_BI_Helper_Application
                     Log.LogError(ex.Message, "Connect Service");
                 }
 
-                // Runs only for groups where the membership listing failed, which are the groups
-                // where the user may have been added as Admin above. It removes the user named in
-                // username from the group. It sits outside the per-group try, so it runs even if
-                // reading the group's contents failed. An exception here is not caught and ends
-                // the whole loop.
-                if (!IsGroupAdmin)
+                // Runs only for groups where the membership listing failed and the user was added
+                // as Admin above; a membership the user had before stays. It removes the user named
+                // in username from the group. It sits outside the per-group try, so it runs even if
+                // reading the group's contents failed; its own error is logged.
+                if (!IsGroupAdmin && addedAsAdmin)
                 {
-                    var demote = await client.Groups.DeleteUserInGroupAsync(group.Id, username);
+                    try
+                    {
+                        var demote = await client.Groups.DeleteUserInGroupAsync(group.Id, username);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.LogError(ex.Message, "Connect Service");
+                    }
                 }
                 // The group row is added last, so its counts reflect whatever succeeded for that
                 // group.
@@ -597,9 +608,8 @@ namespace Power_BI_Helper_Application
                     rowApps["Name"] = app.Name;
                     rowApps["ID"] = app.Id;
                     rowApps["Description"] = app.Description;
-                    // Taking .Value on an empty LastUpdate throws, and the catch then stops the
-                    // rest of the app list.
-                    rowApps["Last Update"] = app.LastUpdate.Value;
+                    // An app without a last update date keeps the cell empty.
+                    rowApps["Last Update"] = (object)app.LastUpdate ?? DBNull.Value;
                     rowApps["Published By"] = app.PublishedBy;
                     dtApps.Rows.Add(rowApps);
                 }
@@ -685,11 +695,19 @@ namespace Power_BI_Helper_Application
         /// </summary>
         private static bool IsInsideFolder(string baseFolder, string path)
         {
-            string fullBase = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            // GetFullPath collapses ".." segments before the prefix test. A group or report name
-            // such as "..\x" therefore resolves outside the base and fails the check.
-            string fullPath = Path.GetFullPath(path);
-            return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
+            try
+            {
+                string fullBase = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                // GetFullPath collapses ".." segments before the prefix test. A group or report name
+                // such as "..\x" therefore resolves outside the base and fails the check.
+                string fullPath = Path.GetFullPath(path);
+                return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                // A name with characters invalid in paths resolves nowhere, so not inside either.
+                return false;
+            }
         }
 
         private void chkDownloadReports_CheckedChanged(object sender, EventArgs e)

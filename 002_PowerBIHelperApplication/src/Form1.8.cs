@@ -106,7 +106,7 @@ namespace Power_BI_Helper_Application
             if (ofdPublishPBIX.ShowDialog() == DialogResult.OK)
             {
                 FileInfo fi = new FileInfo(ofdPublishPBIX.FileName);
-                if (fi.Extension == ".pbix"){ 
+                if (fi.Extension.ToLower() == ".pbix"){ 
                     txtFileToPublish.Text = fi.FullName;
                     txtFileNameToPublish.Text = Path.GetFileNameWithoutExtension(fi.FullName);
                 }
@@ -140,8 +140,8 @@ namespace Power_BI_Helper_Application
         }
         private void PublishPBIX(string filePath, string importName, string appWorkspaceId)
         {
-            // Load the import file
-            FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+            // Load the import file; it is closed when the method ends, on an error too
+            using FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 
             // Verify that the import file doesn't already exist in the app workspace
             IList<Microsoft.PowerBI.Api.V2.Models.Report> reports = client.Reports.GetReportsInGroup(appWorkspaceId).Value;
@@ -160,8 +160,7 @@ namespace Power_BI_Helper_Application
             // Import the PBIX file
             if (!shouldOverwrite)
             {
-                // The stream stays open until the import call returns; if the call throws, Close
-                // below is never reached.
+                // The stream stays open until the import call returns.
                 client.Imports.PostImportWithFileInGroup(appWorkspaceId, stream, importName);
             }
             else
@@ -174,7 +173,7 @@ namespace Power_BI_Helper_Application
                                      ref ODataResponseListDataflowMetadata WSdfsList)
         {
             // Load the JSON file (it has to be model.json, otherwise import fails!)
-            FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+            using FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             // The overwrite decision compares names in the target list passed in. The import
             // itself is always sent as "model.json", whatever importName is.
             bool shouldOverwrite = false;
@@ -287,13 +286,14 @@ namespace Power_BI_Helper_Application
 
         private void bgWorker2_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            string res = (string)e.Result;
+            // A worker that failed has no result, only its error.
+            string res = e.Error != null ? e.Error.Message : (string)e.Result;
             MessageBox.Show(res);
         }
 
         private void bgWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            string res = (string)e.Result;
+            string res = e.Error != null ? e.Error.Message : (string)e.Result;
             MessageBox.Show(res);
         }
 
@@ -327,10 +327,10 @@ namespace Power_BI_Helper_Application
                     worker.ReportProgress(1);
 
                     // Export the JSON file from the source workspace
-                    Stream dfStream = client.Dataflows.GetDataflow(fromWSId, fromDF.ObjectId);
-                    StreamReader dfReader = new StreamReader(dfStream);
+                    using Stream dfStream = client.Dataflows.GetDataflow(fromWSId, fromDF.ObjectId);
+                    using StreamReader dfReader = new StreamReader(dfStream);
                     string fileName = GetFileInFolder(tmpFolderPbix, fromDF.Name);
-                    FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
+                    using FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
                     dfStream.CopyToAsync(fs).Wait();
                     // Counted as extracted only after the JSON has been fully copied to disk;
                     // nbrDataflowCopied rises only after the import call returns.
@@ -346,14 +346,15 @@ namespace Power_BI_Helper_Application
                     // Delete temporary file
                     File.Delete(fileName);
                 }
-                catch(Exception)
+                catch(Exception ex)
                 {
+                    Log.LogError(ex.Message, "Copy Dataflows");
                 }
 
             }
             string res = "Dataflows copied successfully! "
-            + nbrDataflow.ToString() + " dataflows from " + txtFromWS.Text + " extracted, " 
-            + nbrDataflowCopied + " dataflows copied to " + txtToWS.Text;
+            + nbrDataflow.ToString() + " dataflows from " + Invoke(new Func<string>(() => txtFromWS.Text)) + " extracted, " 
+            + nbrDataflowCopied + " dataflows copied to " + Invoke(new Func<string>(() => txtToWS.Text));
             e.Result = res;
         }
 
@@ -374,19 +375,20 @@ namespace Power_BI_Helper_Application
                 {
                     worker.ReportProgress(1);
                     // Export reports from the source workspace
-                    Stream s = client.Reports.ExportReportInGroup(fromWSId, r.Id);
+                    using Stream s = client.Reports.ExportReportInGroup(fromWSId, r.Id);
                     // Report names are combined with the temp folder through GetFileInFolder, so a
                     // name with path segments throws, and that report is skipped by the catch
                     // below.
                     string fileName = GetFileInFolder(tmpFolderPbix, r.Name + ".pbix");
-                    FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
+                    using FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
                     s.CopyToAsync(fs).Wait();
                     s.Close();
                     fs.Close();
                     nbrReport = nbrReport + 1;
                 }
-                catch(Exception)
+                catch(Exception ex)
                 {
+                    Log.LogError(ex.Message, "Copy Reports");
                 }
             }
 
@@ -410,8 +412,8 @@ namespace Power_BI_Helper_Application
                 fi.Delete();
             }
             string res = "Completed Successfully! " 
-            + nbrReport.ToString() + " Reports from " + txtFromWS.Text + " extracted, " 
-            + nbrReportPublished + " reports copied to " + txtToWS.Text;
+            + nbrReport.ToString() + " Reports from " + Invoke(new Func<string>(() => txtFromWS.Text)) + " extracted, " 
+            + nbrReportPublished + " reports copied to " + Invoke(new Func<string>(() => txtToWS.Text));
             e.Result = res;
         }
 
@@ -603,10 +605,9 @@ namespace Power_BI_Helper_Application
                     string newpath = t_type + ": " + dr["object"].ToString();
                     // Cycle guard: a dependency already on the path from the root is added as a
                     // leaf ending in " ..." instead of being expanded, so circular references do
-                    // not recurse forever. The check is a substring match on FullPath, so a name
-                    // contained in a longer name on the path, such as "Measure: Sales" inside
-                    // "Measure: Sales YTD", also stops expansion.
-                    if (!t.FullPath.Contains(newpath))
+                    // not recurse forever. The check compares whole nodes of FullPath, so
+                    // "Measure: Sales" is expanded below "Measure: Sales YTD".
+                    if (!t.FullPath.Split('\\').Contains(newpath))
                     {
                         GetHigherCalcs(dr["object"].ToString(), t_type, t);
                     }
@@ -715,8 +716,7 @@ namespace Power_BI_Helper_Application
 
                     // Same cycle guard as the upward tree, but the key includes the table name for
                     // non-table objects, so same-named columns in different tables are told apart.
-                    // The match is still a substring match on FullPath.
-                    if (!t.FullPath.Contains(newpath))
+                    if (!t.FullPath.Split('\\').Contains(newpath))
                     {
                         GetLowerCalcs(t_name, t_type, tableName, t);
                     }

@@ -178,52 +178,72 @@ namespace Power_BI_Helper_Application
             Progress progress = new Progress(days + 1, "Exporting audit log...");
             progress.Show();
 
+            // An error of the service or of a write ends the export with its message; the archive
+            // is closed and the controls come back all the same.
+            string doneMessage = "Done exporting audit log.";
             // Each pass asks the activity API for one calendar day, 00:00:00.000Z to
             // 23:59:59.999Z, because the request covers a single UTC day. Selecting the same start
             // and end date gives days = 0, so exactly one day is fetched.
-            while (days >= 0)
+            try
             {
-                // The bounds are wrapped in single quotes because the activity query takes quoted
-                // datetime literals. The time part is fixed text in the format string, so only the
-                // date comes from the picker and any picked time of day is ignored.
-                string startStr = "'" + start.ToString("yyyy-MM-ddT00:00:00.000Z") + "'";
-                string endStr = "'" + start.ToString("yyyy-MM-ddT23:59:59.999Z") + "'";
-
-                var response = await client.Admin.GetActivityEventsAsync(startStr, endStr);
-
-                // Days with no events produce no CSV file and no zip entry, so the output can have
-                // gaps in its dates.
-                if (response.ActivityEventEntities.Count > 0)
+                while (days >= 0)
                 {
-                    String filename = "AuditLog " + start.ToString("yyyy-MM-dd") + ".csv";
+                    // The bounds are wrapped in single quotes because the activity query takes quoted
+                    // datetime literals. The time part is fixed text in the format string, so only the
+                    // date comes from the picker and any picked time of day is ignored.
+                    string startStr = "'" + start.ToString("yyyy-MM-ddT00:00:00.000Z") + "'";
+                    string endStr = "'" + start.ToString("yyyy-MM-ddT23:59:59.999Z") + "'";
 
-                    if (cbAuditZip.Checked)
+                    var response = await client.Admin.GetActivityEventsAsync(startStr, endStr);
+                    // A day's events can come in several pages: each next page is asked for with the
+                    // continuation token of the one before, until the last result set.
+                    var entities = new List<object>(response.ActivityEventEntities);
+                    while (response.LastResultSet == false)
                     {
-                        // The archive is reopened in Update mode for every day and leaveOpen is
-                        // true, so each day's CSV is written into the same shared FileStream.
-                        // Disposing the archive here flushes the entry without closing the stream,
-                        // which is closed once after the loop.
-                        using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update, true))
+                        response = await client.Admin.GetActivityEventsAsync(continuationToken: "'" + response.ContinuationToken + "'");
+                        entities.AddRange(response.ActivityEventEntities);
+                    }
+                    response.ActivityEventEntities = entities;
+
+                    // Days with no events produce no CSV file and no zip entry, so the output can have
+                    // gaps in its dates.
+                    if (response.ActivityEventEntities.Count > 0)
+                    {
+                        String filename = "AuditLog " + start.ToString("yyyy-MM-dd") + ".csv";
+
+                        if (cbAuditZip.Checked)
                         {
-                            ZipArchiveEntry readmeEntry = archive.CreateEntry(filename);
-
-                            using (StreamWriter writer = new StreamWriter(readmeEntry.Open()))
+                            // The archive is reopened in Update mode for every day and leaveOpen is
+                            // true, so each day's CSV is written into the same shared FileStream.
+                            // Disposing the archive here flushes the entry without closing the stream,
+                            // which is closed once after the loop.
+                            using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update, true))
                             {
-                                writer.Write(GetCSVFromEventEntities(response, headers).ToString());
+                                ZipArchiveEntry readmeEntry = archive.CreateEntry(filename);
+
+                                using (StreamWriter writer = new StreamWriter(readmeEntry.Open()))
+                                {
+                                    writer.Write(GetCSVFromEventEntities(response, headers).ToString());
+                                }
                             }
+
                         }
+                        else
+                        {
+                            File.WriteAllText(path + filename, GetCSVFromEventEntities(response, headers).ToString());
+                        }
+                    }
 
-                    }
-                    else
-                    {
-                        File.WriteAllText(path + filename, GetCSVFromEventEntities(response, headers).ToString());
-                    }
+
+                    start = start.AddDays(1);
+                    days -= 1;
+                    progress.Increment(1);
                 }
-
-
-                start = start.AddDays(1);
-                days -= 1;
-                progress.Increment(1);
+            }
+            catch (Exception ex)
+            {
+                Log.LogError(ex.Message, "Export Audit Log");
+                doneMessage = ex.Message;
             }
 
             if (cbAuditZip.Checked)
@@ -233,13 +253,13 @@ namespace Power_BI_Helper_Application
 
             cbAuditZip.Enabled = true;
             btnExportAudit.Enabled = true;
-            progress.Done("Done exporting audit log.");
+            progress.Done(doneMessage);
         }
 
         /// <summary>
         /// Builds one CSV text block: a header row, then one row per event with its columns in the
         /// order given by headers. A field the event lacks is written as "NA". Every value is
-        /// wrapped in double quotes, but quotes inside a value are not escaped.
+        /// wrapped in double quotes, and a quote inside a value is doubled.
         /// </summary>
         StringBuilder GetCSVFromEventEntities(ActivityEventResponse response, String[] headers)
         {
@@ -260,7 +280,7 @@ namespace Power_BI_Helper_Application
                     }
                     else
                     {
-                        cells.Add("\"" + eventEntry[head].ToString() + "\"");
+                        cells.Add("\"" + eventEntry[head].ToString().Replace("\"", "\"\"") + "\"");
                     }
                 }
                 sb.AppendLine(String.Join(",", cells));
@@ -302,8 +322,10 @@ namespace Power_BI_Helper_Application
             ).SingleOrDefault();
 
             // SingleOrDefault returns null when no row matches, and it throws if the grid holds
-            // duplicate name/table pairs.
-            dr["Expression"] = GetDaxFormat(dr.Field<String>("Expression"));
+            // duplicate name/table pairs. The row is bound to a grid, so it changes on the UI
+            // thread, also when a worker formats.
+            string formatted = GetDaxFormat(dr.Field<String>("Expression"));
+            Invoke(new Action(() => dr["Expression"] = formatted));
 
             server.Databases[DBName].Model.Tables[table].Measures[name].Expression = dr["Expression"].ToString();
             // Measures are saved to the model immediately, with no prompt. Columns and tables wait
@@ -341,7 +363,8 @@ namespace Power_BI_Helper_Application
                     row => row.Field<String>("Name") == name && row.Field<String>("Table Name") == table
                 ).SingleOrDefault();
 
-                dr["Expression"] = GetDaxFormat(dr.Field<String>("Expression"));
+                string formatted = GetDaxFormat(dr.Field<String>("Expression"));
+                Invoke(new Action(() => dr["Expression"] = formatted));
                 ((CalculatedColumn)server.Databases[DBName].Model.Tables[table].Columns[name]).Expression = dr["Expression"].ToString();
                 return true;
             }
@@ -488,9 +511,9 @@ namespace Power_BI_Helper_Application
 
             var worker = new BackgroundWorker();
             worker.WorkerReportsProgress = true;
-            // DoWork runs on a worker thread but reads the grid's DataSource and edits DataRows
-            // bound to grids. Each call blocks on the formatting service, and measures are saved
-            // one by one as they are formatted.
+            // DoWork runs on a worker thread and reads the grid's DataSource; the DataRows bound to
+            // grids are edited on the UI thread. Each call blocks on the formatting service, and
+            // measures are saved one by one as they are formatted.
             worker.DoWork += (send, eve) =>
             {
                 var currentWorker = send as BackgroundWorker;
@@ -523,6 +546,12 @@ namespace Power_BI_Helper_Application
             // the model for whichever rows are still selected.
             worker.RunWorkerCompleted += (senderComplete, eventComplete) =>
             {
+                // A failed format shows its error and asks to save nothing.
+                if (eventComplete.Error != null)
+                {
+                    progress.Done(eventComplete.Error.Message);
+                    return;
+                }
                 //Update expression textbox
                 if (dgvTables.SelectedRows.Count > 0)
                 {
@@ -650,6 +679,13 @@ namespace Power_BI_Helper_Application
             };
             worker.RunWorkerCompleted += (senderComplete, eventComplete) =>
             {
+                // A failed format shows its error and asks to save nothing.
+                if (eventComplete.Error != null)
+                {
+                    progress.Done(eventComplete.Error.Message);
+                    EnableMenuItemMA(true);
+                    return;
+                }
 
                 if (dgvColumns.SelectedRows.Count != 0)
                 {

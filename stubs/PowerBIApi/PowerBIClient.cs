@@ -387,12 +387,15 @@ namespace Microsoft.PowerBI.Api.V2
         }
 
         /// <summary>
-        /// GET admin/activityevents: the audit events of one UTC day. The bounds are passed as
-        /// the service takes them, quoted: 'yyyy-MM-ddTHH:mm:ss.fffZ'.
+        /// GET admin/activityevents: the audit events of one UTC day, a page at a time. The bounds
+        /// are passed as the service takes them, quoted: 'yyyy-MM-ddTHH:mm:ss.fffZ'; a further
+        /// page is asked for with the quoted continuation token of the page before alone.
         /// </summary>
-        public Task<ActivityEventResponse> GetActivityEventsAsync(string startDateTime = null, string endDateTime = null, CancellationToken cancellationToken = default(CancellationToken))
+        public Task<ActivityEventResponse> GetActivityEventsAsync(string startDateTime = null, string endDateTime = null, string continuationToken = null, CancellationToken cancellationToken = default(CancellationToken))
         {
-            return client.GetJsonAsync<ActivityEventResponse>("admin/activityevents?startDateTime=" + PowerBIClient.E(startDateTime) + "&endDateTime=" + PowerBIClient.E(endDateTime), cancellationToken);
+            string query = continuationToken != null ? "continuationToken=" + PowerBIClient.E(continuationToken)
+                : "startDateTime=" + PowerBIClient.E(startDateTime) + "&endDateTime=" + PowerBIClient.E(endDateTime);
+            return client.GetJsonAsync<ActivityEventResponse>("admin/activityevents?" + query, cancellationToken);
         }
     }
 }
