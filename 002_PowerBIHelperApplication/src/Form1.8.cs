@@ -322,6 +322,7 @@ namespace Power_BI_Helper_Application
             int nbrDataflowCopied = 0;
             foreach (DataflowMetadata fromDF in fromDFsList.Value)
             {
+                string fileName = null;
                 try
                 {
                     worker.ReportProgress(1);
@@ -329,7 +330,7 @@ namespace Power_BI_Helper_Application
                     // Export the JSON file from the source workspace
                     using Stream dfStream = client.Dataflows.GetDataflow(fromWSId, fromDF.ObjectId);
                     using StreamReader dfReader = new StreamReader(dfStream);
-                    string fileName = GetFileInFolder(tmpFolderPbix, fromDF.Name);
+                    fileName = GetFileInFolder(tmpFolderPbix, fromDF.Name);
                     using FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
                     dfStream.CopyToAsync(fs).Wait();
                     // Counted as extracted only after the JSON has been fully copied to disk;
@@ -349,6 +350,8 @@ namespace Power_BI_Helper_Application
                 catch(Exception ex)
                 {
                     Log.LogError(ex.Message, "Copy Dataflows");
+                    // The temporary file of a failed copy goes too.
+                    if (fileName != null) File.Delete(fileName);
                 }
 
             }
@@ -371,6 +374,7 @@ namespace Power_BI_Helper_Application
             int nbrReport = 0;
             foreach (Microsoft.PowerBI.Api.V2.Models.Report r in reports.Value)
             {
+                string fileName = null;
                 try
                 {
                     worker.ReportProgress(1);
@@ -379,7 +383,7 @@ namespace Power_BI_Helper_Application
                     // Report names are combined with the temp folder through GetFileInFolder, so a
                     // name with path segments throws, and that report is skipped by the catch
                     // below.
-                    string fileName = GetFileInFolder(tmpFolderPbix, r.Name + ".pbix");
+                    fileName = GetFileInFolder(tmpFolderPbix, r.Name + ".pbix");
                     using FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
                     s.CopyToAsync(fs).Wait();
                     s.Close();
@@ -389,6 +393,8 @@ namespace Power_BI_Helper_Application
                 catch(Exception ex)
                 {
                     Log.LogError(ex.Message, "Copy Reports");
+                    // A report file left half written would be published below.
+                    if (fileName != null) File.Delete(fileName);
                 }
             }
 

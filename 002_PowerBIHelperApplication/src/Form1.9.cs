@@ -452,11 +452,12 @@ namespace Power_BI_Helper_Application
                     System.Net.Http.HttpContent content = new System.Net.Http.StringContent(data);
                     content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
 
-                    System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
+                    // The client and its answer are disposed when the call ends.
+                    using System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
 
                     client.DefaultRequestHeaders.Add("Accept", "application/json; charset=UTF-8");
 
-                    System.Net.Http.HttpResponseMessage msg = client.PostAsync(url, content).Result;
+                    using System.Net.Http.HttpResponseMessage msg = client.PostAsync(url, content).Result;
 
                     string result = msg.Content.ReadAsStringAsync().Result;
                     JObject j = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(result);
