@@ -71,13 +71,7 @@ namespace Power_BI_Helper_Application
             bgw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
             delegate (object senderComplete, RunWorkerCompletedEventArgs eventComplete)
             {
-                // A failed format shows its error and asks to save nothing.
-                if (eventComplete.Error != null)
-                {
-                    progress.Done(eventComplete.Error.Message);
-                    EnableMenuItemMA(true);
-                    return;
-                }
+                if (FormatFailed(eventComplete, progress)) return;
                 // The completed handler runs on the UI thread. It reloads the selected measure's
                 // expression from the model so the text box shows the formatted version.
                 if (dgvMeasures.SelectedRows.Count > 0)
@@ -128,13 +122,7 @@ namespace Power_BI_Helper_Application
             bgw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
             delegate (object senderComplete, RunWorkerCompletedEventArgs eventComplete)
             {
-                // A failed format shows its error and asks to save nothing.
-                if (eventComplete.Error != null)
-                {
-                    progress.Done(eventComplete.Error.Message);
-                    EnableMenuItemMA(true);
-                    return;
-                }
+                if (FormatFailed(eventComplete, progress)) return;
                 if (dgvTables.SelectedRows.Count > 0)
                 {
                     string name = dgvTables.SelectedRows[0].Cells["Name"].Value.ToString();

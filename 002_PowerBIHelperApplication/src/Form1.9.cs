@@ -414,6 +414,18 @@ namespace Power_BI_Helper_Application
             return "";
         }
 
+        /// <summary>
+        /// A format worker that failed shows its error in the progress window and gives the menus
+        /// back; the caller then asks to save nothing.
+        /// </summary>
+        private bool FormatFailed(RunWorkerCompletedEventArgs e, Progress progress)
+        {
+            if (e.Error == null) return false;
+            progress.Done(e.Error.Message);
+            EnableMenuItemMA(true);
+            return true;
+        }
+
         private DialogResult MessageBoxAskSaveDaxFormat()
         {
             string m1 = "For columns and tables, " +
@@ -547,12 +559,7 @@ namespace Power_BI_Helper_Application
             // the model for whichever rows are still selected.
             worker.RunWorkerCompleted += (senderComplete, eventComplete) =>
             {
-                // A failed format shows its error and asks to save nothing.
-                if (eventComplete.Error != null)
-                {
-                    progress.Done(eventComplete.Error.Message);
-                    return;
-                }
+                if (FormatFailed(eventComplete, progress)) return;
                 //Update expression textbox
                 if (dgvTables.SelectedRows.Count > 0)
                 {
@@ -680,13 +687,7 @@ namespace Power_BI_Helper_Application
             };
             worker.RunWorkerCompleted += (senderComplete, eventComplete) =>
             {
-                // A failed format shows its error and asks to save nothing.
-                if (eventComplete.Error != null)
-                {
-                    progress.Done(eventComplete.Error.Message);
-                    EnableMenuItemMA(true);
-                    return;
-                }
+                if (FormatFailed(eventComplete, progress)) return;
 
                 if (dgvColumns.SelectedRows.Count != 0)
                 {
