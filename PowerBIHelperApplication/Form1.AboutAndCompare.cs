@@ -37,11 +37,11 @@ namespace Power_BI_Helper_Application
             BackupFile();
 
 
-            // Loop through the foramt expression on all measures in the DTV
+            // Loop through the format expression on all measures in the DTV
             // and then reload the gridview
-            int te = (int)((DataTable)dgvMeasures.DataSource).Rows.Count + 1;
+            int totalNumFormatted = (int)((DataTable)dgvMeasures.DataSource).Rows.Count + 1;
 
-            Progress progress = new Progress(te, "Formatting all measures");
+            Progress progress = new Progress(totalNumFormatted, "Formatting all measures");
 
             EnableMenuItemMA(false);
             progress.Show();
@@ -93,11 +93,11 @@ namespace Power_BI_Helper_Application
             BackupFile();
 
 
-            // Loop through the foramt expression on all tables in the DTV
+            // Loop through the format expression on all tables in the DTV
             // and then reload the gridview
-            int te = (int)Shared_Objects.dtTables.Rows.Count + 1;
+            int totalNumFormatted = (int)Shared_Objects.dtTables.Rows.Count + 1;
 
-            Progress progress = new Progress(te, "Formatting all tables");
+            Progress progress = new Progress(totalNumFormatted, "Formatting all tables");
 
             EnableMenuItemMA(false);
             progress.Show();
@@ -153,7 +153,7 @@ namespace Power_BI_Helper_Application
 
         private void dgvMScript_SelectionChanged(object sender, EventArgs e)
         {
-            // Make sure the a row is selected
+            // Make sure a row is selected
             if (dgvMScript.SelectedRows.Count > 0)
             {
                 string name = dgvMScript.SelectedRows[0].Cells["Name"].Value.ToString();
@@ -324,7 +324,7 @@ namespace Power_BI_Helper_Application
         private void dgvRLMeasures_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
             // Display the selected measure expression in a textbox below
-            // Make sure the a row is selected
+            // Make sure a row is selected
             if (dgvRLMeasures.SelectedRows.Count > 0)
             {
                 // Display the selected expression
@@ -375,7 +375,7 @@ namespace Power_BI_Helper_Application
         private void dgvRLMCompare2_SelectionChanged(object sender, EventArgs e)
         {
             // Display the selected measure expression in a textbox below
-            // Make sure the a row is selected
+            // Make sure a row is selected
             if (dgvRLMCompare2.SelectedRows.Count > 0)
             {
                 // Display the selected expression
@@ -386,7 +386,7 @@ namespace Power_BI_Helper_Application
         private void dgvRLMCompare1_SelectionChanged(object sender, EventArgs e)
         {
             // Display the selected measure expression in a textbox below
-            // Make sure the a row is selected
+            // Make sure a row is selected
             if (dgvRLMCompare1.SelectedRows.Count > 0)
             {
                 // Display the selected expression
@@ -396,7 +396,7 @@ namespace Power_BI_Helper_Application
 
         private void dgvCompareM1_SelectionChanged(object sender, EventArgs e)
         {
-            // Make sure the a row is selected
+            // Make sure a row is selected
             if (dgvCompareM1.SelectedRows.Count > 0)
             {
                 string name = dgvCompareM1.SelectedRows[0].Cells["Name"].Value.ToString();
@@ -408,7 +408,7 @@ namespace Power_BI_Helper_Application
 
         private void dgvCompareM2_SelectionChanged(object sender, EventArgs e)
         {
-            // Make sure the a row is selected
+            // Make sure a row is selected
             if (dgvCompareM2.SelectedRows.Count > 0)
             {
                 string name = dgvCompareM2.SelectedRows[0].Cells["Name"].Value.ToString();

@@ -514,12 +514,12 @@ namespace Power_BI_Helper_Application
             BackupFile();
             // The progress maximum is one slot per row plus three extra. The extra slots are never
             // reported, and Done closes out the bar.
-            int totalNumFromatted = Shared_Objects.dtColumns.Rows.Count +
+            int totalNumFormatted = Shared_Objects.dtColumns.Rows.Count +
                                         Shared_Objects.dtTables.Rows.Count +
                                         ((DataTable)dgvMeasures.DataSource).Rows.Count +
                                         3;
 
-            Progress progress = new Progress(totalNumFromatted, "Formatting all expressions");
+            Progress progress = new Progress(totalNumFormatted, "Formatting all expressions");
             progress.Show();
 
             var worker = new BackgroundWorker();
@@ -653,7 +653,7 @@ namespace Power_BI_Helper_Application
             this.cbExportFormatAll.Checked = false;
         }
 
-        private void btnFormalAllDax_Click(object sender, EventArgs e)
+        private void btnFormatAllDax_Click(object sender, EventArgs e)
         {
             miFormatAll1_Click(sender, e);
         }
@@ -662,9 +662,9 @@ namespace Power_BI_Helper_Application
         {
             BackupFile();
             // One row per column plus one spare slot, so the bar is not full before Done runs.
-            int totalNumFromatted = Shared_Objects.dtColumns.Rows.Count + 1;
+            int totalNumFormatted = Shared_Objects.dtColumns.Rows.Count + 1;
 
-            Progress progress = new Progress(totalNumFromatted, "Formatting all columns");
+            Progress progress = new Progress(totalNumFormatted, "Formatting all columns");
             // Menu items are disabled so that another bulk format cannot run at the same time, and
             // they are enabled again when the work completes.
             EnableMenuItemMA(false); progress.Show();

@@ -60,7 +60,7 @@ namespace Power_BI_Helper_Application
             this.cmsCDaxFormat = new ContextMenuStrip(this.components);
             this.miColumnFormat = DItem(this.cmsCDaxFormat, "miColumnFormat", "Format DAX", this.miColumnFormat_Click);
             this.miFormatAllC = DItem(this.cmsCDaxFormat, "miFormatAllC", "Format all calculated columns", this.miFormatAllC_Click);
-            this.miFormalAll2 = DItem(this.cmsCDaxFormat, "miFormalAll2", "Format all", this.miFormatAll1_Click);
+            this.miFormatAll2 = DItem(this.cmsCDaxFormat, "miFormatAll2", "Format all", this.miFormatAll1_Click);
             this.cmsTDaxFormat = new ContextMenuStrip(this.components);
             this.miTableFormat = DItem(this.cmsTDaxFormat, "miTableFormat", "Format DAX", this.miTableFormat_Click);
             this.miFormatAllT = DItem(this.cmsTDaxFormat, "miFormatAllT", "Format all calculated tables", this.miFormatAllT_Click);
@@ -191,14 +191,14 @@ namespace Power_BI_Helper_Application
             this.linkLabel14.AutoSize = true;
             this.linkLabel14.Margin = new Padding(3, 8, 3, 0);
             this.linkLabel14.Click += this.NavigateToDocsPage;
-            this.btnFormatAllDax = DBtn(new Button(), "btnFormatAllDax", "Format all DAX", this.btnFormalAllDax_Click);
+            this.btnFormatAllDax = DBtn(new Button(), "btnFormatAllDax", "Format all DAX", this.btnFormatAllDax_Click);
             this.btnMAExportMeta = DBtn(new Button(), "btnMAExportMeta", "Export metadata", null);
             this.btnExportTable.Enabled = this.btnExportToDocument.Enabled = this.btnFormatAllDax.Enabled = this.btnMAExportMeta.Enabled = false;
             this.btnFeedback1 = DFeedback(new Button(), "btnFeedback1");
-            this.tbLiveSoure = DMemo(new TextBox(), "tbLiveSoure", true);
-            this.tbLiveSoure.Dock = DockStyle.Top;
-            this.tbLiveSoure.Height = 40;
-            this.tbLiveSoure.Visible = false;
+            this.tbLiveSource = DMemo(new TextBox(), "tbLiveSource", true);
+            this.tbLiveSource.Dock = DockStyle.Top;
+            this.tbLiveSource.Height = 40;
+            this.tbLiveSource.Visible = false;
 
             this.txttblsearch = DTxt(new TextBox(), "txttblsearch", 120);
             this.chktblsearchdesc = DChk(new CheckBox(), "chktblsearchdesc", "Description", false);
@@ -287,7 +287,7 @@ namespace Power_BI_Helper_Application
                     DLbl("Port:"), this.lblPort, DLbl("Mode:"), this.lblConnectionMode),
                 DFlow(this.btnExportTable, this.btnExportToDocument, this.pictureBox7, this.linkLabel14, this.btnFormatAllDax,
                     this.btnMAExportMeta, this.btnFeedback1),
-                this.tbLiveSoure);
+                this.tbLiveSource);
 
             // Further analysis page
             this.groupBox1 = new GroupBox();
@@ -295,9 +295,9 @@ namespace Power_BI_Helper_Application
             this.groupBox1.Text = "Unused columns";
             this.groupBox1.Size = new Size(260, 46);
             this.groupBox1.Enabled = false;
-            this.rbCanbeHidden = DRadio(new RadioButton(), "rbCanbeHidden", "Can be hidden", true);
+            this.rbCanBeHidden = DRadio(new RadioButton(), "rbCanBeHidden", "Can be hidden", true);
             this.rbCanBeDeleted = DRadio(new RadioButton(), "rbCanBeDeleted", "Can be deleted", false);
-            this.groupBox1.Controls.Add(DFlow(this.rbCanbeHidden, this.rbCanBeDeleted));
+            this.groupBox1.Controls.Add(DFlow(this.rbCanBeHidden, this.rbCanBeDeleted));
             this.groupBox1.Controls[0].Dock = DockStyle.Fill;
             this.visBackupCheck = DChk(new CheckBox(), "visBackupCheck", "Back up the file before changes, to:", true);
             this.visBackupCheck.CheckedChanged += this.BackupSetting_Changed;

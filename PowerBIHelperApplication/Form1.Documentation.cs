@@ -298,7 +298,7 @@ namespace Power_BI_Helper_Application
                         RefreshModelAnalysisTab();
                         EnableMenuItemMA(true);
                         EnableMiHideDelete(true);
-                        tbLiveSoure.Visible = false;
+                        tbLiveSource.Visible = false;
                     }
                     else
                     {
@@ -325,8 +325,8 @@ namespace Power_BI_Helper_Application
                             }
                             EnableMenuItemMA(false);
                             EnableMiHideDelete(false);
-                            tbLiveSoure.Text = "Live Connection: " + Environment.NewLine + ConnectionString;
-                            tbLiveSoure.Visible = true;
+                            tbLiveSource.Text = "Live Connection: " + Environment.NewLine + ConnectionString;
+                            tbLiveSource.Visible = true;
                         }
                     }
                     if (isPBIX)

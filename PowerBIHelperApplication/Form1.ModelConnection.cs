@@ -354,7 +354,7 @@ namespace Power_BI_Helper_Application
         }
 
         /// <summary>
-        /// Connetion to Power BI Desktop model
+        /// Connection to Power BI Desktop model
         /// </summary>
         private void ConnectToModel()
         {

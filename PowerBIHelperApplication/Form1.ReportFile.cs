@@ -388,7 +388,7 @@ ul, #myUL {
                     tabMenu.TabPages["tabPageCompare"].Enabled = true;
                     btnExport.Enabled = btnExportMetadata.Enabled = btnDocExport.Enabled = true;
                     groupBox1.Enabled = true;
-                    rbCanbeHidden.Checked = true;
+                    rbCanBeHidden.Checked = true;
                     // Only a report that is not a live connection lets columns be hidden; deleting
                     // stays off in both branches.
                     if (lblConnectionMode.Text != "Live Connection")
@@ -727,19 +727,19 @@ ul, #myUL {
                 }
 
                 //Add data to compare files
-                Shared_Objects.dtPages1ndFile = Shared_Objects.dtPages.Copy();
+                Shared_Objects.dtPages1stFile = Shared_Objects.dtPages.Copy();
                 dgvPages1stFile.ReadOnly = true;
-                dgvPages1stFile.DataSource = Shared_Objects.dtPages1ndFile;
+                dgvPages1stFile.DataSource = Shared_Objects.dtPages1stFile;
                 dgvPages1stFile.ClearSelection();
 
-                Shared_Objects.dtVisuals1ndFile = Shared_Objects.dtVisuals.Copy();
+                Shared_Objects.dtVisuals1stFile = Shared_Objects.dtVisuals.Copy();
                 dgvVisuals1stFile.ReadOnly = true;
-                dgvVisuals1stFile.DataSource = Shared_Objects.dtVisuals1ndFile;
+                dgvVisuals1stFile.DataSource = Shared_Objects.dtVisuals1stFile;
                 dgvVisuals1stFile.ClearSelection();
 
-                Shared_Objects.dtBookmarks1ndFile = Shared_Objects.dtBookmarks.Copy();
+                Shared_Objects.dtBookmarks1stFile = Shared_Objects.dtBookmarks.Copy();
                 dgvBookmarks1stFile.ReadOnly = true;
-                dgvBookmarks1stFile.DataSource = Shared_Objects.dtBookmarks1ndFile;
+                dgvBookmarks1stFile.DataSource = Shared_Objects.dtBookmarks1stFile;
                 dgvBookmarks1stFile.ClearSelection();
             }
             catch (Exception ex)

@@ -489,12 +489,12 @@ namespace Power_BI_Helper_Application
 
                     row["Dashboards"] = dashboards.Value.Count;
 
-                    foreach (var dasbhoard in dashboards.Value)
+                    foreach (var dashboard in dashboards.Value)
                     {
                         DataRow rowdashboard = dtDashboards.NewRow();
-                        rowdashboard["Name"] = dasbhoard.DisplayName;
-                        rowdashboard["ID"] = dasbhoard.Id;
-                        rowdashboard["EmbedUrl"] = dasbhoard.EmbedUrl;
+                        rowdashboard["Name"] = dashboard.DisplayName;
+                        rowdashboard["ID"] = dashboard.Id;
+                        rowdashboard["EmbedUrl"] = dashboard.EmbedUrl;
                         rowdashboard["Group"] = group.Name;
                         rowdashboard["GroupId"] = group.Id;
                         dtDashboards.Rows.Add(rowdashboard);

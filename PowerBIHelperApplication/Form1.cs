@@ -503,7 +503,7 @@ namespace Power_BI_Helper_Application
         private System.Windows.Forms.Button btnMAExportMeta;
         private System.Windows.Forms.Label label60;
         private System.Windows.Forms.GroupBox groupBox1;
-        private System.Windows.Forms.RadioButton rbCanbeHidden;
+        private System.Windows.Forms.RadioButton rbCanBeHidden;
         private System.Windows.Forms.Panel panel1;
         private System.Windows.Forms.ContextMenuStrip cmsNotUsedCol;
         private System.Windows.Forms.ToolStripMenuItem miDeleteColumn;
@@ -648,7 +648,7 @@ namespace Power_BI_Helper_Application
         private System.Windows.Forms.Button btnToWS;
         private System.Windows.Forms.Button btnDefaultDoc;
         private System.Windows.Forms.ToolStripMenuItem miFormatAll1;
-        private System.Windows.Forms.ToolStripMenuItem miFormalAll2;
+        private System.Windows.Forms.ToolStripMenuItem miFormatAll2;
         private System.Windows.Forms.ToolStripMenuItem miFormatAll3;
         private System.Windows.Forms.TableLayoutPanel tableLayoutPanel122;
         private System.Windows.Forms.Label label87;
@@ -716,7 +716,7 @@ namespace Power_BI_Helper_Application
         private System.Windows.Forms.TableLayoutPanel tableLayoutPanel65;
         private System.Windows.Forms.DataGridView dgvRLMeasures;
         private System.Windows.Forms.TextBox tbRLMeasure;
-        private System.Windows.Forms.TextBox tbLiveSoure;
+        private System.Windows.Forms.TextBox tbLiveSource;
         private System.Windows.Forms.TabPage tabPage6;
         private System.Windows.Forms.TableLayoutPanel tableLayoutPanel134;
         private System.Windows.Forms.ComboBox cmbModelsList2;

@@ -19,9 +19,9 @@ namespace Power_BI_Helper_Application
         /// <summary>
         /// Copies of the open report's tables, shown as the first file on the compare tab.
         /// </summary>
-        public static DataTable dtPages1ndFile = new DataTable();
-        public static DataTable dtVisuals1ndFile = new DataTable();
-        public static DataTable dtBookmarks1ndFile = new DataTable();
+        public static DataTable dtPages1stFile = new DataTable();
+        public static DataTable dtVisuals1stFile = new DataTable();
+        public static DataTable dtBookmarks1stFile = new DataTable();
 
         /// <summary>
         /// Pages, visuals and bookmarks of the report it is compared with.

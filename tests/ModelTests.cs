@@ -334,7 +334,7 @@ namespace PowerBIHelper.Tests
                     Assert.Equal("Live Connection", Ui.Get<Label>(form, "lblConnectionMode").Text);
                     Assert.Equal(3, Ui.Get<DataGridView>(form, "dgvTables").Rows.Count);
                     Assert.Equal(2, Ui.Get<DataGridView>(form, "dgvMeasures").Rows.Count);
-                    Assert.Contains("localhost:" + model.Port, Ui.Get<TextBox>(form, "tbLiveSoure").Text);
+                    Assert.Contains("localhost:" + model.Port, Ui.Get<TextBox>(form, "tbLiveSource").Text);
                 });
                 string text = ExportDocument(form, Path.Combine(TestFiles.Folder, "Live.htm"));
                 Assert.Contains("List of Report Level Measures:", text);
