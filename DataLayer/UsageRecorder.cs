@@ -108,7 +108,7 @@ namespace Data_Layer
 
                         // Every lookup helper opens its own connection, so all values are gathered
                         // before this connection is opened.
-                        var dmv = GetDMVNameID(name);
+                        var dmvID = GetDMVNameID(name);
                         var q = "INSERT INTO [DMVSelectionLog] ([IP], [PublicIP], [Date], [UserID], [DMVid], [Version]) VALUES(@ip, @publicIP, @date, @userID, @dmvID, @version);";
                         var ip = GetIP();
                         var publicIP = GetPublicIP();
@@ -121,7 +121,7 @@ namespace Data_Layer
                         cmd.Parameters.AddWithValue("@publicIP", DbValue(publicIP));
                         cmd.Parameters.AddWithValue("@date", date);
                         cmd.Parameters.AddWithValue("@userID", userID);
-                        cmd.Parameters.AddWithValue("@dmvID", dmv);
+                        cmd.Parameters.AddWithValue("@dmvID", dmvID);
                         cmd.Parameters.AddWithValue("@version", version ?? string.Empty);
 
                         cmd.ExecuteNonQuery();
@@ -161,9 +161,9 @@ namespace Data_Layer
 
                 // ExecuteScalar returns null when no row matches, and the cast to int? keeps that
                 // null.
-                var k = (int?)cmd.ExecuteScalar();
+                var id = (int?)cmd.ExecuteScalar();
 
-                if (k == null)
+                if (id == null)
                 {
                     // The new ID is read back with a second SELECT, not returned by the insert.
                     InsertMacID(mac);
@@ -172,16 +172,16 @@ namespace Data_Layer
                     cmd = new SqlCommand(q, con);
                     cmd.Parameters.AddWithValue("@mac", DbValue(mac));
 
-                    k = (int?)cmd.ExecuteScalar();
+                    id = (int?)cmd.ExecuteScalar();
 
                     con.Close();
 
-                    return k.Value;
+                    return id.Value;
                 }
 
                 con.Close();
 
-                return k.Value;
+                return id.Value;
             }
             catch (Exception) { }
 
@@ -192,7 +192,7 @@ namespace Data_Layer
         /// Failures are swallowed. The caller's re-select then finds no row, and the method returns
         /// 0.
         /// </summary>
-        private static void InsertMacID(string ID)
+        private static void InsertMacID(string mac)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace Data_Layer
 
                 var q = "INSERT INTO [User] ([MacID]) VALUES(@mac)";
                 var cmd = new SqlCommand(q, con);
-                cmd.Parameters.AddWithValue("@mac", DbValue(ID));
+                cmd.Parameters.AddWithValue("@mac", DbValue(mac));
 
                 cmd.ExecuteNonQuery();
 
@@ -261,12 +261,12 @@ namespace Data_Layer
         {
             try
             {
-                var v = (new WebClient()).DownloadString("http://icanhazip.com");
+                var address = (new WebClient()).DownloadString("http://icanhazip.com");
 
                 // Removes the trailing newline from the response body.
-                v = v.Trim();
+                address = address.Trim();
 
-                return v;
+                return address;
             }
             catch (Exception) { }
 
@@ -289,9 +289,9 @@ namespace Data_Layer
                 var cmd = new SqlCommand(q, con);
                 cmd.Parameters.AddWithValue("@name", name ?? string.Empty);
 
-                var k = (int?)cmd.ExecuteScalar();
+                var id = (int?)cmd.ExecuteScalar();
 
-                if (k == null)
+                if (id == null)
                 {
                     // The same command is reused, so the @name parameter carries over to the
                     // INSERT and the re-select.
@@ -301,16 +301,16 @@ namespace Data_Layer
 
                     cmd.CommandText = q;
 
-                    var x = (int)cmd.ExecuteScalar();
+                    var newID = (int)cmd.ExecuteScalar();
 
                     con.Close();
 
-                    return x;
+                    return newID;
                 }
 
                 con.Close();
 
-                return k.Value;
+                return id.Value;
             }
             catch (Exception) { }
 

@@ -36,14 +36,14 @@ namespace Power_BI_Helper_Application
             FolderBrowserDialog fd = new FolderBrowserDialog();
             if(fd.ShowDialog() == DialogResult.OK)
             {
-                string s = fd.SelectedPath;
+                string folder = fd.SelectedPath;
                 // A trailing backslash is kept on the path because the export joins it to file
                 // names by plain concatenation.
-                if (!s.EndsWith("\\"))
+                if (!folder.EndsWith("\\"))
                 {
-                    s = s + "\\";
+                    folder = folder + "\\";
                 }
-                this.tbAuditPath.Text = s;
+                this.tbAuditPath.Text = folder;
             }
         }
 
@@ -59,9 +59,9 @@ namespace Power_BI_Helper_Application
                 Settings.Default["ApplicationID"] = this.txtApplicationId1.Text;
             }
 
-            foreach (SettingsPropertyValue properties in Settings.Default.PropertyValues)
+            foreach (SettingsPropertyValue property in Settings.Default.PropertyValues)
             {
-                if (properties.IsDirty)
+                if (property.IsDirty)
                 {
                     unSavedSettings = true;
                     break;
@@ -111,11 +111,11 @@ namespace Power_BI_Helper_Application
                     // Because \w* can match zero characters, this pattern matches wherever the
                     // escaped term appears as a substring. So "part" matches "partitions".
                     var reg = new Regex(@"\w*" + Regex.Escape(term) + @"\w*");
-                    var r = results.Where(row => reg.Match(row.Field<string>("Name").ToLower()).Success || reg.Match(row.Field<string>("Description").ToLower()).Success);
+                    var matches = results.Where(row => reg.Match(row.Field<string>("Name").ToLower()).Success || reg.Match(row.Field<string>("Description").ToLower()).Success);
                     // Intersecting after each term keeps only rows that contain every term (AND),
                     // either in Name or in Description. The query is lazy and is only evaluated by
                     // the Count and CopyToDataTable calls below.
-                    results = results.Intersect(r);
+                    results = results.Intersect(matches);
                 }
 
                 // CopyToDataTable throws on an empty sequence. When nothing matches, an empty
@@ -143,7 +143,7 @@ namespace Power_BI_Helper_Application
                 return;
             }
 
-            String startConts = start.ToString("yyyy-MM-dd");
+            String startText = start.ToString("yyyy-MM-dd");
 
             String[] headers = {
                 "Id", "RecordType", "CreationTime", "Operation", "OrganizationId", "UserType",
@@ -170,7 +170,7 @@ namespace Power_BI_Helper_Application
             {
                 // FileMode.Create truncates any archive that already exists for the same date
                 // range.
-                zipToOpen = new FileStream(path + "AuditLog from " + startConts + " to " + end.ToString("yyyy-MM-dd") + ".zip", FileMode.Create, FileAccess.ReadWrite);
+                zipToOpen = new FileStream(path + "AuditLog from " + startText + " to " + end.ToString("yyyy-MM-dd") + ".zip", FileMode.Create, FileAccess.ReadWrite);
             }
 
             // The maximum is days + 1 because the loop runs from days down to 0 inclusive. For
@@ -219,9 +219,9 @@ namespace Power_BI_Helper_Application
                             // which is closed once after the loop.
                             using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update, true))
                             {
-                                ZipArchiveEntry readmeEntry = archive.CreateEntry(filename);
+                                ZipArchiveEntry csvEntry = archive.CreateEntry(filename);
 
-                                using (StreamWriter writer = new StreamWriter(readmeEntry.Open()))
+                                using (StreamWriter writer = new StreamWriter(csvEntry.Open()))
                                 {
                                     writer.Write(GetCSVFromEventEntities(response, headers).ToString());
                                 }
@@ -394,21 +394,21 @@ namespace Power_BI_Helper_Application
 
             //Calculated table
             if (pc.Count == 0 || pc.First().SourceType != PartitionSourceType.Calculated) return false;
-            var ex = ((CalculatedPartitionSource)pc.First().Source).Expression;
-            var formatted = GetDaxFormat(ex);
+            var expression = ((CalculatedPartitionSource)pc.First().Source).Expression;
+            var formatted = GetDaxFormat(expression);
             ((CalculatedPartitionSource)pc.First().Source).Expression = formatted;
             return true;
         }
 
-        private string GetDaxFormat(string ex)
+        private string GetDaxFormat(string expression)
         {
             // Null or empty expressions skip the service and come back as "", so an absent
             // expression is written back as an empty string.
-            if (!string.IsNullOrEmpty(ex))
+            if (!string.IsNullOrEmpty(expression))
             {
                 // The async formatter is run on the thread pool and then blocked on with .Result.
                 // Calling this from the UI thread freezes the form until the service replies.
-                var task = Task.Run(() => FormatExpressionAsync(ex));
+                var task = Task.Run(() => FormatExpressionAsync(expression));
                 return task.Result;
             }
             return "";
@@ -428,11 +428,11 @@ namespace Power_BI_Helper_Application
 
         private DialogResult MessageBoxAskSaveDaxFormat()
         {
-            string m1 = "For columns and tables, " +
+            string message = "For columns and tables, " +
                    "saving the formatted expression(s) to file may require a refresh in Power BI Desktop.\n\n" +
                    "Yes: Change expression(s) in the Power BI file\n" +
                    "No: Only display formatted expression(s) in Power BI Helper";
-            return MessageBox.Show(m1, "Do you want to save the expression(s) to file?", MessageBoxButtons.YesNo);
+            return MessageBox.Show(message, "Do you want to save the expression(s) to file?", MessageBoxButtons.YesNo);
         }
 
         /// <summary>  

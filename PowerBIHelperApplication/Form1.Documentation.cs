@@ -26,13 +26,13 @@ namespace Power_BI_Helper_Application
         {
             try
             {
-                string temp = "<hr></hr>";
-                temp = temp + "<br></br>";
-                temp = temp + "<h3>" + "<div>List of Tables:</div>" + "</h3>";
-                temp = temp + "<br></br>";
+                string heading = "<hr></hr>";
+                heading = heading + "<br></br>";
+                heading = heading + "<h3>" + "<div>List of Tables:</div>" + "</h3>";
+                heading = heading + "<br></br>";
                 // An empty name is passed as the only column to remove, so every column is kept.
                 // The Source column is wrapped in pre.
-                htmlOutput = htmlOutput + temp + ExportDatatableToHtml(Shared_Objects.dtTables, new string[] { "" }, new string[] {  "Source"});
+                htmlOutput = htmlOutput + heading + ExportDatatableToHtml(Shared_Objects.dtTables, new string[] { "" }, new string[] {  "Source"});
             }
             catch (Exception ex)
             {
@@ -96,12 +96,12 @@ namespace Power_BI_Helper_Application
         /// </summary>
         private void ColourRelationships()
         {
-            foreach (DataGridViewRow dgv in dgvRelationships.Rows)
+            foreach (DataGridViewRow row in dgvRelationships.Rows)
             {
-                if (dgv.Cells["CrossFilteringBehavior"].Value.ToString() == "BothDirections")
-                    dgv.DefaultCellStyle.BackColor = Color.Red;
-                else if(!(bool)dgv.Cells["IsActive"].Value)
-                    dgv.DefaultCellStyle.BackColor = Color.Orange;
+                if (row.Cells["CrossFilteringBehavior"].Value.ToString() == "BothDirections")
+                    row.DefaultCellStyle.BackColor = Color.Red;
+                else if(!(bool)row.Cells["IsActive"].Value)
+                    row.DefaultCellStyle.BackColor = Color.Orange;
             }
         }
 
@@ -406,18 +406,18 @@ namespace Power_BI_Helper_Application
                 // Only the first partition of each table is checked, and only for the first
                 // database. The set holds each mode once, so a count of 1 means every table shares
                 // a single mode.
-                HashSet<ModeType> ModesHas = new HashSet<ModeType>();
+                HashSet<ModeType> modes = new HashSet<ModeType>();
                 foreach (Microsoft.AnalysisServices.Tabular.Table t in server.Databases[0].Model.Tables)
                 {
-                    ModesHas.Add(t.Partitions[0].Mode);
+                    modes.Add(t.Partitions[0].Mode);
                 }
-                if (ModesHas.Count == 1)
+                if (modes.Count == 1)
                 {
-                    if (ModesHas.Single() == ModeType.DirectQuery)
+                    if (modes.Single() == ModeType.DirectQuery)
                     {
                         lblConnectionMode.Text = ModeType.DirectQuery.ToString();
                     }
-                    else if (ModesHas.Single() == ModeType.Import && server.Databases[0].Model.Expressions.Count <= 1)
+                    else if (modes.Single() == ModeType.Import && server.Databases[0].Model.Expressions.Count <= 1)
                     {
                         lblConnectionMode.Text = ModeType.Import.ToString();
                     }
@@ -478,9 +478,9 @@ namespace Power_BI_Helper_Application
             // DoWork only builds the htmlOutput string. The file is written in RunWorkerCompleted,
             // after every section has been added.
             bw1.DoWork += new DoWorkEventHandler(
-                delegate (object send, DoWorkEventArgs ev)
+                delegate (object sender, DoWorkEventArgs e)
                 {
-                    BackgroundWorker bw = send as BackgroundWorker;
+                    BackgroundWorker bw = sender as BackgroundWorker;
                     #region aboutPBIH
                     string aboutPBIH = "<br></br>" + "<h1>" + "<div>Power BI Documentation</div>" + "</h1>" +
                     "<br></br>" + "<hr></hr>";
@@ -620,7 +620,7 @@ namespace Power_BI_Helper_Application
                 }
             );
             bw1.ProgressChanged += new ProgressChangedEventHandler(
-                delegate (object send1, ProgressChangedEventArgs ev1)
+                delegate (object sender, ProgressChangedEventArgs e)
                 {
                     pro.Increment(1);
                 }
@@ -629,12 +629,12 @@ namespace Power_BI_Helper_Application
             // This runs on the UI thread after DoWork finishes. The tree-view script and the
             // closing tags must be added last so the page stays well formed.
             bw1.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
-                delegate (object send2, RunWorkerCompletedEventArgs ev2)
+                delegate (object sender, RunWorkerCompletedEventArgs e)
                 {
                     // A failed export writes no document and shows its error.
-                    if (ev2.Error != null)
+                    if (e.Error != null)
                     {
-                        pro.Done(ev2.Error.Message);
+                        pro.Done(e.Error.Message);
                         return;
                     }
                     #region EndOfFile
@@ -650,8 +650,8 @@ namespace Power_BI_Helper_Application
         }
         private DataTable GetPartitionTable()
         {
-            string partDax = "select [Name], QueryDefinition from $system.TMSCHEMA_PARTITIONS";
-            return GetTableFromDB(partDax);
+            string query = "select [Name], QueryDefinition from $system.TMSCHEMA_PARTITIONS";
+            return GetTableFromDB(query);
         }
 
         /// <summary>
@@ -807,13 +807,13 @@ namespace Power_BI_Helper_Application
             else
             {
                 htmlOutput = string.Empty;
-                string file = "<hr></hr>" + "<br></br>" + "<h1>" + "<div>Power BI Service Documentation for : " + EncodeHtml(username) + "</div>" + "</h1>" +
+                string header = "<hr></hr>" + "<br></br>" + "<h1>" + "<div>Power BI Service Documentation for : " + EncodeHtml(username) + "</div>" + "</h1>" +
                         "<br></br>";
-                file = file + "<h2>" +
+                header = header + "<h2>" +
                     "<div>Generated by <a href=\"http://pelnelio.example/power-bi-helper\">Power BI Helper</a> (Copyright &copy; <a href=\"http://pelnelio.example\">PELNELIO</a>)."
                     + "</div>" + "<br></br>" + "<div>Date: " + DateTime.Now.ToString() + "</div>" + "<br></br>" + "</h2>";
 
-                htmlOutput = htmlOutput + "<html>" + GenerateStyleString() + "<body>" + file;
+                htmlOutput = htmlOutput + "<html>" + GenerateStyleString() + "<body>" + header;
                 
                 if (htmlOutWS.Checked)
                 {

@@ -85,17 +85,17 @@ namespace Power_BI_Helper_Application
                 string sql = "select * from $system.discover_calc_dependency where referenced_object='" + CalcName.Replace("'", "''") + "'";
                 DataTable dtDependency = GetTableFromDB(sql);
 
-                TreeNode Parent = new TreeNode("Measure: " + CalcName);
+                TreeNode root = new TreeNode("Measure: " + CalcName);
                 TreeView tv = new TreeView();
-                tv.Nodes.Add(Parent);
+                tv.Nodes.Add(root);
 
                 foreach (DataRow dr in dtDependency.Rows)
                 {
                     string Type = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(dr["object_type"].ToString().ToLower());
-                    GetMeasureReverseDependency(dr["object"].ToString(), Type, Parent);
+                    GetMeasureReverseDependency(dr["object"].ToString(), Type, root);
                 }
 
-                return Parent;
+                return root;
             }
             catch (Exception ex)
             {
@@ -108,8 +108,8 @@ namespace Power_BI_Helper_Application
             string sql = "select * from $system.discover_calc_dependency where referenced_object='" + CalcName.Replace("'", "''") + "'";
             DataTable dtDependency = GetTableFromDB(sql);
 
-            TreeNode Parent = new TreeNode(Type + ": " + CalcName);
-            parent.Nodes.Add(Parent);
+            TreeNode node = new TreeNode(Type + ": " + CalcName);
+            parent.Nodes.Add(node);
 
 
             if (dtDependency.Rows.Count != 0)
@@ -118,13 +118,13 @@ namespace Power_BI_Helper_Application
                 {
                     string NewType = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(dr["object_type"].ToString().ToLower());
                     string NewLabel = NewType + ": " + dr["object"].ToString();
-                    if (!Parent.FullPath.Split('\\').Contains(NewLabel))
+                    if (!node.FullPath.Split('\\').Contains(NewLabel))
                     {
-                        GetMeasureReverseDependency(dr["object"].ToString(), NewType, Parent);
+                        GetMeasureReverseDependency(dr["object"].ToString(), NewType, node);
                     }
                     else
                     {
-                        Parent.Nodes.Add(new TreeNode(NewLabel + " ..."));
+                        node.Nodes.Add(new TreeNode(NewLabel + " ..."));
                     }
                 }
             }
@@ -139,9 +139,9 @@ namespace Power_BI_Helper_Application
                 DataTable dtDependency = GetTableFromDB(sql);
 
                 string label = "Measure: " + CalcName;
-                TreeNode Parent = new TreeNode(label);
+                TreeNode root = new TreeNode(label);
                 TreeView tv = new TreeView();
-                tv.Nodes.Add(Parent);
+                tv.Nodes.Add(root);
 
                 if (dtDependency.Rows.Count != 0)
                 {
@@ -149,10 +149,10 @@ namespace Power_BI_Helper_Application
                     {
                         string Type = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(dr["referenced_object_type"].ToString().ToLower());
 
-                        GetMeasureDependency(dr["referenced_object"].ToString(), Type, dr["referenced_table"].ToString(), Parent);
+                        GetMeasureDependency(dr["referenced_object"].ToString(), Type, dr["referenced_table"].ToString(), root);
                     }
                 }
-                return Parent;
+                return root;
             }
             catch (Exception ex)
             {
@@ -170,8 +170,8 @@ namespace Power_BI_Helper_Application
             if (Type != "Table")
                 label += " (Table: " + Table + ")";
 
-            TreeNode Parent = new TreeNode(label);
-            parent.Nodes.Add(Parent);
+            TreeNode node = new TreeNode(label);
+            parent.Nodes.Add(node);
 
 
             if (dtDependency.Rows.Count != 0)
@@ -185,13 +185,13 @@ namespace Power_BI_Helper_Application
                     if (NewType != "Table")
                         NewLabel += " (Table: " + NewTable + ")";
 
-                    if (!Parent.FullPath.Split('\\').Contains(NewLabel))
+                    if (!node.FullPath.Split('\\').Contains(NewLabel))
                     {
-                        GetMeasureDependency(NewCalcName, NewType, NewTable, Parent);
+                        GetMeasureDependency(NewCalcName, NewType, NewTable, node);
                     }
                     else
                     {
-                        Parent.Nodes.Add(new TreeNode(NewLabel + "   ..."));
+                        node.Nodes.Add(new TreeNode(NewLabel + "   ..."));
                     }
                 }
             }
@@ -207,35 +207,35 @@ namespace Power_BI_Helper_Application
             }
             else
             {
-                string sb = "<ul id=\"myUL\">\r\n";
-                sb += "<li><span class=\"caret\">" + System.Net.WebUtility.HtmlEncode(tn.Text) + "</span><span class=\"dropDownCaret\">\r\n";
-                sb += "<ul class=\"nested\">\r\n";
-                sb += TreeNodeToULRecursion(tn);
-                sb += "</ul></span></li>\r\n";
-                sb += "</ul>";
+                string html = "<ul id=\"myUL\">\r\n";
+                html += "<li><span class=\"caret\">" + System.Net.WebUtility.HtmlEncode(tn.Text) + "</span><span class=\"dropDownCaret\">\r\n";
+                html += "<ul class=\"nested\">\r\n";
+                html += TreeNodeToULRecursion(tn);
+                html += "</ul></span></li>\r\n";
+                html += "</ul>";
 
-                return sb;
+                return html;
             }
         }
 
         private string TreeNodeToULRecursion(TreeNode tn)
         {
-            string sb = "";
+            string html = "";
             foreach (TreeNode child in tn.Nodes)
             {
                 if (child.Nodes.Count == 0)
                 {
-                    sb += "<li>" + System.Net.WebUtility.HtmlEncode(child.Text) + "</li>\r\n";
+                    html += "<li>" + System.Net.WebUtility.HtmlEncode(child.Text) + "</li>\r\n";
                 }
                 else
                 {
-                    sb += "<li><span class=\"caret\">" + System.Net.WebUtility.HtmlEncode(child.Text) + "</span>\r\n";
-                    sb += "<ul class=\"nested\">\r\n";
-                    sb += TreeNodeToULRecursion(child);
-                    sb += "</ul></li>\r\n";
+                    html += "<li><span class=\"caret\">" + System.Net.WebUtility.HtmlEncode(child.Text) + "</span>\r\n";
+                    html += "<ul class=\"nested\">\r\n";
+                    html += TreeNodeToULRecursion(child);
+                    html += "</ul></li>\r\n";
                 }
             }
-            return sb;
+            return html;
         }
 
 

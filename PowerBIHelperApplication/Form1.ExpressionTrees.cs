@@ -51,13 +51,13 @@ namespace Power_BI_Helper_Application
                     {
                         if (!t.IsHidden)
                         {
-                            foreach (Measure exp in t.Measures)
+                            foreach (Measure measure in t.Measures)
                             {
-                                if (exp.Name == match.Groups["field"].Value)
+                                if (measure.Name == match.Groups["field"].Value)
                                 {
                                     found = true;
-                                    TreeNode tnReport = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
-                                    GetExpressionTree(exp, tnReport);
+                                    TreeNode childNode = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
+                                    GetExpressionTree(measure, childNode);
                                 }
                             }
                         }
@@ -69,13 +69,13 @@ namespace Power_BI_Helper_Application
                     // column.
                     if (strTable != ".")
                     {
-                        foreach (Measure exp in m.Table.Model.Tables[strTable].Measures)
+                        foreach (Measure measure in m.Table.Model.Tables[strTable].Measures)
                         {
-                            if (exp.Name == match.Groups["field"].Value)
+                            if (measure.Name == match.Groups["field"].Value)
                             {
                                 found = true;
-                                TreeNode tnReport = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
-                                GetExpressionTree(exp, tnReport);
+                                TreeNode childNode = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
+                                GetExpressionTree(measure, childNode);
                             }
                         }
                     }
@@ -99,13 +99,13 @@ namespace Power_BI_Helper_Application
                                         // leaf node that shows its table.
                                         if (col.GetType() == typeof(CalculatedColumn))
                                         {
-                                            TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
-                                            GetColumnExpressionTree((CalculatedColumn)col, tnReport);
+                                            TreeNode childNode = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
+                                            GetColumnExpressionTree((CalculatedColumn)col, childNode);
                                         }
                                         else
                                         {
-                                            TreeNode tnReport = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
-                                            tnReport.Nodes.Add("Table: " + col.Table.Name);
+                                            TreeNode childNode = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
+                                            childNode.Nodes.Add("Table: " + col.Table.Name);
                                         }
                                     }
                                 }
@@ -122,13 +122,13 @@ namespace Power_BI_Helper_Application
                                 {
                                     if (col.GetType() == typeof(CalculatedColumn))
                                     {
-                                        TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
-                                        GetColumnExpressionTree((CalculatedColumn)col, tnReport);
+                                        TreeNode childNode = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
+                                        GetColumnExpressionTree((CalculatedColumn)col, childNode);
                                     }
                                     else
                                     {
-                                        TreeNode tnReport = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
-                                        tnReport.Nodes.Add("Table: " + col.Table.Name);
+                                        TreeNode childNode = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
+                                        childNode.Nodes.Add("Table: " + col.Table.Name);
                                     }
                                 }
                             }
@@ -144,7 +144,7 @@ namespace Power_BI_Helper_Application
         /// and columns by their names as strings. A calculated column is passed with its
         /// expression, which then stands for the measure's.
         /// </summary>
-        private void GetExpressionTreeText(string m, TreeNode tn, string mExpression = null)
+        private void GetExpressionTreeText(string name, TreeNode tn, string expression = null)
         {
             string pattern = @"(?<table>'[^']*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
 
@@ -153,13 +153,13 @@ namespace Power_BI_Helper_Application
             if (tn == null)
             {
                 this.tvwMeasureDependency.Nodes.Clear();
-                tn = this.tvwMeasureDependency.Nodes.Add("Measure: " + m);
+                tn = this.tvwMeasureDependency.Nodes.Add("Measure: " + name);
             }
 
-            // Without a given expression, First() requires a row in dtMeasures whose Name equals m.
+            // Without a given expression, First() requires a row in dtMeasures with that name.
             // With no such row it throws rather than returning an empty tree.
-            mExpression = mExpression ?? dtMeasures.AsEnumerable().Where(x => x["Name"].ToString() == m).Select(x => x["Expression"].ToString()).First();
-            MatchCollection matches = rgx.Matches(mExpression);
+            expression = expression ?? dtMeasures.AsEnumerable().Where(x => x["Name"].ToString() == name).Select(x => x["Expression"].ToString()).First();
+            MatchCollection matches = rgx.Matches(expression);
             List<string> usedCols = new List<string>();
 
             //search Measures
@@ -172,12 +172,12 @@ namespace Power_BI_Helper_Application
                     string mSearch = match.Groups["field"].Value;
                     // Unqualified references match a measure name in any table. Qualified
                     // references below must also match the Table column.
-                    int m1cnt = dtMeasures.AsEnumerable().Where(x => x["Name"].ToString() == mSearch).Count();
-                    if (m1cnt > 0)
+                    int measureCount = dtMeasures.AsEnumerable().Where(x => x["Name"].ToString() == mSearch).Count();
+                    if (measureCount > 0)
                     {
                         found = true;
-                        TreeNode tnReport = tn.Nodes.Add("Measure: " + mSearch);
-                        GetExpressionTreeText(mSearch, tnReport);
+                        TreeNode childNode = tn.Nodes.Add("Measure: " + mSearch);
+                        GetExpressionTreeText(mSearch, childNode);
                     }
                 }
                 else
@@ -185,12 +185,12 @@ namespace Power_BI_Helper_Application
                     if (strTable != ".")
                     {
                         string mSearch = match.Groups["field"].Value;
-                        int m1cnt = dtMeasures.AsEnumerable().Where(x => x["Table"].ToString() == strTable).Where(x => x["Name"].ToString() == mSearch).Count();
-                        if (m1cnt > 0)
+                        int measureCount = dtMeasures.AsEnumerable().Where(x => x["Table"].ToString() == strTable).Where(x => x["Name"].ToString() == mSearch).Count();
+                        if (measureCount > 0)
                         {
                             found = true;
-                            TreeNode tnReport = tn.Nodes.Add("Measure: " + mSearch);
-                            GetExpressionTreeText(mSearch, tnReport);
+                            TreeNode childNode = tn.Nodes.Add("Measure: " + mSearch);
+                            GetExpressionTreeText(mSearch, childNode);
                         }
                     }
                 }
@@ -199,21 +199,21 @@ namespace Power_BI_Helper_Application
                     if (strTable.Trim() == string.Empty)
                     {
                         string colSearch = match.Groups["field"].Value;
-                        int cols1 = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Name"].ToString() == colSearch).Count();
-                        if (cols1 > 0)
+                        int columnCount = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Name"].ToString() == colSearch).Count();
+                        if (columnCount > 0)
                         {
                             string colType = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Name"].ToString() == colSearch).Select(x => x["Type"].ToString()).First();
                             if (colType == "Calculated Column")
                             {
                                 string colExpression = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Name"].ToString() == colSearch).Select(x => x["Expression"].ToString()).First();
-                                TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + colSearch);
-                                GetExpressionTreeText(colSearch, tnReport, colExpression);
+                                TreeNode childNode = tn.Nodes.Add("Calculated Column: " + colSearch);
+                                GetExpressionTreeText(colSearch, childNode, colExpression);
                             }
                             else
                             {
                                 string colTable = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Name"].ToString() == colSearch).Select(x => x["Table"].ToString()).First();
-                                TreeNode tnReport = tn.Nodes.Add("Column: " + colSearch);
-                                tnReport.Nodes.Add("Table: " + colTable);
+                                TreeNode childNode = tn.Nodes.Add("Column: " + colSearch);
+                                childNode.Nodes.Add("Table: " + colTable);
                             }
                         }
                     }
@@ -225,21 +225,21 @@ namespace Power_BI_Helper_Application
                             // In dtColumns the owning table is read from "Table Name", while
                             // dtMeasures uses "Table"; the two lookups depend on those differing
                             // column names.
-                            int cols1 = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Table Name"].ToString() == strTable).Where(x => x["Name"].ToString() == colSearch).Count();
-                            if (cols1 > 0)
+                            int columnCount = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Table Name"].ToString() == strTable).Where(x => x["Name"].ToString() == colSearch).Count();
+                            if (columnCount > 0)
                             {
                                 string colType = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Table Name"].ToString() == strTable).Where(x => x["Name"].ToString() == colSearch).Select(x => x["Type"].ToString()).First();
                                 if (colType == "Calculated Column")
                                 {
                                     string colExpression = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Table Name"].ToString() == strTable).Where(x => x["Name"].ToString() == colSearch).Select(x => x["Expression"].ToString()).First();
-                                    TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + colSearch);
-                                    GetExpressionTreeText(colSearch, tnReport, colExpression);
+                                    TreeNode childNode = tn.Nodes.Add("Calculated Column: " + colSearch);
+                                    GetExpressionTreeText(colSearch, childNode, colExpression);
                                 }
                                 else
                                 {
                                     string colTable = Shared_Objects.dtColumns.AsEnumerable().Where(x => x["Table Name"].ToString() == strTable).Where(x => x["Name"].ToString() == colSearch).Select(x => x["Table Name"].ToString()).First();
-                                    TreeNode tnReport = tn.Nodes.Add("Column: " + colSearch);
-                                    tnReport.Nodes.Add("Table: " + colTable);
+                                    TreeNode childNode = tn.Nodes.Add("Column: " + colSearch);
+                                    childNode.Nodes.Add("Table: " + colTable);
                                 }
                             }
                         }
@@ -252,7 +252,7 @@ namespace Power_BI_Helper_Application
         /// Dependency tree for a calculated column, walking the same measure-then-column order as
         /// GetExpressionTree. Measures it references are expanded with GetExpressionTree.
         /// </summary>
-        private void GetColumnExpressionTree(CalculatedColumn m, TreeNode tn)
+        private void GetColumnExpressionTree(CalculatedColumn column, TreeNode tn)
         {
             string pattern = @"(?<table>'[^']*'|\w*|\.)(\[)(?<field>((?!\]).)*)(\])";
 
@@ -262,10 +262,10 @@ namespace Power_BI_Helper_Application
             // existing tree.
             if (tn == null)
             {
-                tn = this.tvwMeasureDependency.Nodes.Add("Calculated Column: " + m.Name);
+                tn = this.tvwMeasureDependency.Nodes.Add("Calculated Column: " + column.Name);
             }
 
-            MatchCollection matches = rgx.Matches(m.Expression);
+            MatchCollection matches = rgx.Matches(column.Expression);
             List<string> usedCols = new List<string>();
 
             //search Measures
@@ -275,17 +275,17 @@ namespace Power_BI_Helper_Application
                 bool found = false;
                 if (strTable.Trim() == string.Empty)
                 {
-                    foreach (Table t in m.Table.Model.Tables)
+                    foreach (Table t in column.Table.Model.Tables)
                     {
                         if (!t.IsHidden)
                         {
-                            foreach (Measure exp in t.Measures)
+                            foreach (Measure measure in t.Measures)
                             {
-                                if (exp.Name == match.Groups["field"].Value)
+                                if (measure.Name == match.Groups["field"].Value)
                                 {
                                     found = true;
-                                    TreeNode tnReport = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
-                                    GetExpressionTree(exp, tnReport);
+                                    TreeNode childNode = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
+                                    GetExpressionTree(measure, childNode);
                                 }
                             }
                         }
@@ -295,13 +295,13 @@ namespace Power_BI_Helper_Application
                 {
                     if (strTable != ".")
                     {
-                        foreach (Measure exp in m.Table.Model.Tables[strTable].Measures)
+                        foreach (Measure measure in column.Table.Model.Tables[strTable].Measures)
                         {
-                            if (exp.Name == match.Groups["field"].Value)
+                            if (measure.Name == match.Groups["field"].Value)
                             {
                                 found = true;
-                                TreeNode tnReport = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
-                                GetExpressionTree(exp, tnReport);
+                                TreeNode childNode = tn.Nodes.Add("Measure: " + match.Groups["field"].Value);
+                                GetExpressionTree(measure, childNode);
                             }
                         }
                     }
@@ -310,7 +310,7 @@ namespace Power_BI_Helper_Application
                 {
                     if (strTable.Trim() == string.Empty)
                     {
-                        foreach (Table t in m.Table.Model.Tables)
+                        foreach (Table t in column.Table.Model.Tables)
                         {
                             if (!t.IsHidden)
                             {
@@ -320,13 +320,13 @@ namespace Power_BI_Helper_Application
                                     {
                                         if (col.GetType() == typeof(CalculatedColumn))
                                         {
-                                            TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
-                                            GetColumnExpressionTree((CalculatedColumn)col, tnReport);
+                                            TreeNode childNode = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
+                                            GetColumnExpressionTree((CalculatedColumn)col, childNode);
                                         }
                                         else
                                         {
-                                            TreeNode tnReport = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
-                                            tnReport.Nodes.Add("Table: " + col.Table.Name);
+                                            TreeNode childNode = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
+                                            childNode.Nodes.Add("Table: " + col.Table.Name);
                                         }
                                     }
                                 }
@@ -337,19 +337,19 @@ namespace Power_BI_Helper_Application
                     {
                         if (strTable != ".")
                         {
-                            foreach (Column col in m.Table.Model.Tables[strTable].Columns)
+                            foreach (Column col in column.Table.Model.Tables[strTable].Columns)
                             {
                                 if (col.Name == match.Groups["field"].Value)
                                 {
                                     if (col.GetType() == typeof(CalculatedColumn))
                                     {
-                                        TreeNode tnReport = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
-                                        GetColumnExpressionTree((CalculatedColumn)col, tnReport);
+                                        TreeNode childNode = tn.Nodes.Add("Calculated Column: " + match.Groups["field"].Value);
+                                        GetColumnExpressionTree((CalculatedColumn)col, childNode);
                                     }
                                     else
                                     {
-                                        TreeNode tnReport = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
-                                        tnReport.Nodes.Add("Table: " + col.Table.Name);
+                                        TreeNode childNode = tn.Nodes.Add("Column: " + match.Groups["field"].Value);
+                                        childNode.Nodes.Add("Table: " + col.Table.Name);
                                     }
                                 }
                             }
@@ -384,8 +384,8 @@ namespace Power_BI_Helper_Application
 
             // Only partitions with a positive ExpressionSourceID are returned, so only partitions
             // that point at a shared expression get an entry.
-            string sXMLA = "select [Name], [ExpressionSourceID] from $system.TMSCHEMA_Partitions where [ExpressionSourceID] > 0";
-            DataTable dt = GetTableFromDB(sXMLA);
+            string query = "select [Name], [ExpressionSourceID] from $system.TMSCHEMA_Partitions where [ExpressionSourceID] > 0";
+            DataTable dt = GetTableFromDB(query);
             foreach (DataRow dr in dt.Rows)
             {
                 // The indexer assignment means a repeated partition name keeps the last ID read
@@ -399,8 +399,8 @@ namespace Power_BI_Helper_Application
         {
             Dictionary<int, string> expressionIds = new Dictionary<int, string>();
 
-            string sXMLA = "select [ID], [Expression] from $system.TMSCHEMA_Expressions";
-            DataTable dt = GetTableFromDB(sXMLA);
+            string query = "select [ID], [Expression] from $system.TMSCHEMA_Expressions";
+            DataTable dt = GetTableFromDB(query);
             foreach (DataRow dr in dt.Rows)
             {
                 expressionIds[int.Parse(dr["ID"].ToString())] = dr.Field<string>("Expression");
@@ -480,8 +480,8 @@ namespace Power_BI_Helper_Application
                 dtMeasures.Columns.Add(colIsSimpleMeasure);
                 DataColumn colKPI = new DataColumn("KPI", Type.GetType("System.String"));
                 dtMeasures.Columns.Add(colKPI);
-                DataColumn colMeasure = new DataColumn("Mddel", Type.GetType("System.String"));
-                dtMeasures.Columns.Add(colMeasure);
+                DataColumn colModel = new DataColumn("Mddel", Type.GetType("System.String"));
+                dtMeasures.Columns.Add(colModel);
                 DataColumn colModifiedTime = new DataColumn("Modified Time", Type.GetType("System.DateTime"));
                 dtMeasures.Columns.Add(colModifiedTime);
                 DataColumn colParent = new DataColumn("Parent", Type.GetType("System.String"));

@@ -72,38 +72,38 @@ namespace Power_BI_Helper_Application
                     // The counter starts at -1 and is raised only for object and array elements.
                     // Scalar elements get no index. For example, [5, {..}, {..}] shows "5" and
                     // then key[0] and key[1].
-                    int arrInt = -1;
-                    foreach (var art in item.Value)
+                    int elementIndex = -1;
+                    foreach (var element in item.Value)
                     {
-                        if (art.Type.ToString() == "Object")
+                        if (element.Type.ToString() == "Object")
                         {
                             TreeNode myNode2 = new TreeNode();
-                            arrInt++;
-                            JObject myJObject = (JObject)art;
+                            elementIndex++;
+                            JObject myJObject = (JObject)element;
                             myNode2 = Json2Tree(myJObject);
                             // This overrides the label set inside the recursive call, so every
                             // object element appears as key[n].
-                            myNode2.Text = item.Key.ToString() + "[" + arrInt + "]";
+                            myNode2.Text = item.Key.ToString() + "[" + elementIndex + "]";
 
 
                             myNode.Nodes.Add(myNode2);
                         }
-                        else if (art.Type.ToString() == "Array")
+                        else if (element.Type.ToString() == "Array")
                         {
-                            arrInt++;
+                            elementIndex++;
                             TreeNode myNode2 = new TreeNode();
-                            foreach (var arrItem in art)
+                            foreach (var arrItem in element)
                             {
                                 // The label is set only inside the loop, so an empty inner array
                                 // adds an unlabelled node with no children.
-                                myNode2.Text = item.Key.ToString() + "[" + arrInt + "]";
+                                myNode2.Text = item.Key.ToString() + "[" + elementIndex + "]";
                                 myNode2.Nodes.Add(arrItem.ToString());
                             }
                             myNode.Nodes.Add(myNode2);
                         }
                         else
                         {
-                            myNode.Nodes.Add(art.ToString());
+                            myNode.Nodes.Add(element.ToString());
                         }
                     }
                     tn.Nodes.Add(myNode);
@@ -136,11 +136,11 @@ namespace Power_BI_Helper_Application
                 conn.Open();
 
                 AdomdCommand cmd = new AdomdCommand(cmdText, conn);
-                DataTable ds = new DataTable();
+                DataTable table = new DataTable();
                 AdomdDataAdapter adapter = new AdomdDataAdapter(cmd);
-                adapter.Fill(ds);
+                adapter.Fill(table);
                 conn.Close();
-                return ds;
+                return table;
 
             }
             catch (Exception ex)
@@ -163,11 +163,11 @@ namespace Power_BI_Helper_Application
                 conn.Open();
 
                 AdomdCommand cmd = new AdomdCommand(cmdText, conn);
-                DataTable ds = new DataTable();
+                DataTable table = new DataTable();
                 AdomdDataAdapter adapter = new AdomdDataAdapter(cmd);
-                adapter.Fill(ds);
+                adapter.Fill(table);
                 conn.Close();
-                return ds;
+                return table;
 
             }
             catch (Exception ex)
@@ -227,8 +227,8 @@ namespace Power_BI_Helper_Application
 
 
             // dgv tables custom tooltip setting
-            dgvTables.CellMouseEnter += new DataGridViewCellEventHandler(dgv_CellToolTipDelay);
-            dgvTables.CellMouseLeave += new DataGridViewCellEventHandler(dgv_CellToolTipRefresh);
+            dgvTables.CellMouseEnter += new DataGridViewCellEventHandler(dgv_CellToolTipShow);
+            dgvTables.CellMouseLeave += new DataGridViewCellEventHandler(dgv_CellToolTipHide);
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace Power_BI_Helper_Application
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void dgv_CellToolTipDelay(object sender, DataGridViewCellEventArgs e)
+        private void dgv_CellToolTipShow(object sender, DataGridViewCellEventArgs e)
         {
             // Header cells report negative indexes and are skipped.
             if (e.RowIndex >= 0 && e.ColumnIndex >= 0)
@@ -255,7 +255,7 @@ namespace Power_BI_Helper_Application
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void dgv_CellToolTipRefresh(object sender, DataGridViewCellEventArgs e)
+        private void dgv_CellToolTipHide(object sender, DataGridViewCellEventArgs e)
         {
             ttDgvTable.Hide(sender as DataGridView);
         }
@@ -325,7 +325,7 @@ namespace Power_BI_Helper_Application
             string txt = txtTerm.Text.Trim().ToLower();
 
             // Measures
-            var measuresInPage = from cols in Shared_Objects.dtUsedColumns.AsEnumerable()
+            var searchResults = from cols in Shared_Objects.dtUsedColumns.AsEnumerable()
                                  join viz in Shared_Objects.dtVisuals.AsEnumerable()
                                  on new { col1 = (int)cols["VisualIndex"], col2 = (int)cols["PageIndex"] } equals new { col1 = (int)viz["VisualIndex"], col2 = (int)viz["PageIndex"] }
                                  join pages in Shared_Objects.dtPages.AsEnumerable()
@@ -343,7 +343,7 @@ namespace Power_BI_Helper_Application
                                  };
             // ToList materializes the query so the grid binds to a fixed list and does not re-run
             // the joins.
-            dgvSearchResult.DataSource = measuresInPage.ToList();
+            dgvSearchResult.DataSource = searchResults.ToList();
 
         }
 
@@ -713,7 +713,7 @@ namespace Power_BI_Helper_Application
 
         private void ExportMeasures()
         {
-            string stringForHTML = "<hr></hr><br></br><h3><div>List of Measures:</div></h3><br></br>";
+            string measuresLabel = "<hr></hr><br></br><h3><div>List of Measures:</div></h3><br></br>";
 
             HtmlTable htmlTable = new HtmlTable();
             htmlTable.Border = 1;
@@ -824,7 +824,7 @@ namespace Power_BI_Helper_Application
 
             // Appends to htmlOutput rather than assigning, so repeated exports add further measure
             // sections to the same document.
-            htmlOutput += stringForHTML + sb.ToString(); ;
+            htmlOutput += measuresLabel + sb.ToString(); ;
         }
         #endregion
 

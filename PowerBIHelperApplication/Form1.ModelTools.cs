@@ -73,12 +73,12 @@ namespace Power_BI_Helper_Application
         {
             try
             {
-                string temp = "<hr></hr>";
-                temp = temp + "<br></br>";
-                temp = temp + "<h3>" + "<div>List of Columns:</div>" + "</h3>";
-                temp = temp + "<br></br>";
+                string heading = "<hr></hr>";
+                heading = heading + "<br></br>";
+                heading = heading + "<h3>" + "<div>List of Columns:</div>" + "</h3>";
+                heading = heading + "<br></br>";
                 // "Table" repeats "Table Name", so it is left out; expressions keep their layout.
-                htmlOutput = htmlOutput + temp + ExportDatatableToHtml(Shared_Objects.dtColumns, new string[] { "Table" }, new string[] { "Expression" });
+                htmlOutput = htmlOutput + heading + ExportDatatableToHtml(Shared_Objects.dtColumns, new string[] { "Table" }, new string[] { "Expression" });
             }
             catch (Exception ex)
             {

@@ -300,42 +300,42 @@ ul, #myUL {
 
         private void ExtractPBIXZip(FileInfo finf, bool compare)
         {
-            string PBIXFileName = "";
+            string tempPath = "";
             if (compare)
             {
                 // The compared file gets its own folder so that opening it never deletes the
                 // unpacked copy of the main report.
-                PBIXFileName = System.IO.Path.GetTempPath() + "\\pbihelper2\\";
+                tempPath = System.IO.Path.GetTempPath() + "\\pbihelper2\\";
             }
             else
             {
-                PBIXFileName = System.IO.Path.GetTempPath() + "\\pbihelper\\";
+                tempPath = System.IO.Path.GetTempPath() + "\\pbihelper\\";
             }
 
             // The working folder is wiped and recreated on every open, so files from the previous
             // report can never mix into this one; an open handle on anything inside makes Delete
             // throw.
-            if (Directory.Exists(PBIXFileName))
+            if (Directory.Exists(tempPath))
             {
-                Directory.Delete(PBIXFileName, true);
+                Directory.Delete(tempPath, true);
             }
-            Directory.CreateDirectory(PBIXFileName);
+            Directory.CreateDirectory(tempPath);
 
-            string newPBIXFile = PBIXFileName + finf.Name;
+            string newPBIXFile = tempPath + finf.Name;
             // The report is copied into the working folder before extraction, so the user's file
             // is never opened by the zip reader; ExtractToDirectory throws if an entry's name
             // collides with this copy.
             File.Copy(finf.FullName, newPBIXFile);
-            System.IO.Compression.ZipFile.ExtractToDirectory(newPBIXFile, PBIXFileName);
+            System.IO.Compression.ZipFile.ExtractToDirectory(newPBIXFile, tempPath);
 
             // DataMashup holds the queries' package: a zip after 4 bytes of version and 4 bytes
             // of its length; it is unpacked into DataMashup~ for the M script.
-            if (File.Exists(PBIXFileName + "DataMashup"))
+            if (File.Exists(tempPath + "DataMashup"))
             {
-                byte[] mashup = File.ReadAllBytes(PBIXFileName + "DataMashup");
+                byte[] mashup = File.ReadAllBytes(tempPath + "DataMashup");
                 using (ZipArchive package = new ZipArchive(new MemoryStream(mashup, 8, BitConverter.ToInt32(mashup, 4))))
                 {
-                    package.ExtractToDirectory(PBIXFileName + "DataMashup~");
+                    package.ExtractToDirectory(tempPath + "DataMashup~");
                 }
             }
         }
@@ -350,11 +350,11 @@ ul, #myUL {
                     lblFileNameCopy.Text = lblPBIXFileName.Text;
                     lblFilePathCopy.Text = lblPBIXFilePath.Text;
 
-                    string PBIXFileName = System.IO.Path.GetTempPath() + "\\pbihelper";
+                    string tempPath = System.IO.Path.GetTempPath() + "\\pbihelper";
                     // The Layout entry is read as UTF-16 and then every NUL is stripped, so
                     // JObject.Parse further down sees plain JSON text; the path must match the
                     // folder ExtractPBIXZip unpacked into.
-                    fileText = System.IO.File.ReadAllText(PBIXFileName + "\\Report\\Layout", System.Text.Encoding.Unicode);
+                    fileText = System.IO.File.ReadAllText(tempPath + "\\Report\\Layout", System.Text.Encoding.Unicode);
                     // Removing "\0" runs over the whole text, so any NUL inside a string value is
                     // dropped as well.
                     fileText = fileText.Replace("\0", "");
@@ -378,7 +378,7 @@ ul, #myUL {
                     Table_Functions.DefineBookmarksTable(ref Shared_Objects.dtBookmarks);
                     ResetBookmarksGridView();
                     Table_Functions.DefineRLMeasuresTable(ref Shared_Objects.dtReportLevelMeasures);
-                    ResetRLMeasuresdgv();
+                    ResetRLMeasuresGridView();
                     ProcessJson(fileText);
                     BeautifyM();
                     loadprocess = false;
@@ -467,8 +467,8 @@ ul, #myUL {
 
             ExtractPBIXZip(finf, true);
             //Extract the Json file
-            string PBIXFileName = System.IO.Path.GetTempPath() + "\\pbihelper2\\";
-            fileText = System.IO.File.ReadAllText(PBIXFileName + "\\Report\\Layout", System.Text.Encoding.Unicode);
+            string tempPath = System.IO.Path.GetTempPath() + "\\pbihelper2\\";
+            fileText = System.IO.File.ReadAllText(tempPath + "\\Report\\Layout", System.Text.Encoding.Unicode);
             fileText = fileText.Replace("\0", "");
 
             Table_Functions.DefinePagesTable(ref Shared_Objects.dtPages2ndFile);
@@ -492,8 +492,8 @@ ul, #myUL {
         /// </summary>
         private void CompareTreeNodes(System.Windows.Forms.TreeView tv1, System.Windows.Forms.TreeView tv2)
         {
-            int ulow = Math.Min(tv1.Nodes.Count, tv2.Nodes.Count);
-            for (int i = 0; i < ulow; i++)
+            int commonCount = Math.Min(tv1.Nodes.Count, tv2.Nodes.Count);
+            for (int i = 0; i < commonCount; i++)
             {
                 CompareRecursiveTree(tv1.Nodes[i], tv2.Nodes[i]);
             }
@@ -551,15 +551,15 @@ ul, #myUL {
             // Children beyond the shorter list have no partner and are shaded pale violet red on
             // the side that has them; for example with 5 and 3 children, indexes 3 and 4 of the
             // larger node are shaded.
-            int ulow = Math.Min(tn1.Nodes.Count, tn2.Nodes.Count);
-            int uhigh = Math.Max(tn1.Nodes.Count, tn2.Nodes.Count);
-            for (int i = 0; i < ulow; i++)
+            int commonCount = Math.Min(tn1.Nodes.Count, tn2.Nodes.Count);
+            int maxCount = Math.Max(tn1.Nodes.Count, tn2.Nodes.Count);
+            for (int i = 0; i < commonCount; i++)
             {
                         CompareRecursiveTree(tn1.Nodes[i], tn2.Nodes[i]);
                 }
-                if (uhigh > ulow)
+                if (maxCount > commonCount)
                 {
-                    for (int i = ulow; i < uhigh; i++)
+                    for (int i = commonCount; i < maxCount; i++)
                     {
                         if (tn1.Nodes.Count > tn2.Nodes.Count)
                         {  
@@ -598,11 +598,11 @@ ul, #myUL {
                 var jsonObj = JObject.Parse(fileText);
 
                 tvw2ndFile.Nodes.Clear();
-                TreeNode baseNodes = Json2Tree(jsonObj);
-                baseNodes.Text = "Root Object";
-                tvw2ndFile.Nodes.Add(baseNodes);
+                TreeNode rootNode = Json2Tree(jsonObj);
+                rootNode.Text = "Root Object";
+                tvw2ndFile.Nodes.Add(rootNode);
 
-                // Compare is true, which routes the rows into the second-file tables.
+                // compare is true, which routes the rows into the second-file tables.
                 ScanPBIXJson(jsonObj, ref Shared_Objects.dtPages2ndFile, ref Shared_Objects.dtVisuals2ndFile, ref Shared_Objects.dtBookmarks2ndFile, true);
 
                 try
@@ -616,14 +616,14 @@ ul, #myUL {
                     string config = jsonObj["config"].ToString().Trim('"');
                     JObject jsonConfig = (JObject)JsonConvert.DeserializeObject(config);
                     // Only the first model extension is read; a report with none lists no measures.
-                    foreach (JToken rlmes in jsonConfig.SelectToken("modelExtensions[0].entities") ?? new JArray())
+                    foreach (JToken entity in jsonConfig.SelectToken("modelExtensions[0].entities") ?? new JArray())
                     {
-                        foreach (JToken mesr in rlmes["measures"])
+                        foreach (JToken measure in entity["measures"])
                         {
                             System.Data.DataRow row = dt.NewRow();
-                            row["Table Name"] = rlmes["name"].ToString();
-                            row["Measure Name"] = mesr["name"].ToString();
-                            row["Measure Expression"] = mesr["expression"].ToString();
+                            row["Table Name"] = entity["name"].ToString();
+                            row["Measure Name"] = measure["name"].ToString();
+                            row["Measure Expression"] = measure["expression"].ToString();
                             dt.Rows.Add(row);
                         }
                     }
@@ -652,9 +652,9 @@ ul, #myUL {
                 var jsonObj = JObject.Parse(json);
 
                 tvwContent.Nodes.Clear();
-                TreeNode baseNodes = Json2Tree(jsonObj);
-                baseNodes.Text = "Root Object";
-                tvwContent.Nodes.Add(baseNodes);
+                TreeNode rootNode = Json2Tree(jsonObj);
+                rootNode.Text = "Root Object";
+                tvwContent.Nodes.Add(rootNode);
                 //Clone to first file
                 Tree.CloneTree(tvwContent, tvw1stFile);
 
@@ -700,14 +700,14 @@ ul, #myUL {
                     JObject jsonConfig = (JObject)JsonConvert.DeserializeObject(config);
                     // Rows are appended to dtReportLevelMeasures, which ExtractPBIX defines again
                     // before each load, so measures from a previous report do not stay behind.
-                    foreach (JToken rlmes in jsonConfig.SelectToken("modelExtensions[0].entities") ?? new JArray())
+                    foreach (JToken entity in jsonConfig.SelectToken("modelExtensions[0].entities") ?? new JArray())
                     {
-                        foreach (JToken mesr in rlmes["measures"])
+                        foreach (JToken measure in entity["measures"])
                         {
                             System.Data.DataRow row = Shared_Objects.dtReportLevelMeasures.NewRow();
-                            row["Table Name"] = rlmes["name"].ToString();
-                            row["Measure Name"] = mesr["name"].ToString();
-                            row["Measure Expression"] = mesr["expression"].ToString();
+                            row["Table Name"] = entity["name"].ToString();
+                            row["Measure Name"] = measure["name"].ToString();
+                            row["Measure Expression"] = measure["expression"].ToString();
                             Shared_Objects.dtReportLevelMeasures.Rows.Add(row);
                         }
                     }
@@ -756,9 +756,9 @@ ul, #myUL {
         /// Pages and visuals are filled together because visuals are read from within each page;
         /// bookmarks come from the same root object.
         /// </summary>
-        private void ScanPBIXJson(JObject obj, ref DataTable pages, ref DataTable visuals, ref DataTable bookmarks, bool Compare)
+        private void ScanPBIXJson(JObject obj, ref DataTable pages, ref DataTable visuals, ref DataTable bookmarks, bool compare)
         {
-            Table_Functions.AddRowToPagesTable(obj, ref pages, ref visuals, Compare);
+            Table_Functions.AddRowToPagesTable(obj, ref pages, ref visuals, compare);
             Table_Functions.AddRowToBookmarks(obj, ref bookmarks);
         }
     }

@@ -43,9 +43,9 @@ namespace Power_BI_Helper_Application
 
                 // Authenticate with PowerBI API
                 // Using Active Directory Authentication Library NuGet Package
-                AuthenticationResult token = await authContext.AcquireTokenAsync(ResourceUri, Settings.Default.ApplicationID, new Uri(RedirectUri), new PlatformParameters(PromptBehavior.RefreshSession));
+                AuthenticationResult authResult = await authContext.AcquireTokenAsync(ResourceUri, Settings.Default.ApplicationID, new Uri(RedirectUri), new PlatformParameters(PromptBehavior.RefreshSession));
 
-                if (token == null)
+                if (authResult == null)
                 {
                     MessageBox.Show("Error: Authentication Failed");
                     return;
@@ -53,22 +53,22 @@ namespace Power_BI_Helper_Application
 
                 // The user principal name is required because it becomes the displayed current
                 // user. A missing one is raised as an exception and shown by the catch below.
-                if (token.UserInfo.DisplayableId != null)
+                if (authResult.UserInfo.DisplayableId != null)
                 {
-                    username = token.UserInfo.DisplayableId;
+                    username = authResult.UserInfo.DisplayableId;
                 }
                 else
                 {
                     throw new Exception("User Principle Name must present and accessible.");
                 }
                 //Generate & save the client
-                var m_tokenCredentials = new TokenCredentials(token.AccessToken, "Bearer");
+                var tokenCredentials = new TokenCredentials(authResult.AccessToken, "Bearer");
 
                 // The user and client are set before the service buttons are enabled, so no button
                 // can be used without a client.
                 SetCurrentUser(username);
 
-                SetClient(new PowerBIClient(new Uri(ApiUri), m_tokenCredentials));
+                SetClient(new PowerBIClient(new Uri(ApiUri), tokenCredentials));
 
                 EnableServiceComponents();
             }
@@ -170,14 +170,14 @@ namespace Power_BI_Helper_Application
             stream.Close();
         }
         private void PublishDataFlow(string filePath, string importName, string appWorkspaceId,
-                                     ref ODataResponseListDataflowMetadata WSdfsList)
+                                     ref ODataResponseListDataflowMetadata targetDataflows)
         {
             // Load the JSON file (it has to be model.json, otherwise import fails!)
             using FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             // The overwrite decision compares names in the target list passed in. The import
             // itself is always sent as "model.json", whatever importName is.
             bool shouldOverwrite = false;
-            foreach (var df in WSdfsList.Value)
+            foreach (var df in targetDataflows.Value)
             {
                 if (df.Name == importName)
                 {
@@ -311,10 +311,10 @@ namespace Power_BI_Helper_Application
         {
             BackgroundWorker worker = sender as BackgroundWorker;
             string path = Path.GetTempPath();
-            string tmpFolderPbix = path + Path.DirectorySeparatorChar + "PowerBIHelperTempFiles";
-            if (!Directory.Exists(tmpFolderPbix))
+            string tmpFolder = path + Path.DirectorySeparatorChar + "PowerBIHelperTempFiles";
+            if (!Directory.Exists(tmpFolder))
             {
-                Directory.CreateDirectory(tmpFolderPbix);
+                Directory.CreateDirectory(tmpFolder);
             }
             ODataResponseListDataflowMetadata fromDFsList = (ODataResponseListDataflowMetadata)e.Argument;
             ODataResponseListDataflowMetadata toDFsList = client.Dataflows.GetDataflows(toWSId);
@@ -330,7 +330,7 @@ namespace Power_BI_Helper_Application
                     // Export the JSON file from the source workspace
                     using Stream dfStream = client.Dataflows.GetDataflow(fromWSId, fromDF.ObjectId);
                     using StreamReader dfReader = new StreamReader(dfStream);
-                    fileName = GetFileInFolder(tmpFolderPbix, fromDF.Name);
+                    fileName = GetFileInFolder(tmpFolder, fromDF.Name);
                     using FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
                     dfStream.CopyToAsync(fs).Wait();
                     // Counted as extracted only after the JSON has been fully copied to disk;
@@ -365,10 +365,10 @@ namespace Power_BI_Helper_Application
         {
             BackgroundWorker worker = sender as BackgroundWorker;
             string path = Path.GetTempPath();
-            string tmpFolderPbix = path + Path.DirectorySeparatorChar + "PowerBIHelperTempFiles";
-            if (!Directory.Exists(tmpFolderPbix))
+            string tmpFolder = path + Path.DirectorySeparatorChar + "PowerBIHelperTempFiles";
+            if (!Directory.Exists(tmpFolder))
             {
-                Directory.CreateDirectory(tmpFolderPbix);
+                Directory.CreateDirectory(tmpFolder);
             }
             ODataResponseListReport reports = (ODataResponseListReport)e.Argument;
             int nbrReport = 0;
@@ -383,7 +383,7 @@ namespace Power_BI_Helper_Application
                     // Report names are combined with the temp folder through GetFileInFolder, so a
                     // name with path segments throws, and that report is skipped by the catch
                     // below.
-                    fileName = GetFileInFolder(tmpFolderPbix, r.Name + ".pbix");
+                    fileName = GetFileInFolder(tmpFolder, r.Name + ".pbix");
                     using FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
                     s.CopyToAsync(fs).Wait();
                     s.Close();
@@ -399,7 +399,7 @@ namespace Power_BI_Helper_Application
             }
 
             // Publish reports in the target workspace
-            DirectoryInfo di = new DirectoryInfo(tmpFolderPbix);
+            DirectoryInfo di = new DirectoryInfo(tmpFolder);
             int nbrReportPublished = 0;
             // Publishes every .pbix file now in the temp folder, not only the ones exported above,
             // so files left by an earlier interrupted run are published too; the dataflow worker's
@@ -768,13 +768,13 @@ namespace Power_BI_Helper_Application
         {
             try
             {
-                PartitionCollection PC = server.Databases[DBName].Model.Tables[TableName].Partitions;
+                PartitionCollection partitions = server.Databases[DBName].Model.Tables[TableName].Partitions;
 
                 // Only a calculated table, whose first partition is calculated, has a DAX
                 // expression to show. Any other table clears the box.
-                if (PC.Count > 0 && PC[0]?.SourceType == PartitionSourceType.Calculated)
+                if (partitions.Count > 0 && partitions[0]?.SourceType == PartitionSourceType.Calculated)
                 {
-                    txtTableExpression.Text = (PC[0].Source as CalculatedPartitionSource).Expression;
+                    txtTableExpression.Text = (partitions[0].Source as CalculatedPartitionSource).Expression;
                 }
                 else
                 {
@@ -871,7 +871,7 @@ namespace Power_BI_Helper_Application
             // file at the chosen path.
             File.WriteAllText(fileName, sb.ToString());
         }
-        internal void ResetRLMeasuresdgv()
+        internal void ResetRLMeasuresGridView()
         {
             dgvRLMeasures.ReadOnly = true;
             dgvRLMeasures.DataSource = Shared_Objects.dtReportLevelMeasures;

@@ -72,7 +72,7 @@ namespace Power_BI_Helper_Application
         /// Shows the filter expression for the matching table in the matching role. When names
         /// repeat, the last match wins, and when nothing matches the text stays empty.
         /// </summary>
-        private void RefreshRoleTableExpression(string TableRole, string Role)
+        private void RefreshRoleTableExpression(string tableName, string Role)
         {
             txtRoleExpression.Text = string.Empty;
 
@@ -82,7 +82,7 @@ namespace Power_BI_Helper_Application
                 {
                     foreach (var itemTable in itemRole.TablePermissions)
                     {
-                        if (itemTable.Name == TableRole)
+                        if (itemTable.Name == tableName)
                         {
                             txtRoleExpression.Text = itemTable.FilterExpression;
                         }
@@ -411,7 +411,7 @@ namespace Power_BI_Helper_Application
                     IsGroupAdmin = true;
                 }
 
-                catch (Exception exe)
+                catch (Exception ex)
                 {
                     IsGroupAdmin = false;
                     addedAsAdmin = false;
@@ -425,7 +425,7 @@ namespace Power_BI_Helper_Application
                     }
                     catch (Exception)
                     {
-                        Log.LogError(exe.Message, "Connect Service");
+                        Log.LogError(ex.Message, "Connect Service");
                     }
                 }
 

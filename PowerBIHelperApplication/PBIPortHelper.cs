@@ -32,15 +32,15 @@ namespace Power_BI_Helper_Application
             {
                 try
                 {
-                    string data = Path.Combine(workspace, "Data");
-                    string portFile = Path.Combine(data, "msmdsrv.port.txt");
+                    string dataFolder = Path.Combine(workspace, "Data");
+                    string portFile = Path.Combine(dataFolder, "msmdsrv.port.txt");
                     int port;
                     if (!File.Exists(portFile) || !int.TryParse(File.ReadAllText(portFile, Encoding.Unicode).Trim('\0', ' ', '\r', '\n', '\uFEFF'), out port))
                         continue;
                     if (!PortAnswers(port))
                         continue;
 
-                    string pathFile = Path.Combine(data, "pbix.path.txt");
+                    string pathFile = Path.Combine(dataFolder, "pbix.path.txt");
                     string path = File.Exists(pathFile) ? File.ReadAllText(pathFile, Encoding.UTF8).Trim() : string.Empty;
                     instances.Add(new PowerBIInstance
                     {
