@@ -39,7 +39,7 @@ namespace Power_BI_Helper_Application
 
             // Loop through the format expression on all measures in the DTV
             // and then reload the gridview
-            int totalNumFormatted = (int)((DataTable)dgvMeasures.DataSource).Rows.Count + 1;
+            int totalNumFormatted = ((DataTable)dgvMeasures.DataSource).Rows.Count + 1;
 
             Progress progress = new Progress(totalNumFormatted, "Formatting all measures");
 
@@ -80,7 +80,7 @@ namespace Power_BI_Helper_Application
                     string table = dgvMeasures.SelectedRows[0].Cells["Table"].Value.ToString();
                     // The lookup throws if the selected row's table or measure is no longer in the
                     // model.
-                    txtMeasureExpression.Text = (String)server.Databases[DBName].Model.Tables[table].Measures[name].Expression;
+                    txtMeasureExpression.Text = server.Databases[DBName].Model.Tables[table].Measures[name].Expression;
                 }
                 progress.Done("Formatted all expressions");
                 EnableMenuItemMA(true);
@@ -95,7 +95,7 @@ namespace Power_BI_Helper_Application
 
             // Loop through the format expression on all tables in the DTV
             // and then reload the gridview
-            int totalNumFormatted = (int)Shared_Objects.dtTables.Rows.Count + 1;
+            int totalNumFormatted = Shared_Objects.dtTables.Rows.Count + 1;
 
             Progress progress = new Progress(totalNumFormatted, "Formatting all tables");
 
@@ -130,7 +130,7 @@ namespace Power_BI_Helper_Application
                     // Other tables leave the text box as it was.
                     if (server.Databases[DBName].Model.Tables[name].Partitions.Count > 0 &&
                     server.Databases[DBName].Model.Tables[name].Partitions.FirstOrDefault().SourceType == PartitionSourceType.Calculated)
-                        txtTableExpression.Text = (String)((CalculatedPartitionSource)server.Databases[DBName].Model.Tables[name].Partitions.FirstOrDefault().Source).Expression;
+                        txtTableExpression.Text = ((CalculatedPartitionSource)server.Databases[DBName].Model.Tables[name].Partitions.FirstOrDefault().Source).Expression;
                 }
 
                 progress.Done("Formatted all tables");

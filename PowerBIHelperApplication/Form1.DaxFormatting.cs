@@ -358,8 +358,7 @@ namespace Power_BI_Helper_Application
             // and are left unchanged.
             if (server.Databases[DBName].Model.Tables[table].Columns[name].Type == ColumnType.Calculated)
             {
-                DataTable columnDT = Shared_Objects.dtColumns;
-                DataRow dr = columnDT.AsEnumerable().Where(
+                DataRow dr = Shared_Objects.dtColumns.AsEnumerable().Where(
                     row => row.Field<String>("Name") == name && row.Field<String>("Table Name") == table
                 ).SingleOrDefault();
 

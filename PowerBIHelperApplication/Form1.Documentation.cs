@@ -230,7 +230,7 @@ namespace Power_BI_Helper_Application
             if (chkSelectAllM.Checked)
                 Clipboard.SetText(txtMScript.Text);
             else if (txtMScript.SelectionLength > 0)
-                Clipboard.SetText(txtMScript.SelectedText.ToString());
+                Clipboard.SetText(txtMScript.SelectedText);
         }
 
         private void btnSaveMScript_Click(object sender, EventArgs e)
@@ -698,9 +698,7 @@ namespace Power_BI_Helper_Application
             //Close tags.
             strHTMLBuilder.Append("</table>");
 
-            string Htmltext = strHTMLBuilder.ToString();
-
-            return Htmltext;
+            return strHTMLBuilder.ToString();
         }
         /// <summary>
         /// Works like the one-argument overload, but leaves out any column whose name is in
@@ -741,9 +739,7 @@ namespace Power_BI_Helper_Application
             //Close tags.
             strHTMLBuilder.Append("</table>");
 
-            string Htmltext = strHTMLBuilder.ToString();
-
-            return Htmltext;
+            return strHTMLBuilder.ToString();
         }
 
         /// <summary>
@@ -794,9 +790,7 @@ namespace Power_BI_Helper_Application
             //Close tags.
             strHTMLBuilder.Append("</table>");
 
-            string Htmltext = strHTMLBuilder.ToString();
-
-            return Htmltext;
+            return strHTMLBuilder.ToString();
         }
 
         private void ExportServiceToDocument()

@@ -332,7 +332,6 @@ namespace Power_BI_Helper_Application
             M = M.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
             string[] functions = GetMFunctionsDefinitions();
             string regexMask, regExReplacement;
-            string regExFunction = @"(?=(?:[^""]*""[^""]*""[^""]*|[^ ""])*$)";
 
             //needs to be escaped what is between "", so that it will not apply formatting to anything in there
             regexMask = @"(""[\w,/,\\,:,\., .]*"")";

@@ -33,7 +33,6 @@ namespace Power_BI_Helper_Application
             }
 
             MatchCollection matches = rgx.Matches(m.Expression);
-            List<string> usedCols = new List<string>();
 
             //search Measures
             foreach (Match match in matches)
@@ -160,7 +159,6 @@ namespace Power_BI_Helper_Application
             // With no such row it throws rather than returning an empty tree.
             expression = expression ?? dtMeasures.AsEnumerable().Where(x => x["Name"].ToString() == name).Select(x => x["Expression"].ToString()).First();
             MatchCollection matches = rgx.Matches(expression);
-            List<string> usedCols = new List<string>();
 
             //search Measures
             foreach (Match match in matches)
@@ -266,7 +264,6 @@ namespace Power_BI_Helper_Application
             }
 
             MatchCollection matches = rgx.Matches(column.Expression);
-            List<string> usedCols = new List<string>();
 
             //search Measures
             foreach (Match match in matches)
@@ -522,7 +519,7 @@ namespace Power_BI_Helper_Application
                         // partition name.
                         if (tableExpressions != null && tableExpressions.ContainsKey(t.Partitions[0]?.Name.ToString()))
                         {
-                            r["Source"] = tableExpressions[t.Partitions[0].Name.ToString()];
+                            r["Source"] = tableExpressions[t.Partitions[0].Name];
                         }
                         else
                         {

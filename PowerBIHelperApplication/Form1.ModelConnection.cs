@@ -55,9 +55,9 @@ namespace Power_BI_Helper_Application
                 // the last key of obj. Callers that need a different label, such as array
                 // elements, set Text afterwards. An empty object gives a node with no text and no
                 // children.
-                tn.Text = item.Key.ToString();
+                tn.Text = item.Key;
                 TreeNode myNode = new TreeNode();
-                myNode.Text = item.Key.ToString();
+                myNode.Text = item.Key;
                 if (item.Value.Type.ToString() == "Object")
                 {
                     JObject myJObject = (JObject)item.Value;
@@ -77,13 +77,11 @@ namespace Power_BI_Helper_Application
                     {
                         if (element.Type.ToString() == "Object")
                         {
-                            TreeNode myNode2 = new TreeNode();
                             elementIndex++;
-                            JObject myJObject = (JObject)element;
-                            myNode2 = Json2Tree(myJObject);
+                            TreeNode myNode2 = Json2Tree((JObject)element);
                             // This overrides the label set inside the recursive call, so every
                             // object element appears as key[n].
-                            myNode2.Text = item.Key.ToString() + "[" + elementIndex + "]";
+                            myNode2.Text = item.Key + "[" + elementIndex + "]";
 
 
                             myNode.Nodes.Add(myNode2);
@@ -96,7 +94,7 @@ namespace Power_BI_Helper_Application
                             {
                                 // The label is set only inside the loop, so an empty inner array
                                 // adds an unlabelled node with no children.
-                                myNode2.Text = item.Key.ToString() + "[" + elementIndex + "]";
+                                myNode2.Text = item.Key + "[" + elementIndex + "]";
                                 myNode2.Nodes.Add(arrItem.ToString());
                             }
                             myNode.Nodes.Add(myNode2);
@@ -333,13 +331,13 @@ namespace Power_BI_Helper_Application
                                  where cols["Expression"].ToString().ToLower().Contains(txt)
                                  select new
                                  {
-                                     Expression = (string)cols["Expression"].ToString(),
-                                     PageIndex = (string)pages["DisplayName"].ToString(),
-                                     VisualType = (string)viz["Visual Type"].ToString(),
-                                     Title = (string)viz["Title"].ToString(),
-                                     ColName = (string)cols["Name"].ToString(),
-                                     TableName = (string)cols["Table Name"].ToString(),
-                                     Aggregation = (string)cols["Aggregation"].ToString()
+                                     Expression = cols["Expression"].ToString(),
+                                     PageIndex = pages["DisplayName"].ToString(),
+                                     VisualType = viz["Visual Type"].ToString(),
+                                     Title = viz["Title"].ToString(),
+                                     ColName = cols["Name"].ToString(),
+                                     TableName = cols["Table Name"].ToString(),
+                                     Aggregation = cols["Aggregation"].ToString()
                                  };
             // ToList materializes the query so the grid binds to a fixed list and does not re-run
             // the joins.
@@ -409,11 +407,10 @@ namespace Power_BI_Helper_Application
                     server = new Tabular.Server();
                     server.Connect(ConnectionString);
 
-                    Microsoft.AnalysisServices.Tabular.DatabaseCollection dcol = server.Databases;
                     cmbModelsList.Items.Clear();
                     // Only cmbModelsList is refilled. cmbModelsList2 is filled only on the Desktop
                     // path.
-                    FillComboModelsXMLA(dcol);
+                    FillComboModelsXMLA(server.Databases);
                 }
                 catch (Exception ex)
                 {
@@ -598,9 +595,7 @@ namespace Power_BI_Helper_Application
                 {
 
 
-                    var measuresInTable = table.Measures;
-
-                    foreach (var measure in measuresInTable)
+                    foreach (var measure in table.Measures)
                     {
                         // only Measures
                         try
@@ -824,7 +819,7 @@ namespace Power_BI_Helper_Application
 
             // Appends to htmlOutput rather than assigning, so repeated exports add further measure
             // sections to the same document.
-            htmlOutput += measuresLabel + sb.ToString(); ;
+            htmlOutput += measuresLabel + sb.ToString();
         }
         #endregion
 

@@ -648,8 +648,7 @@ ul, #myUL {
         {
             try
             {
-                string json = fileText;
-                var jsonObj = JObject.Parse(json);
+                var jsonObj = JObject.Parse(fileText);
 
                 tvwContent.Nodes.Clear();
                 TreeNode rootNode = Json2Tree(jsonObj);

@@ -170,7 +170,7 @@ namespace Power_BI_Helper_Application
             stream.Close();
         }
         private void PublishDataFlow(string filePath, string importName, string appWorkspaceId,
-                                     ref ODataResponseListDataflowMetadata targetDataflows)
+                                     ODataResponseListDataflowMetadata targetDataflows)
         {
             // Load the JSON file (it has to be model.json, otherwise import fails!)
             using FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
@@ -341,7 +341,7 @@ namespace Power_BI_Helper_Application
                     dfReader.Close();
 
                     // Import the JSON file into target workspace
-                    PublishDataFlow(fileName, fromDF.Name, toWSId, ref toDFsList);
+                    PublishDataFlow(fileName, fromDF.Name, toWSId, toDFsList);
                     nbrDataflowCopied = nbrDataflowCopied + 1;
 
                     // Delete temporary file
@@ -409,9 +409,8 @@ namespace Power_BI_Helper_Application
             foreach (FileInfo fi in di.GetFiles("*.pbix"))
             {
                 worker.ReportProgress(1);
-                string filePath = fi.FullName;
                 string importName = Path.GetFileNameWithoutExtension(fi.FullName);
-                PublishPBIX(filePath, importName, toWSId);
+                PublishPBIX(fi.FullName, importName, toWSId);
                 nbrReportPublished = nbrReportPublished + 1;
                 // The file is deleted only after a successful publish, so a failure leaves it in
                 // the temp folder for the next run.
@@ -489,7 +488,6 @@ namespace Power_BI_Helper_Application
                 {
                     string calcName = dgvMeasures.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString();
                     string expression = dgvMeasures.SelectedCells[0].OwningRow.Cells["Expression"].Value.ToString();
-                    string description = dgvMeasures.SelectedCells[0].OwningRow.Cells["Description"].Value.ToString();
                     txtMeasureExpression.Text = expression.TrimStart().Replace("\n", Environment.NewLine);
                     GetHigherCalcs(calcName, "Measure");
                     GetLowerCalcs(calcName, "Measure", dgvMeasures.SelectedCells[0].OwningRow.Cells["Table"].Value.ToString());
@@ -816,7 +814,6 @@ namespace Power_BI_Helper_Application
             {
                 string colName = dgvColumns.SelectedCells[0].OwningRow.Cells["Name"].Value.ToString();
                 string expression = dgvColumns.SelectedCells[0].OwningRow.Cells["Expression"].Value.ToString();
-                string description = dgvColumns.SelectedCells[0].OwningRow.Cells["Description"].Value.ToString();
                 txtColumnExpression.Text = expression.TrimStart().Replace("\n", Environment.NewLine);
                 GetDependentCalcs(colName, "Column", dgvColumns.SelectedCells[0].OwningRow.Cells["Table Name"].Value.ToString());
             }

@@ -101,9 +101,7 @@ namespace Power_BI_Helper_Application
 
         private void BeautifyM()
         {
-            string script;
-
-            script = "<html><body>";
+            string script = "<html><body>";
             script = script  + ExportMBeautified(txtMScript.Text);
 
             script = script + "</body></html>";
@@ -407,7 +405,7 @@ namespace Power_BI_Helper_Application
                 // is removed from the group again.
                 try
                 {
-                    var ifMember = await client.Groups.GetGroupUsersAsync(group.Id);
+                    await client.Groups.GetGroupUsersAsync(group.Id);
                     IsGroupAdmin = true;
                 }
 
@@ -420,7 +418,7 @@ namespace Power_BI_Helper_Application
                         // When the listing fails, the signed-in user is added as Admin so that the
                         // report, dataset and dashboard calls below can read the group. If even
                         // this add fails, the first error is the one logged, not this one.
-                        var member = await client.Groups.AddUserAsAdminAsync(group.Id, new GroupUserAccessRight { EmailAddress = username, AccessRight = "Admin" });
+                        await client.Groups.AddUserAsAdminAsync(group.Id, new GroupUserAccessRight { EmailAddress = username, AccessRight = "Admin" });
                         addedAsAdmin = true;
                     }
                     catch (Exception)
@@ -544,10 +542,9 @@ namespace Power_BI_Helper_Application
                                 // becomes 5.00 and 1572864 bytes becomes 1.50. This reads
                                 // stream.Length after the copy has finished, so it must stay after
                                 // the Wait.
-                                rowReports["Size MB"] = decimal.Round((decimal.Divide(stream.Length, 1048576)), 2);
+                                rowReports["Size MB"] = decimal.Round(decimal.Divide(stream.Length, 1048576), 2);
                                 reportStream.Close();
                                 stream.Close();
-                                stream.Dispose();
                                 rowReports["Downloaded"] = true;
                             }
                             catch (Exception)
@@ -583,7 +580,7 @@ namespace Power_BI_Helper_Application
                 {
                     try
                     {
-                        var demote = await client.Groups.DeleteUserInGroupAsync(group.Id, username);
+                        await client.Groups.DeleteUserInGroupAsync(group.Id, username);
                     }
                     catch (Exception ex)
                     {
