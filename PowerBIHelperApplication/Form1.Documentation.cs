@@ -796,7 +796,7 @@ namespace Power_BI_Helper_Application
         private void ExportServiceToDocument()
         {
             // dt holds the workspace list. Without it, no export is built.
-            if (dt == null || dt.Rows.Count == 0)
+            if (dtGroups == null || dtGroups.Rows.Count == 0)
                 MessageBox.Show("You have to connect to the service first!");
             else
             {
@@ -813,7 +813,7 @@ namespace Power_BI_Helper_Application
                 {
                     htmlOutput = htmlOutput + "<hr></hr>" + "<br></br>" + "<h3>" + "<div>List of Workspaces:</div>" + "</h3>" +
                        "<br></br>";
-                    htmlOutput = htmlOutput + ExportDatatableToHtml(dt);
+                    htmlOutput = htmlOutput + ExportDatatableToHtml(dtGroups);
                 }
                 if (htmlOutReport.Checked)
                 {

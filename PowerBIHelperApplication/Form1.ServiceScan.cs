@@ -159,27 +159,27 @@ namespace Power_BI_Helper_Application
             // All tables are rebuilt on every connect, so a second run replaces the previous
             // results instead of adding to them. The column names must match the string keys used
             // in the row assignments and in the Visible settings below.
-            dt = new DataTable();
+            dtGroups = new DataTable();
             DataColumn groupName = new DataColumn("Group", System.Type.GetType("System.String"));
-            dt.Columns.Add(groupName);
+            dtGroups.Columns.Add(groupName);
             DataColumn dashboardsCount = new DataColumn("Dashboards", System.Type.GetType("System.Int32"));
-            dt.Columns.Add(dashboardsCount);
+            dtGroups.Columns.Add(dashboardsCount);
             DataColumn reportsCount = new DataColumn("Reports", System.Type.GetType("System.Int32"));
-            dt.Columns.Add(reportsCount);
+            dtGroups.Columns.Add(reportsCount);
             DataColumn datasetsCount = new DataColumn("Datasets", System.Type.GetType("System.Int32"));
-            dt.Columns.Add(datasetsCount);
+            dtGroups.Columns.Add(datasetsCount);
             DataColumn dataflowsCount = new DataColumn("Dataflows", System.Type.GetType("System.Int32"));
-            dt.Columns.Add(dataflowsCount);
+            dtGroups.Columns.Add(dataflowsCount);
             DataColumn state = new DataColumn("State", System.Type.GetType("System.String"));
-            dt.Columns.Add(state);
+            dtGroups.Columns.Add(state);
             DataColumn type = new DataColumn("Type", System.Type.GetType("System.String"));
-            dt.Columns.Add(type);
+            dtGroups.Columns.Add(type);
             DataColumn isdedicated = new DataColumn("On Dedicated Capacity", System.Type.GetType("System.Boolean"));
-            dt.Columns.Add(isdedicated);
+            dtGroups.Columns.Add(isdedicated);
             DataColumn descriptionCol = new DataColumn("Description", System.Type.GetType("System.String"));
-            dt.Columns.Add(descriptionCol);
+            dtGroups.Columns.Add(descriptionCol);
             DataColumn idCol = new DataColumn("Id", System.Type.GetType("System.String"));
-            dt.Columns.Add(idCol);
+            dtGroups.Columns.Add(idCol);
 
             dtReports = new DataTable();
             DataColumn groupName1 = new DataColumn("Group", System.Type.GetType("System.String"));
@@ -295,7 +295,7 @@ namespace Power_BI_Helper_Application
             // them requires the DataSource to be bound first, because the grid columns are
             // generated at that point.
             dgvService.ReadOnly = true;
-            dgvService.DataSource = dt;
+            dgvService.DataSource = dtGroups;
             dgvService.Columns["Id"].Visible = false;
 
             dgvReports.ReadOnly = true;
@@ -357,7 +357,7 @@ namespace Power_BI_Helper_Application
             foreach (var group in groups.Value)
             {
                 #region GroupEnteringInIt
-                DataRow row = dt.NewRow();
+                DataRow row = dtGroups.NewRow();
                 row["Id"] = group.Id;
                 row["Group"] = group.Name;
                 row["Type"] = group.Type;
@@ -373,7 +373,7 @@ namespace Power_BI_Helper_Application
                 // been advanced, so it still reaches its maximum.
                 if (group.State == "Deleted" || group.State == "Removing" || group.Type == "Group" || group.Type == "PersonalGroup")
                 {
-                    dt.Rows.Add(row);
+                    dtGroups.Rows.Add(row);
                     continue;
                 }
 
@@ -589,7 +589,7 @@ namespace Power_BI_Helper_Application
                 }
                 // The group row is added last, so its counts reflect whatever succeeded for that
                 // group.
-                dt.Rows.Add(row);
+                dtGroups.Rows.Add(row);
 
             }
 

@@ -75,7 +75,7 @@ namespace Power_BI_Helper_Application
         /// are never null, but rows and columns from an earlier load remain unless the code that
         /// fills them resets them first.
         /// </summary>
-        private DataTable dt = new DataTable();
+        private DataTable dtGroups = new DataTable();
         /// <summary>
         /// Holds the report list shown on the reports tab.
         /// </summary>

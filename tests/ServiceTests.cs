@@ -135,7 +135,7 @@ namespace PowerBIHelper.Tests
                 });
                 // The token is the signed-in account's: the member scan sees its workspaces.
                 Scan(form, false);
-                Ui.Run(() => Assert.Equal(3, Ui.Get<DataTable>(form, "dt").Rows.Count));
+                Ui.Run(() => Assert.Equal(3, Ui.Get<DataTable>(form, "dtGroups").Rows.Count));
                 Ui.Run(() => form.Close());
             }
         }
@@ -149,7 +149,7 @@ namespace PowerBIHelper.Tests
                 Scan(form, false);
                 Ui.Run(() =>
                 {
-                    DataTable dt = Ui.Get<DataTable>(form, "dt");
+                    DataTable dt = Ui.Get<DataTable>(form, "dtGroups");
                     Assert.Equal(new[] { "Sales", "Operations", "Marketing Team" }, dt.Rows.Cast<DataRow>().Select(r => r["Group"].ToString()));
                     DataRow sales = Row(dt, "Group", "Sales");
                     Assert.Equal(new object[] { 1, 2, 1, 1 }, new[] { sales["Dashboards"], sales["Reports"], sales["Datasets"], sales["Dataflows"] });
@@ -176,7 +176,7 @@ namespace PowerBIHelper.Tests
                 string finance = null;
                 Ui.Run(() =>
                 {
-                    DataTable dt = Ui.Get<DataTable>(form, "dt");
+                    DataTable dt = Ui.Get<DataTable>(form, "dtGroups");
                     Assert.Equal(6, dt.Rows.Count);
                     DataRow row = Row(dt, "Group", "Finance");
                     finance = row["Id"].ToString();
@@ -273,7 +273,7 @@ namespace PowerBIHelper.Tests
                 File.Copy(TestFiles.Pbix("Second.pbix", TestFiles.Layout("Second page")), file, true);
                 Ui.Click(form, "btnPublish");
                 Assert.Equal(new[] { "Published Successfully!", "Published Successfully!" }, Messages());
-                DataTable dt = Ui.Run(() => Ui.Get<DataTable>(form, "dt"));
+                DataTable dt = Ui.Run(() => Ui.Get<DataTable>(form, "dtGroups"));
                 foreach (string group in new[] { "Sales", "Operations" })
                 {
                     string id = Row(dt, "Group", group)["Id"].ToString();
@@ -304,7 +304,7 @@ namespace PowerBIHelper.Tests
                 Assert.True(Ui.WaitUntil(() => Messages().Length == 2));
                 Assert.Contains("Completed Successfully! 2 Reports from Sales extracted, 2 reports copied to Operations", Messages());
                 Assert.Contains("Dataflows copied successfully! 1 dataflows from Sales extracted, 1 dataflows copied to Operations", Messages());
-                string operations = Ui.Run(() => Row(Ui.Get<DataTable>(form, "dt"), "Group", "Operations")["Id"].ToString());
+                string operations = Ui.Run(() => Row(Ui.Get<DataTable>(form, "dtGroups"), "Group", "Operations")["Id"].ToString());
                 Assert.Equal(new[] { "Sales Overview", "Sales Targets", "Stock Levels" }, Client(service).Reports.GetReportsInGroup(operations).Value.Select(r => r.Name).OrderBy(n => n));
                 Assert.Equal("Customers", Client(service).Dataflows.GetDataflows(operations).Value.Single().Name);
                 // A report file that the service refuses ends the report copy with its error.
