@@ -128,7 +128,7 @@ namespace Power_BI_Helper_Application
             }
         }
 
-        private async void button11_Click(object sender, EventArgs e)
+        private async void btnExportAudit_Click(object sender, EventArgs e)
         {
             DateTime start = startDatePicker.Value;
             DateTime end = endDatePicker.Value;
@@ -295,7 +295,7 @@ namespace Power_BI_Helper_Application
                 Settings.Default.AllowRecordLog = this.cbAllowRecordUsage.Checked;
         }
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void cbShowStartup_CheckedChanged(object sender, EventArgs e)
         {
             if (Settings.Default.ShowStartup != this.cbShowStartup.Checked)
                 Settings.Default.ShowStartup = this.cbShowStartup.Checked;
@@ -493,12 +493,12 @@ namespace Power_BI_Helper_Application
             );
         }
 
-        private void button3_Click_2(object sender, EventArgs e)
+        private void btnServiceExport_Click(object sender, EventArgs e)
         {
             ExportServiceToDocument();
         }
 
-        private void button4_Click_2(object sender, EventArgs e)
+        private void btnExportToDocument_Click(object sender, EventArgs e)
         {
             ExportToDocument();
         }

@@ -175,8 +175,8 @@ namespace Power_BI_Helper_Application
             this.cmbModelsList.SelectedIndexChanged += this.cmbModelsList_SelectedIndexChanged;
             this.lblPort = DVal(new Label(), "lblPort");
             this.lblConnectionMode = DVal(new Label(), "lblConnectionMode");
-            this.btnExportTable = DBtn(new Button(), "btnExportTable", "Export table to CSV", this.button6_Click);
-            this.btnExportToDocument = DBtn(new Button(), "btnExportToDocument", "Export documentation", this.button4_Click_2);
+            this.btnExportTable = DBtn(new Button(), "btnExportTable", "Export table to CSV", this.btnExportTable_Click);
+            this.btnExportToDocument = DBtn(new Button(), "btnExportToDocument", "Export documentation", this.btnExportToDocument_Click);
             this.pictureBox7 = new PictureBox();
             this.pictureBox7.Name = "pictureBox7";
             this.pictureBox7.Size = new Size(24, 24);
@@ -318,10 +318,10 @@ namespace Power_BI_Helper_Application
                 DFlow(this.groupBox1, this.visBackupCheck, this.txtboxVisDir, this.btnVisDirectory, this.btnFeedback2));
 
             // Report page
-            this.btnOpenPBIX = DBtn(new Button(), "btnOpenPBIX", "Open .pbix file", this.button1_Click);
+            this.btnOpenPBIX = DBtn(new Button(), "btnOpenPBIX", "Open .pbix file", this.btnOpenPBIX_Click);
             this.lblPBIXFileName = DVal(new Label(), "lblPBIXFileName");
             this.lblPBIXFilePath = DVal(new Label(), "lblPBIXFilePath");
-            this.btnExport = DBtn(new Button(), "btnExport", "Export documentation", this.button4_Click_2);
+            this.btnExport = DBtn(new Button(), "btnExport", "Export documentation", this.btnExportToDocument_Click);
             this.btnExportMetadata = DBtn(new Button(), "btnExportMetadata", "Export metadata", null);
             this.btnExport.Enabled = this.btnExportMetadata.Enabled = false;
             this.btnFeedback3 = DFeedback(new Button(), "btnFeedback3");
@@ -470,7 +470,7 @@ namespace Power_BI_Helper_Application
             this.chkDownloadReports.CheckedChanged += this.chkDownloadReports_CheckedChanged;
             this.txtDownloadFolder = DTxt(new TextBox(), "txtDownloadFolder", 220);
             this.btnConnectService = DBtn(new Button(), "btnConnectService", "Scan workspaces", this.btnConnectService_Click);
-            this.btnServiceExport = DBtn(new Button(), "btnServiceExport", "Export documentation", this.button3_Click_2);
+            this.btnServiceExport = DBtn(new Button(), "btnServiceExport", "Export documentation", this.btnServiceExport_Click);
             this.btnServiceExportMeta = DBtn(new Button(), "btnServiceExportMeta", "Export metadata", null);
             this.btnConnectService.Enabled = this.btnServiceExport.Enabled = this.btnServiceExportMeta.Enabled = false;
             this.btnFeedback9 = DFeedback(new Button(), "btnFeedback9");
@@ -517,7 +517,7 @@ namespace Power_BI_Helper_Application
             this.button15 = DBtn(new Button(), "button15", "...", this.button15_Click);
             this.cbAuditZip = DChk(new CheckBox(), "cbAuditZip", "Zip", false);
             this.cbAuditZip.CheckedChanged += this.ExportSetting_Changed;
-            this.btnExportAudit = DBtn(new Button(), "btnExportAudit", "Export audit log", this.button11_Click);
+            this.btnExportAudit = DBtn(new Button(), "btnExportAudit", "Export audit log", this.btnExportAudit_Click);
             this.tlpExportAudit = DRows("tlpExportAudit",
                 DFlow(DLbl("Audit log from"), this.startDatePicker, DLbl("to"), this.endDatePicker, DLbl("into"),
                     this.tbAuditPath, this.button15, this.cbAuditZip, this.btnExportAudit));
@@ -563,11 +563,11 @@ namespace Power_BI_Helper_Application
             this.linkLabel12.Name = "linkLabel12";
             this.linkLabel12.Text = "How to register an application";
             this.linkLabel12.AutoSize = true;
-            this.linkLabel12.LinkClicked += this.linkLabel10_LinkClicked;
+            this.linkLabel12.LinkClicked += this.linkLabel12_LinkClicked;
             this.cbAllowRecordUsage = DChk(new CheckBox(), "cbAllowRecordUsage", "Allow recording of usage", false);
             this.cbAllowRecordUsage.CheckedChanged += this.cbAllowRecordUsage_CheckedChanged;
             this.cbShowStartup = DChk(new CheckBox(), "cbShowStartup", "Show the start-up form", false);
-            this.cbShowStartup.CheckedChanged += this.checkBox1_CheckedChanged;
+            this.cbShowStartup.CheckedChanged += this.cbShowStartup_CheckedChanged;
             this.tbCsvDir = DTxt(new TextBox(), "tbCsvDir", 400);
             this.tbCsvDir.TextChanged += this.ExportSetting_Changed;
             this.button7 = DBtn(new Button(), "button7", "...", this.SettingFolder_Click);
@@ -634,8 +634,8 @@ namespace Power_BI_Helper_Application
             this.btnDefaultDoc = DBtn(new Button(), "btnDefaultDoc", "Default styles", this.btnDefaultDoc_Click);
             this.btnResetDocCb = DBtn(new Button(), "btnResetDocCb", "Tick all sections", this.btnResetDocCb_Click);
             this.cbExportFormatAll = DChk(new CheckBox(), "cbExportFormatAll", "Format DAX expressions in the export", false);
-            this.btnDocExport = DBtn(new Button(), "btnDocExport", "Export model and report documentation", this.button4_Click_2);
-            this.btnDocServiceExport = DBtn(new Button(), "btnDocServiceExport", "Export service documentation", this.button3_Click_2);
+            this.btnDocExport = DBtn(new Button(), "btnDocExport", "Export model and report documentation", this.btnExportToDocument_Click);
+            this.btnDocServiceExport = DBtn(new Button(), "btnDocServiceExport", "Export service documentation", this.btnServiceExport_Click);
             this.btnDocExport.Enabled = this.btnDocServiceExport.Enabled = false;
             this.btnFeedback11 = DFeedback(new Button(), "btnFeedback11");
             this.htmlOutPage = DChk(new CheckBox(), "htmlOutPage", "Pages", true);

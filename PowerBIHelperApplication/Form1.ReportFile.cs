@@ -293,7 +293,7 @@ ul, #myUL {
             return about;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnOpenPBIX_Click(object sender, EventArgs e)
         {
             OpenPBIX();
         }

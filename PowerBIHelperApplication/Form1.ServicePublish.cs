@@ -463,7 +463,7 @@ namespace Power_BI_Helper_Application
            btnToWS.Visible = true;
         }
 
-        private void linkLabel10_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void linkLabel12_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             Program.OpenAddress("http://vendor.example/register-power-bi-helper-in-your-tenant");
         }
@@ -819,7 +819,7 @@ namespace Power_BI_Helper_Application
             }
         }
 
-        private void button6_Click(object sender, EventArgs e)
+        private void btnExportTable_Click(object sender, EventArgs e)
         {
             if (dgvTables.SelectedCells.Count != 0)
             {
